@@ -52,10 +52,10 @@ namespace TELTATRO.CatapultCompilerBlazeKit
                 for (int i = 1; i <= tocDepth; i++)
                 {
                     XmlNode h1 = doc.CreateElement("h1");
-                    XmlNodeWrapper.SetMadCapAttributeString(h1, "xrefTargetName", string.Format("p.MiniTOC{0} (Sample){0}", i));
+                    XmlNodeWrapper.SetTorbeTraAttributeString(h1, "xrefTargetName", string.Format("p.MiniTOC{0} (Sample){0}", i));
                     XmlNode a = XmlNodeWrapper.AddChild(h1, "a");
                     XmlNodeWrapper.SetAttributeString(a, "name", string.Format("p.MiniTOC{0} (Sample){0}", i));
-                    XmlNodeWrapper.SetMadCapAttributeString(a, "parentName", string.Format("p.MiniTOC{0} (Sample)", i));
+                    XmlNodeWrapper.SetTorbeTraAttributeString(a, "parentName", string.Format("p.MiniTOC{0} (Sample)", i));
                     a.InnerText = string.Format("p.MiniTOC{0} (Sample)", i);
                     AddTocEntry(h1, layout, file, i, i);
                 }
@@ -115,7 +115,7 @@ namespace TELTATRO.CatapultCompilerBlazeKit
             Url link = new Url(TocProxy, UrlParseOptions.Default, UriKind.RelativeOrAbsolute);
             XmlNode entry = toc.Document.CreateElement("TocEntry");
             XmlNodeWrapper.SetAttribute(entry, "Link", link);
-            XmlNodeWrapper.SetAttribute(entry, "MadCap:generatedTOC", true);
+            XmlNodeWrapper.SetAttribute(entry, "TorbeTra:generatedTOC", true);
             XmlNode proxyTopicHeader = null;
             int topicIndex;
             // Leading temp topics that are title pages are skipped, so the generated TOC goes
@@ -144,7 +144,7 @@ namespace TELTATRO.CatapultCompilerBlazeKit
             
             // ScanTocEntry reads this index back to insert the generated TOC's temp topic at the
             // same position in mTempTopics.
-            XmlNodeWrapper.SetAttribute(entry, "MadCap:topicIndex", topicIndex);
+            XmlNodeWrapper.SetAttribute(entry, "TorbeTra:topicIndex", topicIndex);
             AddNodeToFilePathMap(UrlToTocNodeMap, mFiles[link], entry);
             return entry;
         }
@@ -309,7 +309,7 @@ namespace TELTATRO.CatapultCompilerBlazeKit
                             XmlNodeWrapper.SetAttribute(node2, "href", srcPath.ToString());
                             XmlNodeWrapper.SetAttribute(node2, "style", string.Format("{0}display:block;page-break-before:always;page-break-after:always", style));
                             XmlNodeWrapper.SetAttribute(node2, "Title", title);
-                            XmlNodeWrapper.SetMadCapAttribute(node2, "page", i);
+                            XmlNodeWrapper.SetTorbeTraAttribute(node2, "page", i);
                             XmlNodeWrapper.AppendChild(bodyNode, node2);
                         }
                         ((IDisposable)r).Dispose();
@@ -368,9 +368,9 @@ namespace TELTATRO.CatapultCompilerBlazeKit
                     
                     if (copyTopic)
                     {
-                        bool isGeneratedToc = XmlNodeWrapper.GetAttributeBool(node, "MadCap:generatedTOC");
-                        bool isGeneratedIndex = XmlNodeWrapper.GetAttributeBool(node, "MadCap:generatedIndex");
-                        bool isGeneratedGlossary = XmlNodeWrapper.GetAttributeBool(node, "MadCap:generatedGlossary");
+                        bool isGeneratedToc = XmlNodeWrapper.GetAttributeBool(node, "TorbeTra:generatedTOC");
+                        bool isGeneratedIndex = XmlNodeWrapper.GetAttributeBool(node, "TorbeTra:generatedIndex");
+                        bool isGeneratedGlossary = XmlNodeWrapper.GetAttributeBool(node, "TorbeTra:generatedGlossary");
                         if (!isGeneratedToc && !isGeneratedIndex && !isGeneratedGlossary)
                         {
                             LogLine(string.Format(LocalizedStrings.Get(8, "Processing topic: {0}"), srcPath.Name));
@@ -401,7 +401,7 @@ namespace TELTATRO.CatapultCompilerBlazeKit
                         // Generated TOC topics go back to the slot chosen in GenerateTOCProxy. All
                         // other topics are appended in TOC order.
                         if (isGeneratedToc)
-                            mTempTopics.Insert(XmlNodeWrapper.GetAttributeInt(node, "MadCap:topicIndex", 0), tempTopic);
+                            mTempTopics.Insert(XmlNodeWrapper.GetAttributeInt(node, "TorbeTra:topicIndex", 0), tempTopic);
                         else
                             mTempTopics.Add(tempTopic);
                         // The TOC depth is visible to ProcessTopic only while it runs, and is
@@ -436,7 +436,7 @@ namespace TELTATRO.CatapultCompilerBlazeKit
                         // The first bookmark's name is recorded per temp topic, and the bookmark's
                         // parent becomes the cross-reference target for the chapter start.
                         string anchorName = XmlNodeWrapper.GetAttributeString(bookmark, "name");
-                        XmlNodeWrapper.SetAttributeString(bookmark.ParentNode, "MadCap:xrefTargetName", anchorName);
+                        XmlNodeWrapper.SetAttributeString(bookmark.ParentNode, "TorbeTra:xrefTargetName", anchorName);
                         mTempTopicToFirstBookmark[mCurrentTempTopic] = anchorName;
 
                         _autoGenTocNumber++;
@@ -636,7 +636,7 @@ namespace TELTATRO.CatapultCompilerBlazeKit
                 // Each chapter receives the count of endnotes in all earlier chapters, so
                 // numbering continues across chapters. For example, 3 and 5 endnotes give the
                 // third chapter a start index of 8.
-                XmlNodeWrapper.SetAttribute(chapter.XmlRoot, "MadCap:endnoteStartIndex", endnoteStartIndex);
+                XmlNodeWrapper.SetAttribute(chapter.XmlRoot, "TorbeTra:endnoteStartIndex", endnoteStartIndex);
 
                 using (BoxDocumentCompiler ltpBdc = new BoxDocumentCompiler(Project))
                 {
@@ -803,9 +803,9 @@ namespace TELTATRO.CatapultCompilerBlazeKit
                     // Process all the proxies so any changed text is updated.
                     {
                         // One or more proxies actually affected layout, so we need to recompute..
-                        if (MadCapStylesheet != null)
+                        if (TorbeTraStylesheet != null)
                         {
-                            MadCapStylesheet.Save(SaveXmlWithBom);
+                            TorbeTraStylesheet.Save(SaveXmlWithBom);
                         }
                         foreach (BoxLayout y in mChapterLayouts)
                         {

@@ -84,7 +84,7 @@ namespace TELTATRO.CatapultCompilerBlazeKit
 
 			foreach (BoxLayout layout in mChapterLayouts)
 			{
-				DocumentFormatter.FormatAutoNumbers(layout.BoxDocument.XmlDocument, MadCapStylesheet, layout.Stylesheet);
+				DocumentFormatter.FormatAutoNumbers(layout.BoxDocument.XmlDocument, TorbeTraStylesheet, layout.Stylesheet);
 				foreach (TableOuterBox tableWrapper in layout.TableBoxes)
 				{
 					TableBox table = tableWrapper.InnerTable;
@@ -105,8 +105,8 @@ namespace TELTATRO.CatapultCompilerBlazeKit
 				}
 			}
 
-			if (MadCapStylesheet != null)
-				MadCapStylesheet.Save(SaveXmlWithBom);
+			if (TorbeTraStylesheet != null)
+				TorbeTraStylesheet.Save(SaveXmlWithBom);
 
 			if (mMultiDocument)
 			{
@@ -193,7 +193,7 @@ namespace TELTATRO.CatapultCompilerBlazeKit
 				layout.SharedBookmarkInfoMap = bookmarkMap;
 				foreach (Box box in layout.Boxes)
 				{
-					string targetName = box.GetSourceString("MadCap:xrefTargetName", null);
+					string targetName = box.GetSourceString("TorbeTra:xrefTargetName", null);
 					if (string.IsNullOrEmpty(targetName))
 						continue;
 					if (box.RootBox == null || box.RootBox.Column == null)
@@ -232,7 +232,7 @@ namespace TELTATRO.CatapultCompilerBlazeKit
 							continue;
 						IUrl target = new Url(href, UrlParseOptions.Default, UriKind.RelativeOrAbsolute);
 						target.ToResolved(layout.BaseUrl, layout.BoxDocument.SourceUrl);
-						if (target.IsRelative && !box.SourceElement.GetMadCapAttributeBool("preserveLink", false))
+						if (target.IsRelative && !box.SourceElement.GetTorbeTraAttributeBool("preserveLink", false))
 						{
 							string fragment = target.Fragment;
 							if (!string.IsNullOrEmpty(fragment))
@@ -259,7 +259,7 @@ namespace TELTATRO.CatapultCompilerBlazeKit
 			info.PageIndex = pageIndex;
 			info.PagePosition = rc.Location;
 			info.Size = rc.Size;
-			info.Generated = box.SourceElement.GetAttributeString("MadCap:generatedBookmark");
+			info.Generated = box.SourceElement.GetAttributeString("TorbeTra:generatedBookmark");
 
 			// A zero-height target, such as an empty anchor, takes the height of the first line of
 			// its nearest block, so jumping to it shows that line.
@@ -467,7 +467,7 @@ namespace TELTATRO.CatapultCompilerBlazeKit
 			else
 				targetName = AquireXRefTargetName(srcNode, "TOC", ref counter);
 			string bookmarkName = AquireBookmarkName(srcNode, "TOC", ref counter);
-			string autoNum = srcNode.GetAttributeString("MadCap:autonum");
+			string autoNum = srcNode.GetAttributeString("TorbeTra:autonum");
 			string autoNumText = null;
 			// The autonum attribute holds markup. Its plain text is taken by parsing it as inner
 			// XML of a temporary element.
@@ -528,16 +528,16 @@ namespace TELTATRO.CatapultCompilerBlazeKit
 				parentEntry = null;
 			XmlNode bookmark = AquireBookmark(srcNode, null, "TOC", ref counter, null);
             // A parentName that is already set is kept.
-            if (bookmark.GetAttributeString("MadCap:parentName") == null)
+            if (bookmark.GetAttributeString("TorbeTra:parentName") == null)
             {
                 if (parentEntry != null)
                 {
 					string parentBookmarkTargetName = parentEntry.GetAttributeString("TargetBookmarkName");
-					bookmark.SetAttribute("MadCap:parentName", parentBookmarkTargetName);
+					bookmark.SetAttribute("TorbeTra:parentName", parentBookmarkTargetName);
 				}
 				else // if there is no parent bookmark, add a default one.
 				{
-					bookmark.SetAttribute("MadCap:parentName", "$$toc$$");
+					bookmark.SetAttribute("TorbeTra:parentName", "$$toc$$");
 				}
 			}
 			return targetName;

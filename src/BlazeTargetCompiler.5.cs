@@ -240,11 +240,11 @@ namespace TELTATRO.CatapultCompilerBlazeKit
 						this.GenerateUserStyledBackgroundImage(box, this.TorbeTraStylesheet, "MCExpanding", "Closed", "mc-closed-image");
 						// An expanding effect needs both a body and a head child. Either one
 						// missing aborts the compile with error 130011.
-						if (this.FindChildBox(box, CssDisplayType.ExpandingBody) == null)
+						if (this.FindChildBox(box, CssDisplayType.MCExpandingBody) == null)
 						{
 							throw new TargetCompilerException(new CoreKit.LogEntry { ErrorID = 130011, Target = base.Target.Name, Subsystem = LocalizedStrings.Get(64, "Compiler"), File = base.CurrentTopicSourceFile.SourceUrl.ToFileSystemPath(), Message = LocalizedStrings.Get(65, "Missing expandingBody in expanding effect in file") });
 						}
-						if (this.FindChildBox(box, CssDisplayType.ExpandingHead) == null)
+						if (this.FindChildBox(box, CssDisplayType.MCExpandingHead) == null)
 						{
 							throw new TargetCompilerException(new CoreKit.LogEntry { ErrorID = 130011, Target = base.Target.Name, Subsystem = LocalizedStrings.Get(66, "Compiler"), File = base.CurrentTopicSourceFile.SourceUrl.ToFileSystemPath(), Message = LocalizedStrings.Get(67, "Missing expandingHead in expanding effect in file") });
 						}
@@ -270,11 +270,11 @@ namespace TELTATRO.CatapultCompilerBlazeKit
 						((ITextApiBox)box).SourceElement.SelectNodes("TorbeTra:dropDownHead", new XmlNodeWrapper(((ITextApiBox)box).SourceElement).NamespaceManager);
 						// A drop-down likewise needs both a body and a head child, checked body
 						// first.
-						if (this.FindChildBox(box, CssDisplayType.DropDownBody) == null)
+						if (this.FindChildBox(box, CssDisplayType.MCDropDownBody) == null)
 						{
 							throw new TargetCompilerException(new CoreKit.LogEntry { ErrorID = 130011, Target = base.Target.Name, Subsystem = LocalizedStrings.Get(68, "Compiler"), File = base.CurrentTopicSourceFile.SourceUrl.ToFileSystemPath(), Message = LocalizedStrings.Get(69, "Missing dropDownBody in dropdown effect in file") });
 						}
-						if (this.FindChildBox(box, CssDisplayType.DropDownHead) == null)
+						if (this.FindChildBox(box, CssDisplayType.MCDropDownHead) == null)
 						{
 							throw new TargetCompilerException(new CoreKit.LogEntry { ErrorID = 130011, Target = base.Target.Name, Subsystem = LocalizedStrings.Get(70, "Compiler"), File = base.CurrentTopicSourceFile.SourceUrl.ToFileSystemPath(), Message = LocalizedStrings.Get(71, "Missing dropDownHead in dropdown effect in file") });
 						}

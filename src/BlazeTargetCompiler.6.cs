@@ -62,7 +62,7 @@ namespace TELTATRO.CatapultCompilerBlazeKit
 							var flist = FileSystem.Shared.CollectFiles(uurl.ToBaseUrl(), string.Format("{0}.*", uurl.GetFileName()), default(FileTreeOperation), default(HiddenAttributeOperation));
 							if(flist != null && flist.Count > 0)
 							{
-								var rurl = flist.ToRelative(sheet.SourceUrl.ToBaseUrl()).ToString();
+								var rurl = flist[0].ToRelative(sheet.SourceUrl.ToBaseUrl()).ToString();
 								ruleset.Set(it.Name, string.Format("url({0})",rurl));
 							}
 						}

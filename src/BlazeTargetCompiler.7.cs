@@ -16,21 +16,8 @@ using TELTATRO.CatapultCompilerKit;
 
 namespace TELTATRO.CatapultCompilerBlazeKit
 {
-    public class BlazeTargetCompiler : PrinterBasedTargetCompiler
+    public partial class BlazeTargetCompiler : PrinterBasedTargetCompiler
     {
-        private IUrl mCurrentTempTopic;
-        private string mSubsystemUIString;
-        private Dictionary<IUrl, IUrl> mProcessedTopics;
-        private Dictionary<IUrl, IUrl> mTempTopicToSourceUrlMap;
-        private Dictionary<IUrl, IUrl> mChapterUrlToFirstSourceUrlMap;
-        private Dictionary<IUrl, string> mTempTopicToFirstBookmark;
-        private Dictionary<string, string> mRenamedBookmarks;
-        private UrlList mWarnedUrls;
-        private Dictionary<string, XmlDocument> mXrefTargetMap;
-        private List<string> mBookmarkNames;
-        private Dictionary<IUrl, IUrl> mRenamedHrefs;
-        private Dictionary<IUrl, CatapultTopicFile> mSourceUrlToChapterMap;
-        private List<string> mImageMapNames;
 
         public int UpdateCrossReferences(BoxLayout layout)
         {

@@ -1,0 +1,99 @@
+// Stand-in for the host's printed-output compiler framework: proxies, index, glossary and output styles.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Xml;
+using TELTATRO.CatapultProjectKit;
+using TELTATRO.CoreKit;
+using TELTATRO.CssKit;
+using TELTATRO.XmlKit;
+using TELTATRO.XmlTextKit;
+
+namespace TELTATRO.CatapultCompilerKit {
+   public abstract partial class PrinterBasedTargetCompiler {
+      /// <summary>The TOC as nested paragraphs, one "TOCn" paragraph per entry of level n, each linking its entry.</summary>
+      protected XmlNode GenerateTocHtml(IBox box, CatapultTocFile toc) {
+         var div = new XmlNodeCreator("div");
+         div.SetAttribute("class", "TOC");
+         foreach (XmlElement entry in toc.Document.SelectNodes("//TocEntry")) {
+            var p = XmlNodeWrapper.AddChild(div.Node, "p");
+            XmlNodeWrapper.SetAttribute(p, "class", "TOC" + XmlNodeWrapper.GetAttributeInt(entry, "Level", 1));
+            var a = XmlNodeWrapper.AddChild(p, "a");
+            XmlNodeWrapper.SetAttribute(a, "href", entry.GetAttribute("Link"));
+            var autoNumber = entry.GetAttribute("AutoNumber");
+            a.InnerText = (autoNumber.Length > 0 ? autoNumber + " " : "") + entry.GetAttribute("Title");
+         }
+         return div.Node;
+      }
+
+      protected bool IncludeProxyInOutput(IBox box) => true;
+
+      /// <summary>Keeps the endnotes of the layout, in order.</summary>
+      protected void CollectEndnotes(BoxLayout layout, bool all) {
+         foreach (XmlElement note in layout.BoxDocument.XmlDocument.SelectNodes("//*[name()='TorbeTra:footnote']"))
+            if (all || note.GetAttribute("type") == "endnote")
+               Endnotes.Add(note);
+      }
+
+      readonly Dictionary<IUrl, XmlNode> mListOfData = new Dictionary<IUrl, XmlNode>();
+
+      /// <summary>Keeps the chapter's content for the list-of proxies.</summary>
+      protected void CacheListOfData(XmlNode root, IUrl url) {
+         mListOfData[url] = root;
+      }
+
+      /// <summary>The index is collected by AddIndexEntry as it goes, so nothing is left to gather here.</summary>
+      protected void GenerateOutputIndex() {
+      }
+
+      // The link to a box: its chapter and the bookmark at the box.
+      Url LinkTo(IBox box) {
+         int counter = 0;
+         var url = box.Layout.BoxDocument.SourceUrl.ToUrl();
+         url.PlainFragment = AquireBookmarkName(box.SourceElement, "Index", ref counter);
+         return url;
+      }
+
+      /// <summary>An index entry: the box's "term" attribute, else its text, linked to the box.</summary>
+      protected void AddIndexEntry(IBox box) {
+         var term = XmlNodeWrapper.GetAttributeString(box.SourceElement, "term") ?? XmlNodeWrapper.GetAttributeString(box.SourceElement, "data-kterm") ?? box.SourceElement.InnerText.Trim();
+         foreach (var t in term.Split(';').Select(s => s.Trim()).Where(s => s.Length > 0))
+            KeywordsFile.AddEntry(t, LinkTo(box));
+      }
+
+      protected void AddConceptEntry(IBox box) {
+         var term = XmlNodeWrapper.GetAttributeString(box.SourceElement, "term") ?? XmlNodeWrapper.GetAttributeString(box.SourceElement, "data-aterm") ?? box.SourceElement.InnerText.Trim();
+         foreach (var t in term.Split(';').Select(s => s.Trim()).Where(s => s.Length > 0))
+            ConceptsFile.AquireEntry(t).AddLink(GetTopicTitle(CurrentSourceFile), LinkTo(box), null, null);
+      }
+
+      protected int ProcessIndexProxy(IBox box) => throw new NotImplementedException();
+      protected int ProcessConceptsProxy(IBox box) => throw new NotImplementedException();
+      protected int ProcessListOfProxy(IBox box) => throw new NotImplementedException();
+      protected int ProcessEndnotesProxy(IBox box) => throw new NotImplementedException();
+      protected int ProcessGlossaryProxy(IBox box) => throw new NotImplementedException();
+      protected int ProcessFaqProxy(IBox box) => throw new NotImplementedException();
+      protected XmlNode GenerateGlossaryProxy(CatapultTocFile toc) => throw new NotImplementedException();
+      protected XmlNode GenerateIndexProxy(CatapultTocFile toc) => throw new NotImplementedException();
+      protected string GetIndexHeading(char c) => throw new NotImplementedException();
+      protected void GenerateGlossaryHeaderHtml(IBox proxy, string group, XmlNode div) => throw new NotImplementedException();
+      protected void CollectRelationships(IUrl topic, Dictionary<string, UrlList> rellinks) => throw new NotImplementedException();
+      protected void GenerateOutputTableStyles(IBox proxy, CssInheritedStyle style, string tableClass, string mainTextClass, string autoTextClass, string pageTextClass, string xrefTag) => throw new NotImplementedException();
+      protected void AssureResetStyle(string tag, string className) => throw new NotImplementedException();
+      protected string GetLanguageSkinStyleProperty(CssInheritedStyle style, string property) => throw new NotImplementedException();
+      protected void CopySourceCssRuleToOutput(BoxLayout layout, string tag, string className) => throw new NotImplementedException();
+      protected XmlNode LookupGlossaryEntry(string term, string glossDatabase) => throw new NotImplementedException();
+
+      protected void AddOutputCssRule(IBox box, XmlNode node) => throw new NotImplementedException();
+      protected string AddOutputCssRule(BoxLayout layout, string srcTag, string srcClass, string destTag, string destClass) => throw new NotImplementedException();
+      protected void AddOutputCssRule(CssInheritedStyle style, XmlNode node) => throw new NotImplementedException();
+      protected void ExportUserStyle(CssComputedStylesheet stylesheet, string sourceSelector, string destSelector, bool important) => throw new NotImplementedException();
+      protected void ExportUserStyle(IBox box, XmlNode element) => throw new NotImplementedException();
+
+      protected void LogHelpControlWarning(IBox box, string controlName) => throw new NotImplementedException();
+      protected void ProcessConcept(CatapultTopicFile file, XmlNode conceptNode) => throw new NotImplementedException();
+      protected void ExpandTextPopupInline(IBox box) => throw new NotImplementedException();
+      protected object CompileTargetMeta(bool all) => throw new NotImplementedException();
+      protected void GenerateMobiFile(string mobiPath, string epubPath) => throw new NotImplementedException();
+   }
+}
