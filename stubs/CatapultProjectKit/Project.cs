@@ -115,11 +115,11 @@ namespace TELTATRO.CatapultProjectKit {
          mLinkSet = LinkAttributes().ToList();
       }
 
-      /// <summary>Makes every absolute file link relative to url's folder.</summary>
+      /// <summary>Makes the absolute links to files under url's folder relative to url; links elsewhere stay absolute.</summary>
       public void MakeRelativeLinks(IUrl url) {
          foreach (var a in LinkAttributes()) {
             var link = new Url(a.Value);
-            if (!link.IsRelative)
+            if (!link.IsRelative && url.ToFolder().IsPrefixOf(link))
                a.Value = link.ToRelative(url).ToString();
          }
          mLinkSet = null;
