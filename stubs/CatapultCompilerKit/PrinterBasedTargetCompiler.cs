@@ -194,8 +194,11 @@ namespace TELTATRO.CatapultCompilerKit {
          return copy;
       }
 
-      /// <summary>Lays the topic out, then lets the compiler update it from its boxes.</summary>
+      /// <summary>Puts the headings of the books before it at the top of the topic, lays it out, then lets the compiler update it from its boxes.</summary>
       protected void ProcessTopic(CatapultTopicFile topic) {
+         var body = topic.XmlRoot?.LookupDecendant("body");
+         while (body != null && mHeadingsToInject.Count > 0)
+            XmlNodeWrapper.InsertChildAt(body, 0, mHeadingsToInject.Pop());
          CurrentSourceFileStack.Push(topic);
          try {
             using (var comp = NewDocumentCompiler()) {
