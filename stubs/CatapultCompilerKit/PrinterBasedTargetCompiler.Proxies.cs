@@ -93,7 +93,13 @@ namespace TELTATRO.CatapultCompilerKit {
       protected void LogHelpControlWarning(IBox box, string controlName) => throw new NotImplementedException();
       protected void ProcessConcept(CatapultTopicFile file, XmlNode conceptNode) => throw new NotImplementedException();
       protected void ExpandTextPopupInline(IBox box) => throw new NotImplementedException();
-      protected object CompileTargetMeta(bool all) => throw new NotImplementedException();
+      /// <summary>The document properties of the output: the target's Title (else its name), Author, Subject and the language.</summary>
+      protected object CompileTargetMeta(bool all) {
+         return new Dictionary<string, string> {
+            { "Title", Target.LookupAttribute("Title") ?? Target.Name }, { "Author", Target.LookupAttribute("Author") ?? "" },
+            { "Subject", Target.LookupAttribute("Subject") ?? "" }, { "Language", GetComputedLanguage() }
+         };
+      }
       protected void GenerateMobiFile(string mobiPath, string epubPath) => throw new NotImplementedException();
    }
 }

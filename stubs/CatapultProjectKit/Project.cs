@@ -85,6 +85,8 @@ namespace TELTATRO.CatapultProjectKit {
 
    public class CatapultFile {
       protected List<XmlAttribute> mLinkSet;
+      protected IUrl mResolveUrl;
+      IUrl mSourceUrl;
 
       public CatapultFile(CatapultProject project) {
          Project = project;
@@ -92,7 +94,11 @@ namespace TELTATRO.CatapultProjectKit {
 
       protected CatapultProject Project { get; }
       public string Name => SourceUrl?.Name;
-      public IUrl SourceUrl { get; set; }
+      /// <summary>The file's URL; a file made in memory has its ResolveUrl instead.</summary>
+      public IUrl SourceUrl {
+         get => mSourceUrl ?? mResolveUrl;
+         set => mSourceUrl = value;
+      }
       public XmlDocument Document { get; set; } = new XmlDocument();
       public XmlNode XmlRoot => Document.DocumentElement;
 
@@ -133,7 +139,10 @@ namespace TELTATRO.CatapultProjectKit {
       public static string ExtensionList => "htm;html;xhtml";
 
       public IUrl BaseUrl => SourceUrl?.ToFolder();
-      public IUrl ResolveUrl { get; set; }
+      public IUrl ResolveUrl {
+         get => mResolveUrl;
+         set => mResolveUrl = value;
+      }
       public bool IsNonXml { get; private set; }
       public Exception XmlLoadException { get; private set; }
 
@@ -149,11 +158,11 @@ namespace TELTATRO.CatapultProjectKit {
          }
       }
 
-      /// <summary>Makes every relative file link absolute, from the topic's own folder.</summary>
+      /// <summary>Makes every relative file link absolute, from the topic's own folder; links marked preserveLink stay as written.</summary>
       public void MakeAbsoluteLinks() {
          foreach (var a in LinkAttributes()) {
             var link = new Url(a.Value);
-            if (link.IsRelative && link.PlainPath.Length > 0)
+            if (link.IsRelative && link.PlainPath.Length > 0 && !a.OwnerElement.GetTorbeTraAttributeBool("preserveLink", false))
                a.Value = new Url(BaseUrl, link).ToString();
          }
          mLinkSet = null;

@@ -13,6 +13,21 @@ namespace TELTATRO.CommonInterfacesKit {
    }
 
    public static class ComponentLoader {
-      public static IPdfReader TryLoadPdfReader() => throw new NotImplementedException();
+      public static IPdfReader TryLoadPdfReader() => new PdfReader();
+
+      /// <summary>Reads a PDF's page count through PdfPig.</summary>
+      class PdfReader : IPdfReader, IDisposable {
+         UglyToad.PdfPig.PdfDocument mDocument;
+
+         public void LoadPdfReader(IUrl url) {
+            mDocument = UglyToad.PdfPig.PdfDocument.Open(url.ToFileSystemPath());
+         }
+
+         public int NumberOfPages => mDocument.NumberOfPages;
+
+         public void Dispose() {
+            mDocument?.Dispose();
+         }
+      }
    }
 }

@@ -187,7 +187,9 @@ namespace TELTATRO.CoreKit {
 }
 
 namespace TELTATRO.CoreKit {
+   /// <summary>Stand-in for the maker's password encryption, which can't be had: a target keeps a PDF password
+   /// Base64-encoded (UTF-8), and anything else is refused.</summary>
    public static class PdfPasswordEncryptionWrapper {
-      public static string Decrypt(string password, int version) => throw new NotImplementedException();
+      public static string Decrypt(string password, int version) => System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(password ?? ""));
    }
 }

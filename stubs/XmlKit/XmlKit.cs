@@ -267,14 +267,23 @@ namespace TELTATRO.XmlKit {
 }
 
 namespace TELTATRO.XmlKit {
-   /// <summary>The tracked changes (TorbeTra:change elements) of a document.</summary>
+   /// <summary>The tracked changes of a document: the TorbeTra:change records in its head (id, author, date), which the
+   /// changed content names through TorbeTra:changes attributes.</summary>
    public class ChangeTracker {
-      readonly System.Xml.XmlDocument mDocument;
+      readonly XmlDocument mDocument;
 
-      public ChangeTracker(System.Xml.XmlDocument doc) {
+      public ChangeTracker(XmlDocument doc) {
          mDocument = doc;
       }
 
-      public void Merge(ChangeTracker other, object unused) => throw new System.NotImplementedException();
+      IEnumerable<XmlElement> Records => mDocument.SelectNodes("//*[name()='TorbeTra:change']").Cast<XmlElement>();
+
+      /// <summary>Copies the other document's change records that this one lacks into this one's head.</summary>
+      public void Merge(ChangeTracker other, object unused) {
+         var ids = new HashSet<string>(Records.Select(r => r.GetAttribute("id")));
+         var head = mDocument.DocumentElement.LookupChild("head") ?? XmlNodeWrapper.AddChild(mDocument.DocumentElement, "head", true);
+         foreach (var record in other.Records.Where(r => ids.Add(r.GetAttribute("id"))))
+            head.AppendChild(mDocument.ImportNode(record, true));
+      }
    }
 }

@@ -73,6 +73,7 @@ namespace TELTATRO.XmlTextKit {
          MapToNameDictionary.Clear();
          NameToMapDictionary.Clear();
          BodyBox = null;
+         mBreakPending = false;
          Stylesheet.Recompute();
          Pages.Add(new PageXmlPageObject { PageIndex = 0 });
          if (BoxDocument.XmlDocument.DocumentElement != null)
@@ -82,8 +83,9 @@ namespace TELTATRO.XmlTextKit {
       void AddBox(XmlElement element, Box parent) {
          var box = element.Name == "table" ? new TableOuterBox(this, element, parent, Boxes.Count) : new Box(this, element, parent, Boxes.Count);
          var style = box.GetStyle();
-         if (IsBreak(style.LookupString("page-break-before")) && Boxes.Any(b => b.PageIndex == Pages.Count - 1 && b.SourceElement.InnerText.Trim().Length > 0))
+         if ((mBreakPending || IsBreak(style.LookupString("page-break-before"))) && Boxes.Any(b => b.PageIndex == Pages.Count - 1 && HasContent(b)))
             Pages.Add(new PageXmlPageObject { PageIndex = Pages.Count });
+         mBreakPending = false;
          box.PageIndex = Pages.Count - 1;
          box.LineIndex = Boxes.Count(b => b.PageIndex == box.PageIndex);
          Boxes.Add(box);
@@ -91,8 +93,14 @@ namespace TELTATRO.XmlTextKit {
          Classify(box, element, style);
          foreach (var child in element.ChildNodes.OfType<XmlElement>().ToList())
             AddBox(child, box);
-         if (IsBreak(style.LookupString("page-break-after")))
-            Pages.Add(new PageXmlPageObject { PageIndex = Pages.Count });
+         mBreakPending |= IsBreak(style.LookupString("page-break-after"));
+      }
+
+      // A page break starts a new page only once the current page holds something.
+      bool mBreakPending;
+
+      static bool HasContent(Box box) {
+         return box.SourceElement.ChildNodes.OfType<XmlText>().Any(t => t.Value.Trim().Length > 0) || smMediaTags.Contains(box.SourceName) || box.SourceName == "mergedPdf";
       }
 
       static bool IsBreak(string value) => value == "always" || value == "page" || value == "left" || value == "right";
@@ -182,7 +190,7 @@ namespace TELTATRO.XmlTextKit {
       public IBoxLayoutSaver LoadXpsSaver() => throw new NotImplementedException();
       public IBoxLayoutSaver LoadEpubSaver() => throw new NotImplementedException();
       public IBoxLayoutSaver LoadPptxSaver() => throw new NotImplementedException();
-      public IBoxLayoutPdfSaver LoadPdfSaver() => throw new NotImplementedException();
+      public IBoxLayoutPdfSaver LoadPdfSaver() => new PdfSaver();
 
       public void Dispose() {
          Boxes.Clear();

@@ -1,0 +1,168 @@
+// Stand-in for the host's PDF writer, through PdfPig: one A4 page per layout page, carrying the text of the blocks on
+// that page; a page that holds a merged PDF page ("mergedPdf" element) is that page, copied from its file.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Xml;
+using TELTATRO.CoreKit;
+using TELTATRO.CssKit;
+using UglyToad.PdfPig;
+using UglyToad.PdfPig.Content;
+using UglyToad.PdfPig.Core;
+using UglyToad.PdfPig.Fonts.Standard14Fonts;
+using UglyToad.PdfPig.Outline.Destinations;
+using UglyToad.PdfPig.Writer;
+
+namespace TELTATRO.XmlTextKit {
+   class PdfSaver : IBoxLayoutPdfSaver {
+      const double Margin = 50, LineHeight = 14, FontSize = 10;
+      const int CharsPerLine = 95;
+
+      PdfDocumentBuilder mBuilder;
+      PdfDocumentBuilder.AddedFont mFont;
+      readonly Dictionary<BoxLayout, List<PdfPageBuilder>> mPages = new Dictionary<BoxLayout, List<PdfPageBuilder>>();
+      readonly Dictionary<string, PdfDocument> mMerged = new Dictionary<string, PdfDocument>();
+
+      public IUrl Url { get; private set; }
+      public XmlDocument TOCDocument { get; set; }
+      public bool RTL { get; set; }
+      public IUrl ProjectUrl { get; set; }
+      public object VariableSource { get; set; }
+      public string ProjectLanguage { get; set; }
+      public object DocumentMeta { get; set; }
+      public Dictionary<string, string> RenamedBookmarks { get; set; }
+      public StringList NamedDestinations { get; set; }
+
+      public void LoadTargetSettings(XmlNode settings) {
+      }
+
+      public void Save(BoxLayout layout) => Save(layout, layout.BoxDocument.SourceUrl.ToExtension("pdf"));
+
+      public void Save(BoxLayout layout, IUrl url) {
+         StartPackage(url);
+         try {
+            AddPages(layout);
+            Add(layout);
+         } finally {
+            EndPackage();
+         }
+      }
+
+      public void StartPackage(IUrl url) {
+         Url = url;
+         mBuilder = new PdfDocumentBuilder();
+         mFont = mBuilder.AddStandard14Font(Standard14Font.Helvetica);
+         var meta = DocumentMeta as IDictionary<string, string>;
+         string value;
+         if (meta != null && meta.TryGetValue("Title", out value))
+            mBuilder.DocumentInformation.Title = value;
+         if (meta != null && meta.TryGetValue("Author", out value))
+            mBuilder.DocumentInformation.Author = value;
+      }
+
+      /// <summary>Adds the layout's pages, empty, so that later content can point at any of them.</summary>
+      public void AddPages(BoxLayout layout) {
+         var pages = new List<PdfPageBuilder>();
+         for (int i = 0; i < layout.Pages.Count; i++) {
+            var merged = layout.Boxes.FirstOrDefault(b => b.PageIndex == i && b.SourceElement.Name == "mergedPdf");
+            var page = merged != null ? CopyMergedPage(merged) : mBuilder.AddPage(PageSize.A4);
+            // An operator in the page's own content stream keeps Mono's deflater from writing an invalid empty stream.
+            page.SetTextAndFillColor(0, 0, 0);
+            pages.Add(page);
+         }
+         mPages[layout] = pages;
+      }
+
+      PdfPageBuilder CopyMergedPage(Box box) {
+         var file = new Url(box.Layout.BaseUrl, box.GetSourceString("href", "")).ToFileSystemPath();
+         PdfDocument source;
+         if (!mMerged.TryGetValue(file, out source))
+            mMerged[file] = source = PdfDocument.Open(file);
+         return mBuilder.AddPage(source, Value.GetIntValue(box.GetSourceString("TorbeTra:page", "1"), 1));
+      }
+
+      /// <summary>Writes the text of each page's blocks onto its page, with a link over the first line of a block for each link in it:
+      /// to the page of its bookmark for "#name", else to the file or address it names.</summary>
+      public void Add(BoxLayout layout) {
+         var pages = mPages[layout];
+         for (int i = 0; i < pages.Count; i++) {
+            if (layout.Boxes.Any(b => b.PageIndex == i && b.SourceElement.Name == "mergedPdf"))
+               continue;
+            var blocks = layout.Boxes.Where(b => b.PageIndex == i && IsBlock(b)).Select(b => new { box = b, lines = Wrap(OwnText(layout, (XmlElement)b.SourceElement)).ToList() }).ToList();
+            double lineHeight = Math.Min(LineHeight, (842 - 2 * Margin) / Math.Max(1, blocks.Sum(b => b.lines.Count)));
+            double y = 842 - Margin;
+            foreach (var block in blocks) {
+               if (block.lines.Count > 0)
+                  foreach (var link in Links(layout, (XmlElement)block.box.SourceElement))
+                     AddLink(pages[i], layout, link, new PdfRectangle(Margin, y - lineHeight / 4, 595 - Margin, y + lineHeight * 3 / 4));
+               foreach (var line in block.lines) {
+                  pages[i].AddText(line, FontSize * lineHeight / LineHeight, new PdfPoint(Margin, y), mFont);
+                  y -= lineHeight;
+               }
+            }
+         }
+      }
+
+      void AddLink(PdfPageBuilder page, BoxLayout layout, string href, PdfRectangle area) {
+         BookmarkInfo target;
+         if (!href.StartsWith("#"))
+            page.AddLink(href, area);
+         else if (layout.SharedBookmarkInfoMap != null && layout.SharedBookmarkInfoMap.TryGetValue(href.Substring(1), out target) && target.PageIndex < mBuilder.Pages.Count)
+            page.AddLink(new ExplicitDestination(target.PageIndex + 1, ExplicitDestinationType.FitPage, new ExplicitDestinationCoordinates(null)), area);
+      }
+
+      // The links of the element and its inline descendants.
+      static IEnumerable<string> Links(BoxLayout layout, XmlElement element) {
+         foreach (var child in element.ChildNodes.OfType<XmlElement>().Where(c => (layout.Stylesheet.GetStyle(c).LookupString("display") ?? "inline") == "inline")) {
+            if (child.Name == "a" && child.GetAttribute("href").Length > 1)
+               yield return child.GetAttribute("href");
+            foreach (var link in Links(layout, child))
+               yield return link;
+         }
+      }
+
+      static bool IsBlock(Box box) {
+         var display = box.UsedDisplayType;
+         return display != CssDisplayType.Inline && display != CssDisplayType.None && box.ParentBox?.UsedDisplayType != CssDisplayType.None;
+      }
+
+      // The text of the element and its inline descendants; nested blocks write their own.
+      static string OwnText(BoxLayout layout, XmlElement element) {
+         var text = new StringBuilder();
+         foreach (XmlNode child in element.ChildNodes) {
+            if (child is XmlText || child is XmlWhitespace || child is XmlCDataSection)
+               text.Append(child.Value);
+            else if (child is XmlElement) {
+               var display = layout.Stylesheet.GetStyle(child).LookupString("display") ?? "inline";
+               if (display == "inline")
+                  text.Append(OwnText(layout, (XmlElement)child));
+            }
+         }
+         return string.Join(" ", text.ToString().Split(new[] { ' ', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries));
+      }
+
+      static IEnumerable<string> Wrap(string text) {
+         var safe = new string(text.Select(c => c >= 32 && c < 256 ? c : '?').ToArray());
+         while (safe.Length > CharsPerLine) {
+            int cut = safe.LastIndexOf(' ', CharsPerLine);
+            if (cut <= 0)
+               cut = CharsPerLine;
+            yield return safe.Substring(0, cut);
+            safe = safe.Substring(cut).TrimStart();
+         }
+         if (safe.Length > 0)
+            yield return safe;
+      }
+
+      public void EndPackage() {
+         FileSystem.Shared.CreateDirectory(Url.ToFolder());
+         File.WriteAllBytes(Url.ToFileSystemPath(), mBuilder.Build());
+         foreach (var doc in mMerged.Values)
+            doc.Dispose();
+         mMerged.Clear();
+         mPages.Clear();
+      }
+   }
+}
