@@ -94,6 +94,9 @@ namespace TELTATRO.CatapultCompilerKit {
          } catch (TargetCompilerException e) {
             LogError(e.Entry);
             return false;
+         } catch (Exception e) when (!(e is OperationCanceledException)) {
+            LogError(new LogEntry { Message = e.Message, Target = Target.Name });
+            return false;
          }
       }
 

@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Xml;
 using TELTATRO.CoreKit;
 using TELTATRO.CssKit;
@@ -187,9 +188,13 @@ namespace TELTATRO.XmlTextKit {
          formatter.Target = targetBox;
       }
 
-      public IBoxLayoutSaver LoadXpsSaver() => throw new NotImplementedException();
+      /// <summary>The XPS writer, from TELTATRO.XpsKit.dll in the application's folder.</summary>
+      public IBoxLayoutSaver LoadXpsSaver() {
+         return (IBoxLayoutSaver)Assembly.LoadFrom(new Url("app:TELTATRO.XpsKit.dll").ToFileSystemPath()).CreateInstance("TELTATRO.XpsKit.XpsSaver");
+      }
+
       public IBoxLayoutSaver LoadEpubSaver() => throw new NotImplementedException();
-      public IBoxLayoutSaver LoadPptxSaver() => throw new NotImplementedException();
+      public IBoxLayoutSaver LoadPptxSaver() => new PptxSaver();
       public IBoxLayoutPdfSaver LoadPdfSaver() => new PdfSaver();
 
       public void Dispose() {

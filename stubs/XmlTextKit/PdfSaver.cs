@@ -90,12 +90,12 @@ namespace TELTATRO.XmlTextKit {
          for (int i = 0; i < pages.Count; i++) {
             if (layout.Boxes.Any(b => b.PageIndex == i && b.SourceElement.Name == "mergedPdf"))
                continue;
-            var blocks = layout.Boxes.Where(b => b.PageIndex == i && IsBlock(b)).Select(b => new { box = b, lines = Wrap(OwnText(layout, (XmlElement)b.SourceElement)).ToList() }).ToList();
+            var blocks = PageContent.Blocks(layout, i).Select(b => new { box = b, lines = Wrap(PageContent.OwnText(layout, (XmlElement)b.SourceElement)).ToList() }).ToList();
             double lineHeight = Math.Min(LineHeight, (842 - 2 * Margin) / Math.Max(1, blocks.Sum(b => b.lines.Count)));
             double y = 842 - Margin;
             foreach (var block in blocks) {
                if (block.lines.Count > 0)
-                  foreach (var link in Links(layout, (XmlElement)block.box.SourceElement))
+                  foreach (var link in PageContent.Links(layout, (XmlElement)block.box.SourceElement))
                      AddLink(pages[i], layout, link, new PdfRectangle(Margin, y - lineHeight / 4, 595 - Margin, y + lineHeight * 3 / 4));
                foreach (var line in block.lines) {
                   pages[i].AddText(line, FontSize * lineHeight / LineHeight, new PdfPoint(Margin, y), mFont);
@@ -111,36 +111,6 @@ namespace TELTATRO.XmlTextKit {
             page.AddLink(href, area);
          else if (layout.SharedBookmarkInfoMap != null && layout.SharedBookmarkInfoMap.TryGetValue(href.Substring(1), out target) && target.PageIndex < mBuilder.Pages.Count)
             page.AddLink(new ExplicitDestination(target.PageIndex + 1, ExplicitDestinationType.FitPage, new ExplicitDestinationCoordinates(null)), area);
-      }
-
-      // The links of the element and its inline descendants.
-      static IEnumerable<string> Links(BoxLayout layout, XmlElement element) {
-         foreach (var child in element.ChildNodes.OfType<XmlElement>().Where(c => (layout.Stylesheet.GetStyle(c).LookupString("display") ?? "inline") == "inline")) {
-            if (child.Name == "a" && child.GetAttribute("href").Length > 1)
-               yield return child.GetAttribute("href");
-            foreach (var link in Links(layout, child))
-               yield return link;
-         }
-      }
-
-      static bool IsBlock(Box box) {
-         var display = box.UsedDisplayType;
-         return display != CssDisplayType.Inline && display != CssDisplayType.None && box.ParentBox?.UsedDisplayType != CssDisplayType.None;
-      }
-
-      // The text of the element and its inline descendants; nested blocks write their own.
-      static string OwnText(BoxLayout layout, XmlElement element) {
-         var text = new StringBuilder();
-         foreach (XmlNode child in element.ChildNodes) {
-            if (child is XmlText || child is XmlWhitespace || child is XmlCDataSection)
-               text.Append(child.Value);
-            else if (child is XmlElement) {
-               var display = layout.Stylesheet.GetStyle(child).LookupString("display") ?? "inline";
-               if (display == "inline")
-                  text.Append(OwnText(layout, (XmlElement)child));
-            }
-         }
-         return string.Join(" ", text.ToString().Split(new[] { ' ', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries));
       }
 
       static IEnumerable<string> Wrap(string text) {

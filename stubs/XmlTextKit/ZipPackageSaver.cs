@@ -1,0 +1,87 @@
+// Stand-in for the host's XPS and PowerPoint writers: a zip package (System.IO.Compression) holding one XHTML
+// part per layout page, with the text, links and anchors of the blocks laid on that page.
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Text;
+using System.Xml;
+using TELTATRO.CoreKit;
+
+namespace TELTATRO.XmlTextKit {
+   public abstract class ZipPackageSaver : IBoxLayoutSaver {
+      ZipArchive mZip;
+      int mPageCount;
+
+      /// <summary>The package's file extension, and the folder of its page parts.</summary>
+      protected abstract string Extension { get; }
+      protected abstract string PageFolder { get; }
+
+      public IUrl Url { get; private set; }
+      public XmlDocument TOCDocument { get; set; }
+      public bool RTL { get; set; }
+      public IUrl ProjectUrl { get; set; }
+      public object VariableSource { get; set; }
+      public string ProjectLanguage { get; set; }
+      public object DocumentMeta { get; set; }
+
+      public void LoadTargetSettings(XmlNode settings) {
+      }
+
+      public void Save(BoxLayout layout) => Save(layout, layout.BoxDocument.SourceUrl.ToExtension(Extension));
+
+      public void Save(BoxLayout layout, IUrl url) {
+         StartPackage(url);
+         try {
+            Add(layout);
+         } finally {
+            EndPackage();
+         }
+      }
+
+      public void StartPackage(IUrl url) {
+         Url = url;
+         FileSystem.Shared.CreateDirectory(url.ToFolder());
+         mZip = ZipFile.Open(url.ToFileSystemPath(), ZipArchiveMode.Create);
+         mPageCount = 0;
+         Write("[Content_Types].xml", "<?xml version=\"1.0\" encoding=\"utf-8\"?><Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\">" +
+            "<Default Extension=\"xhtml\" ContentType=\"application/xhtml+xml\"/></Types>");
+      }
+
+      /// <summary>Pages are written with their content by Add.</summary>
+      public void AddPages(BoxLayout layout) {
+      }
+
+      public void Add(BoxLayout layout) {
+         for (int i = 0; i < layout.Pages.Count; i++) {
+            var text = new StringBuilder();
+            using (var writer = XmlWriter.Create(text, new XmlWriterSettings { OmitXmlDeclaration = true })) {
+               writer.WriteStartElement("html", "http://www.w3.org/1999/xhtml");
+               writer.WriteStartElement("body");
+               foreach (var block in PageContent.Blocks(layout, i).Where(b => PageContent.OwnText(layout, (XmlElement)b.SourceElement).Length > 0)) {
+                  writer.WriteStartElement("p");
+                  PageContent.WriteInline(layout, (XmlElement)block.SourceElement, writer);
+                  writer.WriteEndElement();
+               }
+               writer.WriteEndElement();
+               writer.WriteEndElement();
+            }
+            Write(string.Format("{0}/{1}.xhtml", PageFolder, ++mPageCount), text.ToString());
+         }
+      }
+
+      void Write(string name, string content) {
+         using (var stream = new StreamWriter(mZip.CreateEntry(name).Open(), new UTF8Encoding(false)))
+            stream.Write(content);
+      }
+
+      public void EndPackage() {
+         mZip.Dispose();
+      }
+   }
+
+   class PptxSaver : ZipPackageSaver {
+      protected override string Extension => "pptx";
+      protected override string PageFolder => "ppt/slides";
+   }
+}
