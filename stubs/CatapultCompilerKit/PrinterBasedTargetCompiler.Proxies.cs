@@ -1,6 +1,7 @@
 // Stand-in for the host's printed-output compiler framework: proxies, index, glossary and output styles.
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
 using System.Xml;
 using TELTATRO.CatapultProjectKit;
@@ -84,7 +85,18 @@ namespace TELTATRO.CatapultCompilerKit {
       protected void CopySourceCssRuleToOutput(BoxLayout layout, string tag, string className) => throw new NotImplementedException();
       protected XmlNode LookupGlossaryEntry(string term, string glossDatabase) => throw new NotImplementedException();
 
-      protected void AddOutputCssRule(IBox box, XmlNode node) => throw new NotImplementedException();
+      /// <summary>Gives the output element a class (its own, else the box's, else the box's element name) and a runtime
+      /// stylesheet rule for it that carries the box's styles.</summary>
+      protected void AddOutputCssRule(IBox box, XmlNode node) {
+         if (TorbeTraStylesheet == null)
+            AddTorbeTraCssRuntimeToSourceFile(CurrentSourceFile as CatapultTopicFile);
+         var classes = XmlNodeWrapper.GetAttributeString(node, "class") ?? XmlNodeWrapper.GetAttributeString(box.SourceElement, "class") ?? box.SourceElement.LocalName;
+         XmlNodeWrapper.SetAttribute(node, "class", classes);
+         var selector = new CssSelectorItem(node.Name, classes.Split(' ')[0]);
+         var rule = TorbeTraStylesheet.FindRule(selector, false) ?? TorbeTraStylesheet.AddRule(selector);
+         foreach (var declaration in box.GetStyle().Declared.Where(d => d.Key != "display" && !d.Key.StartsWith("mc-")))
+            rule.Set(declaration.Key, declaration.Value);
+      }
       protected string AddOutputCssRule(BoxLayout layout, string srcTag, string srcClass, string destTag, string destClass) => throw new NotImplementedException();
       protected void AddOutputCssRule(CssInheritedStyle style, XmlNode node) => throw new NotImplementedException();
       protected void ExportUserStyle(CssComputedStylesheet stylesheet, string sourceSelector, string destSelector, bool important) => throw new NotImplementedException();
@@ -100,6 +112,17 @@ namespace TELTATRO.CatapultCompilerKit {
             { "Subject", Target.LookupAttribute("Subject") ?? "" }, { "Language", GetComputedLanguage() }
          };
       }
-      protected void GenerateMobiFile(string mobiPath, string epubPath) => throw new NotImplementedException();
+      /// <summary>Runs the converter program that mobiPath names ("app:NAME" for one in the application's folder) on the EPUB;
+      /// the converter writes the .mobi beside it. A converter that fails is logged as an error.</summary>
+      protected void GenerateMobiFile(string mobiPath, string epubPath) {
+         var program = Url.HasAppReferenceScheme(mobiPath) ? new Url(mobiPath).ToFileSystemPath() : mobiPath;
+         var run = new ProcessStartInfo("/bin/sh", string.Format("\"{0}\" \"{1}\"", program, epubPath)) { UseShellExecute = false, RedirectStandardError = true };
+         using (var process = Process.Start(run)) {
+            var errors = process.StandardError.ReadToEnd();
+            process.WaitForExit();
+            if (process.ExitCode != 0)
+               LogError(new LogEntry { ErrorID = 130012, Message = "MOBI generation failed: " + errors.Trim(), File = epubPath, Target = Target.Name });
+         }
+      }
    }
 }

@@ -257,7 +257,8 @@ namespace TELTATRO.CatapultCompilerKit {
          return anchor;
       }
 
-      protected XmlNode AquireBookmark(XmlNode node, string prefix, ref int counter, int level, int altLevel) => AquireBookmark(node, null, prefix, ref counter, null);
+      /// <summary>The EPUB form: a bookmark made here carries the TOC level in its name ("TorbeTra_TOC2_N").</summary>
+      protected XmlNode AquireBookmark(XmlNode node, string prefix, ref int counter, int level, int altLevel) => AquireBookmark(node, null, prefix + altLevel, ref counter, null);
 
       protected string AquireBookmarkName(XmlNode node, string prefix, ref int counter) => XmlNodeWrapper.GetAttributeString(AquireBookmark(node, null, prefix, ref counter, null), "name");
 
@@ -272,7 +273,7 @@ namespace TELTATRO.CatapultCompilerKit {
          return name;
       }
 
-      protected string AquireXrefTargetName(XmlNode node, string prefix, ref int counter, int level, int altLevel) => AquireXRefTargetName(node, prefix, ref counter);
+      protected string AquireXrefTargetName(XmlNode node, string prefix, ref int counter, int level, int altLevel) => AquireXRefTargetName(node, prefix + altLevel, ref counter);
 
       protected string GenerateSafeBookmarkName(string text, object unused) {
          var safe = new string((text ?? "").Select(c => char.IsLetterOrDigit(c) || c == '-' || c == '_' || c == '.' ? c : '_').ToArray());

@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Xml;
 using TELTATRO.CoreKit;
 using TELTATRO.XmlKit;
@@ -73,8 +74,25 @@ namespace TELTATRO.CatapultProjectKit {
       public bool GenerateIndexProxy => Flag("GenerateIndexProxy");
       public bool GenerateGlossaryProxy => Flag("GenerateGlossaryProxy");
 
+      /// <summary>Runs Debian's epubcheck on the file: its errors and fatal errors come back as "Error: ...", its warnings as "Warning: ...",
+      /// and its other lines as they are.</summary>
       public IEnumerable<string> ValidateEpubFile(string path) {
-         throw new NotImplementedException();
+         var run = new ProcessStartInfo("java", "-jar /usr/share/java/epubcheck.jar \"" + path + "\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+         var lines = new List<string>();
+         using (var process = Process.Start(run)) {
+            var error = process.StandardError.ReadToEndAsync();
+            lines.AddRange(process.StandardOutput.ReadToEnd().Split('\n'));
+            lines.AddRange(error.Result.Split('\n'));
+            process.WaitForExit();
+         }
+         foreach (var line in lines.Select(l => l.Trim()).Where(l => l.Length > 0)) {
+            if (line.StartsWith("ERROR") || line.StartsWith("FATAL"))
+               yield return "Error: " + line.Substring(line.IndexOf(':') + 1).Trim();
+            else if (line.StartsWith("WARNING"))
+               yield return "Warning: " + line.Substring(line.IndexOf(':') + 1).Trim();
+            else
+               yield return line;
+         }
       }
    }
 }

@@ -121,6 +121,9 @@ namespace TELTATRO.CssKit {
       public CssComputedStyle(CssComputedStyle style, bool copy) : this(style.mSheet, style.Element, new Dictionary<string, string>(style.mValues)) {
       }
 
+      /// <summary>The properties the element's rules and style attribute set.</summary>
+      internal IEnumerable<KeyValuePair<string, string>> Declared => mValues;
+
       public XmlNode Element { get; }
       public XmlNode NewElement => Element;
 

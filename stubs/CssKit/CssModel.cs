@@ -148,6 +148,8 @@ namespace TELTATRO.CssKit {
 
    public class CssStylesheet {
       readonly List<CssRulesetItem> mRules = new List<CssRulesetItem>();
+      // Other at-rules (@font-face, @page, ...) and @import statements, kept as written.
+      readonly List<string> mAtRules = new List<string>();
 
       public IEnumerable<object> Items => mRules.ToList();
       public IEnumerable<CssRulesetItem> Rules => mRules;
@@ -178,8 +180,10 @@ namespace TELTATRO.CssKit {
                return;
             var prelude = css.Substring(pos, open - pos).Trim();
             int semi = prelude.LastIndexOf(';');
-            if (semi >= 0)
+            if (semi >= 0) {
+               mAtRules.AddRange(prelude.Substring(0, semi).Split(';').Select(a => a.Trim()).Where(a => a.StartsWith("@")).Select(a => a + ";"));
                prelude = prelude.Substring(semi + 1).Trim();
+            }
             pos = open + 1;
             if (prelude.StartsWith("@media", StringComparison.OrdinalIgnoreCase)) {
                Parse(css, ref pos, prelude.Substring(6).Trim());
@@ -187,7 +191,9 @@ namespace TELTATRO.CssKit {
                int end = css.IndexOf('}', pos);
                if (end < 0)
                   end = css.Length;
-               if (!prelude.StartsWith("@") && prelude.Length > 0) {
+               if (prelude.StartsWith("@"))
+                  mAtRules.Add(prelude + " {" + css.Substring(pos, end - pos) + "}");
+               else if (prelude.Length > 0) {
                   var rule = new CssRulesetItem(new CssSelectorItem(prelude)) { Media = media };
                   rule.AddDeclarations(css.Substring(pos, end - pos));
                   mRules.Add(rule);
@@ -199,6 +205,8 @@ namespace TELTATRO.CssKit {
 
       public void Save(bool withBom) {
          var text = new StringBuilder();
+         foreach (var atRule in mAtRules)
+            text.AppendLine(atRule);
          foreach (var group in mRules.GroupBy(r => r.Media)) {
             if (group.Key != null)
                text.AppendLine("@media " + group.Key + " {");

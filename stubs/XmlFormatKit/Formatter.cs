@@ -1,7 +1,9 @@
 // Replacement for the host's cross-reference formatter: fills a format such as "See {paratext} on page {page}"
 // from the element that a bookmark names in a document.
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Security;
 using System.Xml;
 using TELTATRO.CssKit;
@@ -90,8 +92,48 @@ namespace TELTATRO.XmlFormatKit {
       public Formatter Formatter { get; }
       public ChapterCounterManager ChapterCounterManager => Formatter.Counters;
 
+      /// <summary>Writes each autonumber into the document as the first content of its element (a span of class "autonumber").</summary>
       public void FormatAutoNumbers(XmlDocument doc, CssStylesheet runtimeStylesheet, CssComputedStylesheet layoutStylesheet) {
-         throw new NotImplementedException();
+         var numberer = new AutoNumberer(ChapterCounterManager);
+         foreach (XmlElement e in doc.SelectNodes("//*").Cast<XmlElement>().ToList()) {
+            var style = layoutStylesheet.GetStyle(e);
+            var format = style.LookupString("mc-auto-number-format");
+            if (format == null)
+               continue;
+            var preset = UsePresets ? XmlKit.XmlNodeWrapper.GetAttributeString(e, "TorbeTra:presetAutonum") : null;
+            var text = preset ?? numberer.Next(format, style.LookupString("mc-auto-number-class"));
+            var span = XmlKit.XmlNodeWrapper.AddChild(e, "span", true);
+            XmlKit.XmlNodeWrapper.SetAttribute(span, "class", "autonumber");
+            span.InnerXml = text;
+         }
+      }
+   }
+
+   /// <summary>Autonumber formats: "{n+}" counts on, "{n}" repeats, "{n=5}" restarts, "{chapnum}" and "{volnum}" give the chapter
+   /// and volume; other text stays. Each mc-auto-number-class has a counter of its own.</summary>
+   class AutoNumberer {
+      readonly Dictionary<string, int> mCounters = new Dictionary<string, int>();
+      readonly ChapterCounterManager mChapters;
+
+      internal AutoNumberer(ChapterCounterManager chapters) {
+         mChapters = chapters;
+      }
+
+      internal string Next(string format, string counterClass) {
+         var key = counterClass ?? "";
+         int n;
+         mCounters.TryGetValue(key, out n);
+         var text = Regex.Replace(format.Trim().Trim('"', '\''), @"\{(n\+|n|n=\d+|chapnum|volnum)\}", m => {
+            var token = m.Groups[1].Value;
+            if (token == "chapnum")
+               return mChapters.Chapter.ToString();
+            if (token == "volnum")
+               return mChapters.Volume.ToString();
+            n = token == "n+" ? n + 1 : token == "n" ? n : int.Parse(token.Substring(2));
+            return n.ToString();
+         });
+         mCounters[key] = n;
+         return SecurityElement.Escape(text);
       }
    }
 }

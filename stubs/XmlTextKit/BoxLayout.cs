@@ -79,6 +79,11 @@ namespace TELTATRO.XmlTextKit {
          Pages.Add(new PageXmlPageObject { PageIndex = 0 });
          if (BoxDocument.XmlDocument.DocumentElement != null)
             AddBox(BoxDocument.XmlDocument.DocumentElement, null);
+         var numberer = new AutoNumberer(FeaderDocumentFormatter.ChapterCounterManager);
+         foreach (var box in AutoNumberedBoxes) {
+            var style = box.GetStyle();
+            XmlKit.XmlNodeWrapper.SetAttribute(box.SourceElement, "TorbeTra:autonum", numberer.Next(style.LookupString("mc-auto-number-format"), style.LookupString("mc-auto-number-class")));
+         }
       }
 
       void AddBox(XmlElement element, Box parent) {
@@ -193,7 +198,7 @@ namespace TELTATRO.XmlTextKit {
          return (IBoxLayoutSaver)Assembly.LoadFrom(new Url("app:TELTATRO.XpsKit.dll").ToFileSystemPath()).CreateInstance("TELTATRO.XpsKit.XpsSaver");
       }
 
-      public IBoxLayoutSaver LoadEpubSaver() => throw new NotImplementedException();
+      public IBoxLayoutSaver LoadEpubSaver() => new EpubSaver();
       public IBoxLayoutSaver LoadPptxSaver() => new PptxSaver();
       public IBoxLayoutPdfSaver LoadPdfSaver() => new PdfSaver();
 
