@@ -83,7 +83,11 @@ namespace TELTATRO.CatapultCompilerKit {
       protected void AssureResetStyle(string tag, string className) => throw new NotImplementedException();
       protected string GetLanguageSkinStyleProperty(CssInheritedStyle style, string property) => throw new NotImplementedException();
       protected void CopySourceCssRuleToOutput(BoxLayout layout, string tag, string className) => throw new NotImplementedException();
-      protected XmlNode LookupGlossaryEntry(string term, string glossDatabase) => throw new NotImplementedException();
+      /// <summary>The glossary entry for the term, from the project's glossaries merged, or null.</summary>
+      protected XmlNode LookupGlossaryEntry(string term, string glossDatabase) {
+         XmlNode entry;
+         return term != null && MergedGlossaryFile.Term2EntryMap.TryGetValue(term.Trim(), out entry) ? entry : null;
+      }
 
       /// <summary>Gives the output element a class (its own, else the box's, else the box's element name) and a runtime
       /// stylesheet rule for it that carries the box's styles.</summary>
@@ -99,11 +103,44 @@ namespace TELTATRO.CatapultCompilerKit {
       }
       protected string AddOutputCssRule(BoxLayout layout, string srcTag, string srcClass, string destTag, string destClass) => throw new NotImplementedException();
       protected void AddOutputCssRule(CssInheritedStyle style, XmlNode node) => throw new NotImplementedException();
-      protected void ExportUserStyle(CssComputedStylesheet stylesheet, string sourceSelector, string destSelector, bool important) => throw new NotImplementedException();
-      protected void ExportUserStyle(IBox box, XmlNode element) => throw new NotImplementedException();
+      /// <summary>Copies the declarations of the user rule for sourceSelector into the runtime stylesheet's rule for destSelector,
+      /// marked !important when asked. Nothing is written when the user styles have no such rule.</summary>
+      protected void ExportUserStyle(CssComputedStylesheet stylesheet, string sourceSelector, string destSelector, bool important) {
+         var source = stylesheet.FindUserRule(stylesheet.Medium, new CssSelectorItem(sourceSelector));
+         if (source == null || !source.Declarations.Any())
+            return;
+         var selector = new CssSelectorItem(destSelector);
+         var rule = TorbeTraStylesheet.FindRule(selector, false) ?? TorbeTraStylesheet.AddRule(selector);
+         foreach (var declaration in source.Declarations)
+            rule.Set(declaration.Name, important && !declaration.Value.Contains("!important") ? declaration.Value + " !important" : declaration.Value);
+      }
+
+      /// <summary>Copies the styles the box's rules and style attribute set into the runtime stylesheet's rule for the element's tag
+      /// and the box's class (else the box's element name).</summary>
+      protected void ExportUserStyle(IBox box, XmlNode element) {
+         var declared = box.GetStyle().Declared.Where(d => d.Key != "display" && !d.Key.StartsWith("mc-")).ToList();
+         if (declared.Count == 0)
+            return;
+         var className = (XmlNodeWrapper.GetAttributeString(box.SourceElement, "class") ?? box.SourceElement.LocalName).Split(' ')[0];
+         var selector = new CssSelectorItem(element.Name, className);
+         var rule = TorbeTraStylesheet.FindRule(selector, false) ?? TorbeTraStylesheet.AddRule(selector);
+         foreach (var declaration in declared)
+            rule.Set(declaration.Key, declaration.Value);
+      }
 
       protected void LogHelpControlWarning(IBox box, string controlName) => throw new NotImplementedException();
-      protected void ProcessConcept(CatapultTopicFile file, XmlNode conceptNode) => throw new NotImplementedException();
+      /// <summary>Replaces a concept marker by an anchor per term ("aanchorN", with data-aterm), which concept links and the
+      /// concept index find.</summary>
+      protected void ProcessConcept(CatapultTopicFile file, XmlNode conceptNode) {
+         var terms = (XmlNodeWrapper.GetAttributeString(conceptNode, "term") ?? conceptNode.InnerText).Split(';').Select(t => t.Trim()).Where(t => t.Length > 0);
+         foreach (var term in terms) {
+            var anchor = XmlDocumentWrapper.CreateElement(file.Document, "a");
+            XmlNodeWrapper.SetAttribute(anchor, "data-aterm", term);
+            XmlNodeWrapper.SetAttribute(anchor, "name", "aanchor" + NextAnchor++);
+            conceptNode.ParentNode.InsertBefore(anchor, conceptNode);
+         }
+         XmlNodeWrapper.RemoveNode(conceptNode);
+      }
       protected void ExpandTextPopupInline(IBox box) => throw new NotImplementedException();
       /// <summary>The document properties of the output: the target's Title (else its name), Author, Subject and the language.</summary>
       protected object CompileTargetMeta(bool all) {

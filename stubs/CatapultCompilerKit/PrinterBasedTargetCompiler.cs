@@ -139,7 +139,7 @@ namespace TELTATRO.CatapultCompilerKit {
 
       protected virtual CatapultTocFile LoadMasterToc() {
          var toc = new CatapultTocFile(Project);
-         var url = Project.PrimaryTocUrl;
+         var url = Target.LookupAttribute("PrimaryToc") != null ? Project.ResolveLocalLink(Target.LookupAttribute("PrimaryToc")) : Project.PrimaryTocUrl;
          if (url != null && url.DoesFileExist())
             toc.Load(url);
          else
@@ -245,10 +245,11 @@ namespace TELTATRO.CatapultCompilerKit {
          return body?.ChildNodes.OfType<XmlElement>().FirstOrDefault() ?? body ?? node;
       }
 
-      /// <summary>The named anchor at the start of the node, made ("TorbeTra_PREFIX_N", unique in the build) when there is none.</summary>
+      /// <summary>The named anchor that the node is or starts with, made ("TorbeTra_PREFIX_N", unique in the build) when there is none.</summary>
       protected XmlNode AquireBookmark(XmlNode node, string unused2, string prefix, ref int counter, string unused5) {
          var holder = BookmarkHolder(node);
-         var anchor = holder.ChildNodes.OfType<XmlElement>().FirstOrDefault(e => e.Name == "a" && e.HasAttribute("name"));
+         var anchor = holder.Name == "a" && ((XmlElement)holder).HasAttribute("name") ? (XmlElement)holder :
+            holder.ChildNodes.OfType<XmlElement>().FirstOrDefault(e => e.Name == "a" && e.HasAttribute("name"));
          if (anchor == null) {
             counter = ++mBookmarkCounter;
             anchor = (XmlElement)XmlNodeWrapper.AddChild(holder, "a", true);
@@ -327,11 +328,15 @@ namespace TELTATRO.CatapultCompilerKit {
 
       int mChapterBreaks;
 
-      /// <summary>Maps a file of the project's Content folder to its place in the output content folder.</summary>
+      /// <summary>Maps a file of the project's Content folder to its place in the output content folder, where it is copied
+      /// when it exists and has no copy there yet.</summary>
       protected IUrl GetOutputUrl(IUrl url) {
          var content = Project.ContentFolder;
          var relative = content.IsPrefixOf(url) ? url.ToRelative(content).PlainPath : "Resources/" + url.Name;
-         return new Url(OutputContentFolder, relative);
+         var output = new Url(OutputContentFolder, relative);
+         if (url.DoesFileExist() && !output.DoesFileExist())
+            FileSystem.Shared.CopyFile(url, output);
+         return output;
       }
 
       /// <summary>Copies the resource to dest's place in the output, once, and returns the copy.</summary>
@@ -344,17 +349,15 @@ namespace TELTATRO.CatapultCompilerKit {
 
       protected IUrl ResolveLink(string link) => CurrentSourceFile?.SourceUrl != null ? new Url(CurrentSourceFile.SourceUrl, link) : Project.ResolveLocalLink(link);
 
-      /// <summary>Rewrites a topic's link for the temp topic at destUrl: a file of the project that is not a topic is copied
-      /// into the output, and the link points at the copy. Returns null when the link stays as it is.</summary>
+      /// <summary>Rewrites a topic's link for the temp topic at destUrl: a file of the project that is not a topic, nor already in the
+      /// output, is copied into the output, and the link points at the copy. Returns null when the link stays as it is.</summary>
       protected string ResolveTopicLink(string link, IUrl linkUrl, IUrl sourceUrl, IUrl sourceFolder, IUrl destUrl, IUrl destFolder, object unused) {
          if (string.IsNullOrEmpty(link) || link.StartsWith("#") || Url.HasAppReferenceScheme(link) || !linkUrl.IsLocalFile)
             return null;
          var target = linkUrl.IsRelative ? new Url(sourceFolder, link) : linkUrl.ToUrl();
-         if (target.HasExtensionIn(CatapultTopicFile.ExtensionList) || !target.DoesFileExist() || !Project.BaseUrl.IsPrefixOf(target))
+         if (target.HasExtensionIn(CatapultTopicFile.ExtensionList) || !target.DoesFileExist() || !Project.BaseUrl.IsPrefixOf(target) || OutputFinalFolder.IsPrefixOf(target))
             return null;
          var output = GetOutputUrl(target.ToNoBookmark());
-         if (!output.DoesFileExist())
-            FileSystem.Shared.CopyFile(target.ToNoBookmark(), output);
          var result = output.ToRelative(destFolder).ToUrl();
          result.Fragment = target.Fragment;
          return result.ToString();

@@ -274,9 +274,10 @@ namespace TELTATRO.CoreKit {
       public string GetFileName() => NameWithoutExtension;
       public string GetFileNameAndExtension() => FileName;
 
+      /// <summary>Whether the extension is one of a ';'-separated list; an empty entry stands for no extension.</summary>
       public bool HasExtensionIn(string extensions) {
          var ext = Extension;
-         return ext.Length > 0 && (extensions ?? "").Split(';', ',', ' ').Any(e => string.Equals(e.Trim().TrimStart('*', '.'), ext, StringComparison.OrdinalIgnoreCase));
+         return (extensions ?? "").Split(';').Any(e => string.Equals(e.Trim().TrimStart('*', '.'), ext, StringComparison.OrdinalIgnoreCase));
       }
 
       public bool DoesFileExist() => IsLocalFile && File.Exists(mPath);

@@ -34,28 +34,33 @@ namespace TELTATRO.CssKit {
          "text-transform direction visibility white-space list-style list-style-type letter-spacing word-spacing").Split(' '));
 
       readonly List<CssStylesheet> mSheets;
+      readonly int mUserSheets;
       readonly Dictionary<XmlNode, CssComputedStyle> mCache = new Dictionary<XmlNode, CssComputedStyle>();
 
-      /// <summary>The sheets in cascade order: the first one is the defaults, later ones win.</summary>
-      public CssComputedStylesheet(IEnumerable<CssStylesheet> sheets, string medium) {
+      /// <summary>The sheets in cascade order, later ones winning; the first defaultSheets of them are the layout's defaults, the rest the user's.</summary>
+      public CssComputedStylesheet(IEnumerable<CssStylesheet> sheets, string medium, int defaultSheets = 0) {
          mSheets = sheets.ToList();
+         mUserSheets = defaultSheets;
          Medium = medium;
       }
 
       public string Medium { get; set; }
 
-      IEnumerable<CssRulesetItem> RulesFor(string medium) {
-         return mSheets.SelectMany(s => s.Rules).Where(r => r.Media == null || (medium != null && r.Media.IndexOf(medium, StringComparison.OrdinalIgnoreCase) >= 0));
+      IEnumerable<CssRulesetItem> RulesFor(string medium, int fromSheet = 0) {
+         return mSheets.Skip(fromSheet).SelectMany(s => s.Rules).Where(r => r.Media == null || (medium != null && r.Media.IndexOf(medium, StringComparison.OrdinalIgnoreCase) >= 0));
       }
+
+      // A rule serves a selector when its selector list names it.
+      static bool Names(CssRulesetItem rule, string selector) => rule.PrimarySelector.ToString() == selector || rule.PrimarySelector.Selectors.Any(s => s.ToString() == selector);
 
       public CssRulesetItem FindUserRule(string medium, CssSelectorItem selector) {
          var text = selector.ToString();
-         return RulesFor(medium).LastOrDefault(r => r.PrimarySelector.ToString() == text);
+         return RulesFor(medium, mUserSheets).LastOrDefault(r => Names(r, text));
       }
 
       public string LookupString(CssSelectorItem selector, string property) {
          var text = selector.ToString();
-         return RulesFor(Medium).Where(r => r.PrimarySelector.ToString() == text).Select(r => r.GetDeclarationValue(property)).LastOrDefault(v => v != null);
+         return RulesFor(Medium, mUserSheets).Where(r => Names(r, text)).Select(r => r.GetDeclarationValue(property)).LastOrDefault(v => v != null);
       }
 
       public CssComputedStyle GetStyle(XmlNode node) {

@@ -208,13 +208,16 @@ namespace TELTATRO.XmlKit {
 
       public static XmlNode CreateElement(XmlDocument doc, string name) => XmlNodeWrapper.CreateElement(doc, name, doc.DocumentElement?.NamespaceURI);
 
+      /// <summary>Loads the document; an XHTML file keeps its whitespace, which separates inline content.</summary>
       public static void Load(XmlDocument doc, IUrl url) {
+         if (url.HasExtensionIn("htm;html;xhtml"))
+            doc.PreserveWhitespace = true;
          doc.Load(url.ToFileSystemPath());
       }
 
       public static void Save(XmlDocument doc, IUrl url) {
          FileSystem.Shared.CreateDirectory(url.ToFolder());
-         using (var writer = XmlWriter.Create(url.ToFileSystemPath(), new XmlWriterSettings { Indent = true, Encoding = new UTF8Encoding(false) }))
+         using (var writer = XmlWriter.Create(url.ToFileSystemPath(), new XmlWriterSettings { Indent = !doc.PreserveWhitespace, Encoding = new UTF8Encoding(false) }))
             doc.Save(writer);
       }
 

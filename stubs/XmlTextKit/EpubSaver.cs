@@ -23,7 +23,7 @@ namespace TELTATRO.XmlTextKit {
       IUrl mRoot;
       string mTitle;
       readonly List<string> mChapters = new List<string>();
-      readonly List<string> mScripted = new List<string>();
+      readonly Dictionary<string, string> mProperties = new Dictionary<string, string>();
       readonly Dictionary<string, string> mResources = new Dictionary<string, string>();
 
       public IUrl Url { get; private set; }
@@ -83,8 +83,9 @@ namespace TELTATRO.XmlTextKit {
             head.PrependChild(doc.CreateElement("title", Xhtml)).InnerText = layout.BoxDocument.SourceUrl.NameWithoutExtension;
          var name = ChapterName(layout.BoxDocument.SourceUrl);
          mChapters.Add(name);
-         if (doc.SelectSingleNode("//*[local-name()='script']") != null)
-            mScripted.Add(name);
+         var properties = (doc.SelectSingleNode("//*[local-name()='script']") != null ? " scripted" : "") + (doc.SelectSingleNode("//@src[starts-with(., 'http')]") != null ? " remote-resources" : "");
+         if (properties.Length > 0)
+            mProperties[name] = properties.Trim();
          Write("OEBPS/" + name, doc.OuterXml);
       }
 
@@ -137,7 +138,7 @@ namespace TELTATRO.XmlTextKit {
          if (url.PlainPath.Length == 0)
             return fragment;
          var file = new CoreKit.Url(baseUrl, url.ToNoBookmark());
-         if (file.HasExtensionIn("htm;html"))
+         if (file.HasExtensionIn("htm;html;xhtml"))
             return ChapterName(file) + fragment;
          var path = file.ToRelative(mRoot).PlainPath;
          if (hyperlink || !file.DoesFileExist() || path.StartsWith("../") || !smMediaTypes.ContainsKey(file.Extension))
@@ -196,7 +197,7 @@ namespace TELTATRO.XmlTextKit {
             opf.Append("<meta property=\"dcterms:modified\">" + DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ") + "</meta></metadata><manifest>");
             opf.Append("<item id=\"nav\" href=\"nav.xhtml\" media-type=\"application/xhtml+xml\" properties=\"nav\"/>");
             for (int i = 0; i < mChapters.Count; i++)
-               opf.Append("<item id=\"c" + i + "\" href=\"" + Escape(mChapters[i]) + "\" media-type=\"application/xhtml+xml\"" + (mScripted.Contains(mChapters[i]) ? " properties=\"scripted\"" : "") + "/>");
+               opf.Append("<item id=\"c" + i + "\" href=\"" + Escape(mChapters[i]) + "\" media-type=\"application/xhtml+xml\"" + (mProperties.ContainsKey(mChapters[i]) ? " properties=\"" + mProperties[mChapters[i]] + "\"" : "") + "/>");
             int r = 0;
             foreach (var resource in mResources)
                opf.Append("<item id=\"r" + r++ + "\" href=\"" + Escape(resource.Key) + "\" media-type=\"" + resource.Value + "\"/>");

@@ -140,7 +140,7 @@ namespace TELTATRO.XmlTextKit {
             sheets.AddRange(new CssStylesheetLinkList(url.ToFolder(), doc, StylesheetType.StyleSheet).Select(l => cache.Get(l.Link)));
          BoxDocument = new BoxDocument(doc, url);
          DocumentFormatter = DocumentFormatter ?? new DocumentFormatter(cache);
-         BoxLayout = new BoxLayout(BoxDocument, new CssComputedStylesheet(sheets, LayoutSettings.Medium), DocumentFormatter);
+         BoxLayout = new BoxLayout(BoxDocument, new CssComputedStylesheet(sheets, LayoutSettings.Medium, 1), DocumentFormatter);
          BoxDocument.BoxLayouts.Add(BoxLayout);
          BoxLayout.Layout(1000, 1000);
       }

@@ -55,11 +55,6 @@ namespace BlazeKit.Tests {
       }
    }
 
-   [CollectionDefinition("XpsKit taken away", DisableParallelization = true)]
-   public class XpsKitTakenAway {
-   }
-
-   [Collection("XpsKit taken away")]
    public class StartupCheckTests {
       [Fact]
       public void WithoutTheXpsAssemblyNoBuildStarts() {

@@ -18,8 +18,8 @@ namespace BlazeKit.Tests {
          File.WriteAllText(full, text);
       }
 
-      public void Topic(string name, string body) {
-         Write("Content/" + name, "<?xml version=\"1.0\" encoding=\"utf-8\"?><html xmlns:TorbeTra=\"urn:teltatro:torbetra\"><head><title>" + name + "</title></head><body>" + body + "</body></html>");
+      public void Topic(string name, string body, string head = "") {
+         Write("Content/" + name, "<?xml version=\"1.0\" encoding=\"utf-8\"?><html xmlns:TorbeTra=\"urn:teltatro:torbetra\"><head><title>" + Path.GetFileNameWithoutExtension(name) + "</title>" + head + "</head><body>" + body + "</body></html>");
       }
 
       public void Toc(string entries) => Write("Project/TOCs/Main.fltoc", "<CatapultToc>" + entries + "</CatapultToc>");
