@@ -128,7 +128,13 @@ namespace TELTATRO.CatapultCompilerKit {
             rule.Set(declaration.Key, declaration.Value);
       }
 
-      protected void LogHelpControlWarning(IBox box, string controlName) => throw new NotImplementedException();
+      /// <summary>Warns that a help control has no printed form.</summary>
+      protected void LogHelpControlWarning(IBox box, string controlName) {
+         LogWarning(new LogEntry {
+            ErrorID = 40040, Subsystem = SharedStrings.Compiler, Target = Target.Name, File = CurrentSourceFile?.SourceUrl?.ToFileSystemPath(),
+            Message = string.Format("The {0} help control is not supported in this output.", controlName)
+         });
+      }
       /// <summary>Replaces a concept marker by an anchor per term ("aanchorN", with data-aterm), which concept links and the
       /// concept index find.</summary>
       protected void ProcessConcept(CatapultTopicFile file, XmlNode conceptNode) {
@@ -141,7 +147,12 @@ namespace TELTATRO.CatapultCompilerKit {
          }
          XmlNodeWrapper.RemoveNode(conceptNode);
       }
-      protected void ExpandTextPopupInline(IBox box) => throw new NotImplementedException();
+      /// <summary>Replaces a text popup by its head followed by its body in parentheses.</summary>
+      protected void ExpandTextPopupInline(IBox box) {
+         var head = FindChildBox(box, CssDisplayType.MCPopupHead)?.SourceElement.InnerXml ?? "";
+         var body = FindChildBox(box, CssDisplayType.MCPopupBody)?.SourceElement.InnerXml;
+         XmlNodeWrapper.ReplaceWith(box.SourceElement, body == null ? head : head + " (" + body + ")");
+      }
       /// <summary>The document properties of the output: the target's Title (else its name), Author, Subject and the language.</summary>
       protected object CompileTargetMeta(bool all) {
          return new Dictionary<string, string> {

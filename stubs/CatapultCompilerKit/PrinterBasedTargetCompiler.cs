@@ -220,9 +220,18 @@ namespace TELTATRO.CatapultCompilerKit {
          return comp;
       }
 
-      /// <summary>Notes which proxies and index entries the topic holds.</summary>
+      /// <summary>Hands each code snippet's parts to the compiler, and notes which proxies and index entries the topic holds.</summary>
       protected virtual int UpdateSourceFile1(BoxDocumentCompiler comp) {
          var url = CurrentSourceFile.SourceUrl;
+         int count = 0;
+         foreach (var box in comp.BoxLayout.Boxes.ToList()) {
+            if (box.SourceName == "TorbeTra:codeSnippet")
+               count += ReplaceCodeSnippet(box);
+            else if (box.SourceName == "TorbeTra:codeSnippetBody")
+               count += ReplaceCodeSnippetBody(box);
+            else if (box.SourceName == "TorbeTra:codeSnippetCaption")
+               count += ReplaceCodeSnippetCaption(box);
+         }
          foreach (var proxy in comp.BoxLayout.ProxyBoxes) {
             var type = proxy.GetStyle().LookupString("mc-proxy");
             if (type == "toc")
@@ -234,7 +243,7 @@ namespace TELTATRO.CatapultCompilerKit {
          }
          if (comp.BoxLayout.Boxes.Any(b => b.UsedDisplayType == CssDisplayType.Index))
             HasIndexEntries = true;
-         return 0;
+         return count;
       }
 
       // The element a bookmark goes into: the node itself, or for a whole topic the first element of its body.
@@ -402,8 +411,9 @@ namespace TELTATRO.CatapultCompilerKit {
          return string.IsNullOrEmpty(text) ? file.SourceUrl?.NameWithoutExtension : text;
       }
 
-      protected virtual int ReplaceCodeSnippet(IBox box) => throw new NotImplementedException();
-      protected virtual int ReplaceCodeSnippetBody(IBox box) => throw new NotImplementedException();
+      /// <summary>A code snippet is laid out as it is written, so the framework replaces nothing in it.</summary>
+      protected virtual int ReplaceCodeSnippet(IBox box) => 0;
+      protected virtual int ReplaceCodeSnippetBody(IBox box) => 0;
       protected abstract int ReplaceCodeSnippetCaption(IBox box);
       protected abstract int ProcessProxies(BoxLayout layout);
       protected abstract int ProcessTocProxy(IBox box);

@@ -99,7 +99,7 @@ namespace TELTATRO.CatapultProjectKit {
          get => mSourceUrl ?? mResolveUrl;
          set => mSourceUrl = value;
       }
-      public XmlDocument Document { get; set; } = new XmlDocument();
+      public XmlDocument Document { get; set; } = new TorbeTraXmlDocument();
       public XmlNode XmlRoot => Document.DocumentElement;
 
       public virtual void Load(IUrl url) {

@@ -218,8 +218,10 @@ namespace TELTATRO.CoreKit {
          return u;
       }
 
+      /// <summary>Renames the file, keeping its extension.</summary>
       public void SetFileName(string name) {
-         mPath = FolderPath + name;
+         var ext = Extension;
+         mPath = FolderPath + name + (ext.Length > 0 ? "." + ext : "");
       }
 
       public IUrl ToFolder() => new Url(FolderPath);

@@ -116,7 +116,7 @@ namespace TELTATRO.CssKit {
       }
 
       internal void AddDeclarations(string text) {
-         foreach (var part in text.Split(';')) {
+         foreach (var part in CssStylesheet.SplitOutsideQuotes(text, ';')) {
             int colon = part.IndexOf(':');
             if (colon > 0)
                Set(part.Substring(0, colon).Trim().ToLowerInvariant(), part.Substring(colon + 1).Trim());
@@ -168,10 +168,34 @@ namespace TELTATRO.CssKit {
          Parse(css, ref pos, null);
       }
 
+      // The position of c at or after start, outside quoted strings; -1 when there is none.
+      static int Find(string css, char c, int start) {
+         char quote = '\0';
+         for (int i = start; i < css.Length; i++) {
+            if (quote != '\0') {
+               if (css[i] == quote)
+                  quote = '\0';
+            } else if (css[i] == '"' || css[i] == '\'')
+               quote = css[i];
+            else if (css[i] == c)
+               return i;
+         }
+         return -1;
+      }
+
+      internal static IEnumerable<string> SplitOutsideQuotes(string text, char separator) {
+         int start = 0;
+         for (int end = Find(text, separator, 0); end >= 0; end = Find(text, separator, start)) {
+            yield return text.Substring(start, end - start);
+            start = end + 1;
+         }
+         yield return text.Substring(start);
+      }
+
       void Parse(string css, ref int pos, string media) {
          while (pos < css.Length) {
-            int open = css.IndexOf('{', pos);
-            int close = css.IndexOf('}', pos);
+            int open = Find(css, '{', pos);
+            int close = Find(css, '}', pos);
             if (close >= 0 && (open < 0 || close < open)) {
                pos = close + 1;
                return;
@@ -188,7 +212,7 @@ namespace TELTATRO.CssKit {
             if (prelude.StartsWith("@media", StringComparison.OrdinalIgnoreCase)) {
                Parse(css, ref pos, prelude.Substring(6).Trim());
             } else {
-               int end = css.IndexOf('}', pos);
+               int end = Find(css, '}', pos);
                if (end < 0)
                   end = css.Length;
                if (prelude.StartsWith("@"))

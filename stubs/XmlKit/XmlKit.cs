@@ -28,8 +28,11 @@ namespace TELTATRO.XmlKit {
 
       static XmlDocument DocumentOf(XmlNode node) => node as XmlDocument ?? node.OwnerDocument;
 
+      // A name without the TorbeTra prefix takes its parent's namespace, unless that is TorbeTra's.
       internal static XmlElement CreateElement(XmlDocument doc, string name, string parentNamespace) {
-         return name.StartsWith(Prefix) ? doc.CreateElement(name, XmlDocumentWrapper.TorbeTraURI) : doc.CreateElement(name, parentNamespace ?? "");
+         if (name.StartsWith(Prefix))
+            return doc.CreateElement(name, XmlDocumentWrapper.TorbeTraURI);
+         return doc.CreateElement(name, parentNamespace == XmlDocumentWrapper.TorbeTraURI ? "" : parentNamespace ?? "");
       }
 
       // Parses outer XML in the context of the node's document, so the TorbeTra prefix is known.
@@ -227,6 +230,14 @@ namespace TELTATRO.XmlKit {
             if (!"br hr img meta link col input area base param".Split(' ').Contains(e.LocalName))
                e.IsEmpty = false;
          Save(doc, url);
+      }
+   }
+
+   /// <summary>A document in which a name with the TorbeTra prefix and no namespace, as CreateElement("TorbeTra:footnote")
+   /// makes, lands in the TorbeTra namespace (Mono would otherwise drop the prefix).</summary>
+   public class TorbeTraXmlDocument : XmlDocument {
+      public override XmlElement CreateElement(string prefix, string localName, string namespaceURI) {
+         return base.CreateElement(prefix, localName, prefix == "TorbeTra" && string.IsNullOrEmpty(namespaceURI) ? XmlDocumentWrapper.TorbeTraURI : namespaceURI);
       }
    }
 

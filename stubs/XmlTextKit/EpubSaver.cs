@@ -1,6 +1,7 @@
 // Stand-in for the host's EPUB writer: a minimal EPUB 3 (System.IO.Compression) with the mimetype, the container,
 // the package document, a navigation document from the TOC, and the chapters as XHTML (each "name.htm" becomes
-// "name.xhtml") with the stylesheets and images they reference. TorbeTra markup is unwrapped, anchors become ids, empty paragraphs go.
+// "name.xhtml") with the stylesheets and images they reference. TorbeTra markup is unwrapped, footnotes become notes,
+// anchors become ids, empty paragraphs go.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -74,8 +75,12 @@ namespace TELTATRO.XmlTextKit {
          ((XmlElement)html).SetAttribute("lang", lang);
          ((XmlElement)html).SetAttribute("xml:lang", lang);
          var ids = new HashSet<string>();
+         var notes = new List<XmlElement>();
          foreach (XmlNode child in source.DocumentElement.ChildNodes)
-            Copy(child, html, layout.BaseUrl, ids);
+            Copy(child, html, layout.BaseUrl, ids, notes);
+         var body = html.SelectSingleNode("*[local-name()='body']") ?? html;
+         foreach (var note in notes)
+            body.AppendChild(note);
          if (html.SelectSingleNode("*[local-name()='head']") == null)
             html.PrependChild(doc.CreateElement("head", Xhtml));
          var head = html.SelectSingleNode("*[local-name()='head']");
@@ -89,12 +94,33 @@ namespace TELTATRO.XmlTextKit {
          Write("OEBPS/" + name, doc.OuterXml);
       }
 
-      void Copy(XmlNode node, XmlNode parent, IUrl baseUrl, HashSet<string> ids) {
+      static XmlElement Typed(XmlDocument doc, string name, string type) {
+         var e = doc.CreateElement(name, Xhtml);
+         var attribute = doc.CreateAttribute("epub", "type", Ops);
+         attribute.Value = type;
+         e.Attributes.Append(attribute);
+         return e;
+      }
+
+      // Footnotes, and popup bodies left in place, become numbered note references with their notes at the chapter's end.
+      void Copy(XmlNode node, XmlNode parent, IUrl baseUrl, HashSet<string> ids, List<XmlElement> notes) {
          var doc = parent.OwnerDocument;
          var e = node as XmlElement;
          if (e == null) {
             if (node is XmlText || node is XmlWhitespace || node is XmlSignificantWhitespace || node is XmlCDataSection)
                parent.AppendChild(doc.CreateTextNode(node.Value));
+            return;
+         }
+         if (e.Name == "TorbeTra:footnote" || e.Name == "TorbeTra:popupBody") {
+            var id = "footnote_" + (notes.Count + 1);
+            var reference = parent.AppendChild(Typed(doc, "a", "noteref"));
+            ((XmlElement)reference).SetAttribute("href", "#" + id);
+            reference.InnerText = (notes.Count + 1).ToString();
+            var note = Typed(doc, "aside", "footnote");
+            note.SetAttribute("id", id);
+            notes.Add(note);
+            foreach (XmlNode child in e.ChildNodes)
+               Copy(child, note, baseUrl, ids, notes);
             return;
          }
          XmlNode target = parent;
@@ -119,7 +145,7 @@ namespace TELTATRO.XmlTextKit {
             target = parent.AppendChild(copy);
          }
          foreach (XmlNode child in e.ChildNodes)
-            Copy(child, target, baseUrl, ids);
+            Copy(child, target, baseUrl, ids, notes);
       }
 
       // Ids and fragments keep only the characters an XML id may hold.

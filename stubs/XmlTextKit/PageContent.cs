@@ -11,21 +11,38 @@ namespace TELTATRO.XmlTextKit {
       /// <summary>The blocks laid on the page, in document order.</summary>
       internal static IEnumerable<Box> Blocks(BoxLayout layout, int page) => layout.Boxes.Where(b => b.PageIndex == page && IsBlock(b));
 
+      // The displays that flow within a line: inline content, and the parts of expanding text, popups and index markers.
+      static readonly string[] smInline = { "inline", "mc-expanding-head", "mc-expanding-body", "mc-popup-head", "mc-popup-body", "index", "concept-term" };
+
       internal static bool IsBlock(Box box) {
-         var display = box.UsedDisplayType;
-         return display != CssDisplayType.Inline && display != CssDisplayType.None && box.ParentBox?.UsedDisplayType != CssDisplayType.None;
+         return !IsInline(box.Layout, box.SourceElement) && box.UsedDisplayType != CssDisplayType.None && box.ParentBox?.UsedDisplayType != CssDisplayType.None;
       }
 
-      // The text of the element and its inline descendants; nested blocks write their own.
-      internal static string OwnText(BoxLayout layout, XmlElement element) {
+      // A footnote, or the body of a popup that stays one: its place shows its number, and its text goes below the page.
+      static bool IsNote(XmlNode node) => node.Name == "TorbeTra:footnote" || node.Name == "TorbeTra:popupBody";
+
+      // The text of the element and its inline descendants, with the numbers of its notes, whose texts are added to notes;
+      // nested blocks write their own.
+      internal static string OwnText(BoxLayout layout, XmlElement element, List<string> notes) {
          var text = new StringBuilder();
+         AppendText(layout, element, notes, text);
+         return string.Join(" ", text.ToString().Split(new[] { ' ', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries));
+      }
+
+      // An element's own text starts with its autonumber, and with a mark when it is the correct answer of a question.
+      static void AppendText(BoxLayout layout, XmlElement element, List<string> notes, StringBuilder text) {
+         text.Append(element.GetAttribute("autonum", XmlKit.XmlDocumentWrapper.TorbeTraURI));
+         if (element.GetAttribute("correctAnswer", XmlKit.XmlDocumentWrapper.TorbeTraURI) == "true")
+            text.Append("(correct answer) ");
          foreach (XmlNode child in element.ChildNodes) {
             if (child is XmlText || child is XmlWhitespace || child is XmlCDataSection)
                text.Append(child.Value);
-            else if (child is XmlElement && IsInline(layout, child))
-               text.Append(OwnText(layout, (XmlElement)child));
+            else if (child is XmlElement && IsNote(child)) {
+               notes.Add(OwnText(layout, (XmlElement)child, notes));
+               text.Append("[" + notes.Count + "]");
+            } else if (child is XmlElement && IsInline(layout, child))
+               AppendText(layout, (XmlElement)child, notes, text);
          }
-         return string.Join(" ", text.ToString().Split(new[] { ' ', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries));
       }
 
       // The links of the element and its inline descendants.
@@ -38,14 +55,18 @@ namespace TELTATRO.XmlTextKit {
          }
       }
 
-      static bool IsInline(BoxLayout layout, XmlNode node) => (layout.Stylesheet.GetStyle(node).LookupString("display") ?? "inline") == "inline";
+      static bool IsInline(BoxLayout layout, XmlNode node) => smInline.Contains(layout.Stylesheet.GetStyle(node).LookupString("display") ?? "inline");
 
-      /// <summary>The block's text and inline content as XHTML, keeping its links and anchors.</summary>
-      internal static void WriteInline(BoxLayout layout, XmlElement element, XmlWriter writer) {
+      /// <summary>The block's text and inline content as XHTML, keeping its links and anchors; notes as in OwnText.</summary>
+      internal static void WriteInline(BoxLayout layout, XmlElement element, XmlWriter writer, List<string> notes) {
+         writer.WriteString(element.GetAttribute("autonum", XmlKit.XmlDocumentWrapper.TorbeTraURI));
          foreach (XmlNode child in element.ChildNodes) {
             if (child is XmlText || child is XmlWhitespace || child is XmlCDataSection)
                writer.WriteString(child.Value);
-            else if (child is XmlElement && IsInline(layout, child)) {
+            else if (child is XmlElement && IsNote(child)) {
+               notes.Add(OwnText(layout, (XmlElement)child, notes));
+               writer.WriteString("[" + notes.Count + "]");
+            } else if (child is XmlElement && IsInline(layout, child)) {
                var e = (XmlElement)child;
                if (e.Name == "a") {
                   writer.WriteStartElement("a");
@@ -53,7 +74,7 @@ namespace TELTATRO.XmlTextKit {
                      if (e.HasAttribute(name))
                         writer.WriteAttributeString(name, e.GetAttribute(name));
                }
-               WriteInline(layout, e, writer);
+               WriteInline(layout, e, writer, notes);
                if (e.Name == "a")
                   writer.WriteEndElement();
             }

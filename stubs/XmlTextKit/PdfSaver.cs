@@ -1,5 +1,5 @@
 // Stand-in for the host's PDF writer, through PdfPig: one A4 page per layout page, carrying the text of the blocks on
-// that page; a page that holds a merged PDF page ("mergedPdf" element) is that page, copied from its file.
+// that page and its footnotes below; a page that holds a merged PDF page ("mergedPdf" element) is that page, copied.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -90,8 +90,10 @@ namespace TELTATRO.XmlTextKit {
          for (int i = 0; i < pages.Count; i++) {
             if (layout.Boxes.Any(b => b.PageIndex == i && b.SourceElement.Name == "mergedPdf"))
                continue;
-            var blocks = PageContent.Blocks(layout, i).Select(b => new { box = b, lines = Wrap(PageContent.OwnText(layout, (XmlElement)b.SourceElement)).ToList() }).ToList();
-            double lineHeight = Math.Min(LineHeight, (842 - 2 * Margin) / Math.Max(1, blocks.Sum(b => b.lines.Count)));
+            var notes = new List<string>();
+            var blocks = PageContent.Blocks(layout, i).Select(b => new { box = b, lines = Wrap(PageContent.OwnText(layout, (XmlElement)b.SourceElement, notes)).ToList() }).ToList();
+            var noteLines = notes.SelectMany((note, n) => Wrap((n + 1) + ". " + note)).ToList();
+            double lineHeight = Math.Min(LineHeight, (842 - 2 * Margin) / Math.Max(1, blocks.Sum(b => b.lines.Count) + noteLines.Count));
             double y = 842 - Margin;
             foreach (var block in blocks) {
                if (block.lines.Count > 0)
@@ -101,6 +103,10 @@ namespace TELTATRO.XmlTextKit {
                   pages[i].AddText(line, FontSize * lineHeight / LineHeight, new PdfPoint(Margin, y), mFont);
                   y -= lineHeight;
                }
+            }
+            foreach (var line in noteLines) {
+               pages[i].AddText(line, FontSize * lineHeight / LineHeight * 0.8, new PdfPoint(Margin, y), mFont);
+               y -= lineHeight;
             }
          }
       }

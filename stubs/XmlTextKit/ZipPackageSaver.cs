@@ -1,5 +1,5 @@
 // Stand-in for the host's XPS and PowerPoint writers: a zip package (System.IO.Compression) holding one XHTML
-// part per layout page, with the text, links and anchors of the blocks laid on that page.
+// part per layout page, with the text, links and anchors of the blocks laid on that page, and its footnotes.
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
@@ -58,11 +58,14 @@ namespace TELTATRO.XmlTextKit {
             using (var writer = XmlWriter.Create(text, new XmlWriterSettings { OmitXmlDeclaration = true })) {
                writer.WriteStartElement("html", "http://www.w3.org/1999/xhtml");
                writer.WriteStartElement("body");
-               foreach (var block in PageContent.Blocks(layout, i).Where(b => PageContent.OwnText(layout, (XmlElement)b.SourceElement).Length > 0)) {
+               var notes = new List<string>();
+               foreach (var block in PageContent.Blocks(layout, i).Where(b => PageContent.OwnText(layout, (XmlElement)b.SourceElement, new List<string>()).Length > 0)) {
                   writer.WriteStartElement("p");
-                  PageContent.WriteInline(layout, (XmlElement)block.SourceElement, writer);
+                  PageContent.WriteInline(layout, (XmlElement)block.SourceElement, writer, notes);
                   writer.WriteEndElement();
                }
+               for (int n = 0; n < notes.Count; n++)
+                  writer.WriteElementString("p", (n + 1) + ". " + notes[n]);
                writer.WriteEndElement();
                writer.WriteEndElement();
             }
