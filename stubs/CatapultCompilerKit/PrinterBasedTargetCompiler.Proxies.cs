@@ -27,7 +27,12 @@ namespace TELTATRO.CatapultCompilerKit {
          return div.Node;
       }
 
-      protected bool IncludeProxyInOutput(IBox box) => true;
+      /// <summary>A proxy stays unless its TorbeTra:conditions name one of the target's ExcludeConditions.</summary>
+      protected bool IncludeProxyInOutput(IBox box) {
+         var excluded = (Target.LookupAttribute("ExcludeConditions") ?? "").Split(';').Select(c => c.Trim()).Where(c => c.Length > 0);
+         var conditions = (XmlNodeWrapper.GetAttributeString(box.SourceElement, "TorbeTra:conditions") ?? "").Split(';').Select(c => c.Trim());
+         return !conditions.Intersect(excluded).Any();
+      }
 
       /// <summary>Keeps the endnotes of the layout, in order.</summary>
       protected void CollectEndnotes(BoxLayout layout, bool all) {
@@ -68,21 +73,186 @@ namespace TELTATRO.CatapultCompilerKit {
             ConceptsFile.AquireEntry(t).AddLink(GetTopicTitle(CurrentSourceFile), LinkTo(box), null, null);
       }
 
-      protected int ProcessIndexProxy(IBox box) => throw new NotImplementedException();
-      protected int ProcessConceptsProxy(IBox box) => throw new NotImplementedException();
-      protected int ProcessListOfProxy(IBox box) => throw new NotImplementedException();
-      protected int ProcessEndnotesProxy(IBox box) => throw new NotImplementedException();
-      protected int ProcessGlossaryProxy(IBox box) => throw new NotImplementedException();
-      protected int ProcessFaqProxy(IBox box) => throw new NotImplementedException();
-      protected XmlNode GenerateGlossaryProxy(CatapultTocFile toc) => throw new NotImplementedException();
-      protected XmlNode GenerateIndexProxy(CatapultTocFile toc) => throw new NotImplementedException();
-      protected string GetIndexHeading(char c) => throw new NotImplementedException();
-      protected void GenerateGlossaryHeaderHtml(IBox proxy, string group, XmlNode div) => throw new NotImplementedException();
-      protected void CollectRelationships(IUrl topic, Dictionary<string, UrlList> rellinks) => throw new NotImplementedException();
-      protected void GenerateOutputTableStyles(IBox proxy, CssInheritedStyle style, string tableClass, string mainTextClass, string autoTextClass, string pageTextClass, string xrefTag) => throw new NotImplementedException();
-      protected void AssureResetStyle(string tag, string className) => throw new NotImplementedException();
-      protected string GetLanguageSkinStyleProperty(CssInheritedStyle style, string property) => throw new NotImplementedException();
-      protected void CopySourceCssRuleToOutput(BoxLayout layout, string tag, string className) => throw new NotImplementedException();
+      /// <summary>Puts the generated node in the proxy's place.</summary>
+      int ReplaceProxy(IBox box, XmlNode node) {
+         box.InvalidateLayout();
+         TrackProxyInsert(box, node);
+         XmlNodeWrapper.ReplaceWith(box.SourceElement, node.OuterXml);
+         return 1;
+      }
+
+      // A paragraph of the given class in a generated div.
+      static XmlNode Paragraph(XmlNode div, string className, string text = null) {
+         var p = XmlNodeWrapper.AddChild(div, "p");
+         XmlNodeWrapper.SetAttribute(p, "class", className);
+         if (text != null)
+            p.InnerText = text;
+         return p;
+      }
+
+      // A link to url whose text is the page number of its target, which the cross-reference pass fills in.
+      static void PageLink(XmlNode parent, IUrl url, string className) {
+         var a = XmlNodeWrapper.AddChild(parent, "a");
+         XmlNodeWrapper.SetAttribute(a, "href", url);
+         var xref = XmlNodeWrapper.AddChild(a, "TorbeTra:xref");
+         XmlNodeWrapper.SetAttribute(xref, "class", className);
+         XmlNodeWrapper.SetAttribute(xref, "style", "mc-format: {page}");
+         XmlNodeWrapper.SetAttribute(xref, "TorbeTra:xrefTarget", url.ToUrl().PlainFragment);
+      }
+
+      /// <summary>The index: a heading per first letter, then each term with the page numbers of its places.</summary>
+      protected int ProcessIndexProxy(IBox box) {
+         var div = new XmlNodeCreator("div");
+         div.SetAttribute("class", "Index");
+         string heading = null;
+         foreach (var entry in KeywordsFile.Entries) {
+            var letter = GetIndexHeading(entry.Key[0]).ToUpperInvariant();
+            if (letter != heading)
+               Paragraph(div.Node, "IndexHeading", heading = letter);
+            var p = Paragraph(div.Node, "IndexEntry", entry.Key + " ");
+            for (int i = 0; i < entry.Value.Count; i++) {
+               if (i > 0)
+                  p.AppendChild(p.OwnerDocument.CreateTextNode(", "));
+               PageLink(p, entry.Value[i], "IndexPageNumber");
+            }
+         }
+         return ReplaceProxy(box, div.Node);
+      }
+
+      /// <summary>The concepts: each concept term with links to the topics that hold it.</summary>
+      protected int ProcessConceptsProxy(IBox box) {
+         var div = new XmlNodeCreator("div");
+         div.SetAttribute("class", "Concepts");
+         foreach (var entry in ConceptsFile.Entries) {
+            Paragraph(div.Node, "ConceptHeading", entry.Key);
+            foreach (var link in entry.Value.Links) {
+               var a = XmlNodeWrapper.AddChild(Paragraph(div.Node, "ConceptEntry"), "a", false, link.Key);
+               XmlNodeWrapper.SetAttribute(a, "href", link.Value);
+            }
+         }
+         return ReplaceProxy(box, div.Node);
+      }
+
+      /// <summary>A list of the book's elements that the proxy's "tag" attribute names ("img", "p.Figure", ".Question"), each
+      /// with its text (an image's alt text) and the page it is on.</summary>
+      protected int ProcessListOfProxy(IBox box) => ListOf(box, XmlNodeWrapper.GetAttributeString(box.SourceElement, "tag") ?? "img", "ListOf");
+
+      /// <summary>The FAQ: the book's questions, the elements of class "Question", each with the page it is on.</summary>
+      protected int ProcessFaqProxy(IBox box) => ListOf(box, ".Question", "Faq");
+
+      int ListOf(IBox box, string tag, string className) {
+         var parts = tag.Split('.');
+         var div = new XmlNodeCreator("div");
+         div.SetAttribute("class", className);
+         foreach (var chapter in mListOfData) {
+            foreach (XmlElement e in chapter.Value.SelectNodes("//*").Cast<XmlElement>().ToList()) {
+               if ((parts[0].Length > 0 && e.Name != parts[0]) || (parts.Length > 1 && !e.GetAttribute("class").Split(' ').Contains(parts[1])))
+                  continue;
+               int counter = 0;
+               var url = chapter.Key.ToUrl();
+               url.PlainFragment = AquireBookmarkName(e, "ListOf", ref counter);
+               var p = Paragraph(div.Node, className + "Entry", (e.Name == "img" ? e.GetAttribute("alt") : e.InnerText.Trim()) + " ");
+               PageLink(p, url, className + "PageNumber");
+            }
+         }
+         return ReplaceProxy(box, div.Node);
+      }
+
+      /// <summary>The endnotes of the book, numbered in order.</summary>
+      protected int ProcessEndnotesProxy(IBox box) {
+         var div = new XmlNodeCreator("div");
+         div.SetAttribute("class", "Endnotes");
+         var notes = Endnotes.OfType<XmlElement>().Where(n => n.GetAttribute("type") == "endnote").ToList();
+         for (int i = 0; i < notes.Count; i++)
+            Paragraph(div.Node, "Endnote", (i + 1) + ". " + notes[i].InnerText.Trim());
+         return ReplaceProxy(box, div.Node);
+      }
+
+      protected int ProcessGlossaryProxy(IBox box) => ReplaceProxy(box, GenerateGlossary(box));
+
+      // A TOC entry, at the end of the TOC, for a generated topic of the host's resources.
+      XmlNode GeneratedTopicEntry(CatapultTocFile toc, string topic, string flag) {
+         var link = new Url("resources:PrinterBasedTargetCompiler/" + topic);
+         var entry = toc.Document.CreateElement("TocEntry");
+         XmlNodeWrapper.SetAttribute(entry, "Link", link);
+         XmlNodeWrapper.SetAttribute(entry, "BreakType", "chapter");
+         XmlNodeWrapper.SetAttribute(entry, flag, true);
+         toc.XmlRoot.AppendChild(entry);
+         AddNodeToFilePathMap(UrlToTocNodeMap, mFiles[link], entry);
+         return entry;
+      }
+
+      protected XmlNode GenerateGlossaryProxy(CatapultTocFile toc) => GeneratedTopicEntry(toc, "GeneratedGlossary.htm", "TorbeTra:generatedGlossary");
+      protected XmlNode GenerateIndexProxy(CatapultTocFile toc) => GeneratedTopicEntry(toc, "GeneratedIndex.htm", "TorbeTra:generatedIndex");
+
+      /// <summary>The heading a term files under: its first letter, or "#" for a digit or sign.</summary>
+      protected string GetIndexHeading(char c) => char.IsLetter(c) ? c.ToString() : "#";
+
+      protected void GenerateGlossaryHeaderHtml(IBox proxy, string group, XmlNode div) {
+         var heading = XmlNodeWrapper.AddChild(div, proxy.Layout.EditorBehavior.divTag, false, group);
+         XmlNodeWrapper.SetAttribute(heading, "class", "GlossaryPageHeading");
+      }
+
+      /// <summary>The topic's related topics, by relationship class, from the project's relationship tables: the other links
+      /// of each row that links the topic.</summary>
+      protected void CollectRelationships(IUrl topic, Dictionary<string, UrlList> rellinks) {
+         foreach (var table in Project.RelationshipTableUrls) {
+            var doc = new XmlDocument();
+            XmlDocumentWrapper.Load(doc, table);
+            foreach (XmlNode row in doc.SelectNodes("//Row")) {
+               var links = row.SelectNodes("Link").Cast<XmlElement>().Select(l => new { cls = l.GetAttribute("Class"), url = Project.ResolveLocalLink(l.GetAttribute("Href")) }).ToList();
+               if (!links.Any(l => l.url.Equals(topic.ToNoBookmark())))
+                  continue;
+               foreach (var link in links.Where(l => !l.url.Equals(topic.ToNoBookmark()))) {
+                  UrlList list;
+                  if (!rellinks.TryGetValue(link.cls, out list))
+                     rellinks[link.cls] = list = new UrlList();
+                  list.AddUnique(link.url);
+               }
+            }
+         }
+      }
+
+      // The runtime stylesheet's rule for the selector, made when missing.
+      CssRulesetItem OutputRule(string selector) {
+         if (TorbeTraStylesheet == null)
+            AddTorbeTraCssRuntimeToSourceFile(CurrentSourceFile as CatapultTopicFile);
+         var item = new CssSelectorItem(selector);
+         return TorbeTraStylesheet.FindRule(item, false) ?? TorbeTraStylesheet.AddRule(item);
+      }
+
+      /// <summary>Table styles for generated lists: the table fills the width, the text cell carries the item's styles, the page
+      /// number sits to the right.</summary>
+      protected void GenerateOutputTableStyles(IBox proxy, CssInheritedStyle style, string tableClass, string mainTextClass, string autoTextClass, string pageTextClass, string xrefTag) {
+         OutputRule("table." + tableClass).Set("width", "100%");
+         var main = OutputRule("." + mainTextClass);
+         foreach (var declaration in style.Style.Declared.Where(d => !d.Key.StartsWith("mc-") && !d.Key.StartsWith("margin") && d.Key != "display"))
+            main.Set(declaration.Key, declaration.Value);
+         OutputRule("." + pageTextClass).Set("text-align", "right");
+         OutputRule("." + autoTextClass).Set("padding-right", "0.5em");
+      }
+
+      /// <summary>A class that clears margins, padding and borders, so generated cells do not inherit the body's.</summary>
+      protected void AssureResetStyle(string tag, string className) {
+         var rule = OutputRule(tag + "." + className);
+         rule.Set("margin", "0");
+         rule.Set("padding", "0");
+         rule.Set("border", "none");
+      }
+
+      /// <summary>A property of the style, without the quotes of a CSS string; for mc-label, the style's element class when unset.</summary>
+      protected string GetLanguageSkinStyleProperty(CssInheritedStyle style, string property) {
+         var value = style.Style.LookupString(property)?.Trim().Trim('"', '\'');
+         return value ?? (property == "mc-label" ? XmlNodeWrapper.GetAttributeString(style.Style.Element, "class") : null);
+      }
+
+      /// <summary>Copies the user rule for the tag and class into the runtime stylesheet's rule for the class.</summary>
+      protected void CopySourceCssRuleToOutput(BoxLayout layout, string tag, string className) {
+         var source = layout.Stylesheet.FindUserRule(layout.Stylesheet.Medium, new CssSelectorItem(CssSimpleSelectorItem.ToXmlToCssLongName(tag) + "." + className));
+         var rule = OutputRule("." + className);
+         foreach (var declaration in source?.Declarations ?? Enumerable.Empty<CssGenericDeclarationItem>())
+            rule.Set(declaration.Name, declaration.Value);
+      }
       /// <summary>The glossary entry for the term, from the project's glossaries merged, or null.</summary>
       protected XmlNode LookupGlossaryEntry(string term, string glossDatabase) {
          XmlNode entry;
@@ -101,8 +271,23 @@ namespace TELTATRO.CatapultCompilerKit {
          foreach (var declaration in box.GetStyle().Declared.Where(d => d.Key != "display" && !d.Key.StartsWith("mc-")))
             rule.Set(declaration.Key, declaration.Value);
       }
-      protected string AddOutputCssRule(BoxLayout layout, string srcTag, string srcClass, string destTag, string destClass) => throw new NotImplementedException();
-      protected void AddOutputCssRule(CssInheritedStyle style, XmlNode node) => throw new NotImplementedException();
+      /// <summary>Copies the user rule for srcTag.srcClass into the runtime stylesheet's rule for destTag.destClass; returns destClass.</summary>
+      protected string AddOutputCssRule(BoxLayout layout, string srcTag, string srcClass, string destTag, string destClass) {
+         var source = layout.Stylesheet.FindUserRule(layout.Stylesheet.Medium, new CssSelectorItem(CssSimpleSelectorItem.ToXmlToCssLongName(srcTag) + "." + srcClass));
+         var rule = OutputRule(destTag + "." + destClass);
+         foreach (var declaration in source?.Declarations ?? Enumerable.Empty<CssGenericDeclarationItem>())
+            rule.Set(declaration.Name, declaration.Value);
+         return destClass;
+      }
+
+      /// <summary>Gives the node a class (its own, else the style's element's) and a runtime rule with the style's properties.</summary>
+      protected void AddOutputCssRule(CssInheritedStyle style, XmlNode node) {
+         var classes = XmlNodeWrapper.GetAttributeString(node, "class") ?? XmlNodeWrapper.GetAttributeString(style.Style.Element, "class") ?? style.Style.Element.LocalName;
+         XmlNodeWrapper.SetAttribute(node, "class", classes);
+         var rule = OutputRule(node.Name + "." + classes.Split(' ')[0]);
+         foreach (var declaration in style.Style.Declared.Where(d => d.Key != "display" && !d.Key.StartsWith("mc-")))
+            rule.Set(declaration.Key, declaration.Value);
+      }
       /// <summary>Copies the declarations of the user rule for sourceSelector into the runtime stylesheet's rule for destSelector,
       /// marked !important when asked. Nothing is written when the user styles have no such rule.</summary>
       protected void ExportUserStyle(CssComputedStylesheet stylesheet, string sourceSelector, string destSelector, bool important) {

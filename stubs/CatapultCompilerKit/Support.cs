@@ -53,6 +53,9 @@ namespace TELTATRO.CatapultCompilerKit {
    public class CatapultKeywordsFile {
       readonly SortedDictionary<string, UrlList> mEntries = new SortedDictionary<string, UrlList>(StringComparer.CurrentCultureIgnoreCase);
 
+      /// <summary>The terms in order, each with the places that hold it.</summary>
+      public IEnumerable<KeyValuePair<string, UrlList>> Entries => mEntries;
+
       public XmlDocument Document { get; } = new XmlDocument();
       public int Count => mEntries.Count;
 

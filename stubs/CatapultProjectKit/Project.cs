@@ -4,6 +4,7 @@
 //   Project/TOCs/*.fltoc         <CatapultToc> of <TocEntry Title=".." Link="/Content/a.htm" BreakType="chapter"/>
 //   Project/Targets/NAME.xml     <CatapultTarget Type="Html|Pdf|Xps|Epub|PowerPoint" ...><PrintedOutput .../></CatapultTarget>
 //   Project/Glossaries/*.flglo   <CatapultGlossary> of <GlossaryEntry><Terms><Term>..</Term></Terms><Definition Link="..">..</Definition></GlossaryEntry>
+//   Project/Relationships/*.flrtb <CatapultRelationshipTable> of <Row><Link Class="Concept" Href="/Content/a.htm"/>...</Row>
 // Links in TOCs start at the project folder ("/Content/a.htm"); links in topics are relative to the topic.
 using System;
 using System.Collections.Generic;
@@ -44,6 +45,7 @@ namespace TELTATRO.CatapultProjectKit {
       }
 
       public UrlList GlossaryUrls => FileSystem.Shared.CollectFiles(BaseUrl.AddFolder("Project/Glossaries"), "*.flglo");
+      public UrlList RelationshipTableUrls => FileSystem.Shared.CollectFiles(BaseUrl.AddFolder("Project/Relationships"), "*.flrtb");
 
       public CatapultTargetFile LoadTarget(string name) {
          var url = BaseUrl.AddFolder("Project/Targets").AddFile(name + ".xml");

@@ -132,14 +132,19 @@ namespace TELTATRO.CssKit {
       public XmlNode Element { get; }
       public XmlNode NewElement => Element;
 
+      // A value that is one CSS string gives its text.
+      static string Unquoted(string value) {
+         return value != null && value.Length > 1 && (value[0] == '"' || value[0] == '\'') && value[value.Length - 1] == value[0] && value.IndexOf(value[0], 1) == value.Length - 1 ? value.Substring(1, value.Length - 2) : value;
+      }
+
       public string LookupString(string property, string defaultValue = null) {
          string value;
-         return mValues.TryGetValue(property, out value) ? value : mSheet.Inherit(Element, property, false) ?? defaultValue;
+         return Unquoted(mValues.TryGetValue(property, out value) ? value : mSheet.Inherit(Element, property, false)) ?? defaultValue;
       }
 
       public string LookupFullyInheritedString(string property) {
          string value;
-         return mValues.TryGetValue(property, out value) ? value : mSheet.Inherit(Element, property, true);
+         return Unquoted(mValues.TryGetValue(property, out value) ? value : mSheet.Inherit(Element, property, true));
       }
 
       public bool LookupBool(string property, bool defaultValue) {

@@ -123,7 +123,7 @@ namespace TELTATRO.XmlFormatKit {
          var key = counterClass ?? "";
          int n;
          mCounters.TryGetValue(key, out n);
-         var text = Regex.Replace(format.Trim().Trim('"', '\''), @"\{(n\+|n|n=\d+|chapnum|volnum)\}", m => {
+         var text = Regex.Replace(format.Trim('"', '\''), @"\{(n\+|n|n=\d+|chapnum|volnum)\}", m => {
             var token = m.Groups[1].Value;
             if (token == "chapnum")
                return mChapters.Chapter.ToString();

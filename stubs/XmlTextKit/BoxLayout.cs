@@ -79,6 +79,8 @@ namespace TELTATRO.XmlTextKit {
          Pages.Add(new PageXmlPageObject { PageIndex = 0 });
          if (BoxDocument.XmlDocument.DocumentElement != null)
             AddBox(BoxDocument.XmlDocument.DocumentElement, null);
+         foreach (var page in Pages)
+            page.PageNumber = mFirstPageNumber + page.PageIndex;
          var numberer = new AutoNumberer(FeaderDocumentFormatter.ChapterCounterManager);
          foreach (var box in AutoNumberedBoxes) {
             var style = box.GetStyle();
@@ -175,12 +177,15 @@ namespace TELTATRO.XmlTextKit {
 
       public string ProcessLanguageSkinFormat(string format, IBox box) => format;
 
+      // The number of the first page, which a later layout keeps.
+      int mFirstPageNumber = 1;
+
       /// <summary>Numbers the pages on from the previous layout's last page, or from 1 (plus offset) where the chapter resets its numbering.</summary>
       public void FormatPageNumbers(PageXmlPageObject prevPage, int offset) {
          var reset = Stylesheet.GetStyle(BoxDocument.RootNode).LookupString("mc-page-number-reset") == "reset";
-         int first = prevPage == null || reset ? offset + 1 : prevPage.PageNumber + 1;
+         mFirstPageNumber = prevPage == null || reset ? offset + 1 : prevPage.PageNumber + 1;
          for (int i = 0; i < Pages.Count; i++)
-            Pages[i].PageNumber = first + i;
+            Pages[i].PageNumber = mFirstPageNumber + i;
       }
 
       /// <summary>The page number of the page that holds the box.</summary>

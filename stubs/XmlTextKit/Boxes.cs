@@ -102,19 +102,32 @@ namespace TELTATRO.XmlTextKit {
       /// <summary>Each box stands one line high below the boxes before it on its page.</summary>
       public RectangleF ComputeViewRectangle() => new RectangleF(0, LineIndex * Line.DefaultHeight, 1000, Line.DefaultHeight);
 
-      public BlockBox NearestBlockBox {
+      public BlockBox NearestBlockBox => new BlockBox(Block.SourceElement);
+
+      // The nearest ancestor (or self) that is not inline.
+      IBox Block {
          get {
             IBox b = this;
             while (b.ParentBox != null && b.UsedDisplayType == CssDisplayType.Inline)
                b = b.ParentBox;
-            return new BlockBox(b.SourceElement);
+            return b;
          }
       }
 
+      /// <summary>The next visible box in the same block, which is the same line of a generated list; null past the block's end.</summary>
       public IBox NextVisibleSameColumnBox {
          get {
-            return Layout.Boxes.Skip(Layout.Boxes.IndexOf(this) + 1).FirstOrDefault(b => b.PageIndex == PageIndex && b.UsedDisplayType != CssDisplayType.None);
+            var block = Block.SourceElement;
+            return Layout.Boxes.Skip(Layout.Boxes.IndexOf(this) + 1).TakeWhile(b => b.SourceElement != block && IsWithin(b.SourceElement, block))
+               .FirstOrDefault(b => b.UsedDisplayType != CssDisplayType.None);
          }
+      }
+
+      static bool IsWithin(XmlNode node, XmlNode ancestor) {
+         for (var n = node; n != null; n = n.ParentNode)
+            if (n == ancestor)
+               return true;
+         return false;
       }
 
       public string GetSourceString(string name, string defaultValue) => SourceElement.Attributes?[name]?.Value ?? defaultValue;
