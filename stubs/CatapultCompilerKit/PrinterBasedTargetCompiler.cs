@@ -254,14 +254,16 @@ namespace TELTATRO.CatapultCompilerKit {
          return body?.ChildNodes.OfType<XmlElement>().FirstOrDefault() ?? body ?? node;
       }
 
-      /// <summary>The named anchor that the node is or starts with, made ("TorbeTra_PREFIX_N", unique in the build) when there is none.</summary>
+      /// <summary>The named anchor that the node is or starts with (for an element that holds no content, the one just before it),
+      /// made ("TorbeTra_PREFIX_N", unique in the build) when there is none.</summary>
       protected XmlNode AquireBookmark(XmlNode node, string unused2, string prefix, ref int counter, string unused5) {
          var holder = BookmarkHolder(node);
-         var anchor = holder.Name == "a" && ((XmlElement)holder).HasAttribute("name") ? (XmlElement)holder :
+         bool empty = "img br hr col input area".Split(' ').Contains(holder.Name);
+         var anchor = holder.Name == "a" && ((XmlElement)holder).HasAttribute("name") ? (XmlElement)holder : empty ? holder.PreviousSibling as XmlElement :
             holder.ChildNodes.OfType<XmlElement>().FirstOrDefault(e => e.Name == "a" && e.HasAttribute("name"));
-         if (anchor == null) {
+         if (anchor == null || anchor.Name != "a" || !anchor.HasAttribute("name")) {
             counter = ++mBookmarkCounter;
-            anchor = (XmlElement)XmlNodeWrapper.AddChild(holder, "a", true);
+            anchor = empty ? (XmlElement)holder.ParentNode.InsertBefore(XmlDocumentWrapper.CreateElement(holder.OwnerDocument, "a"), holder) : (XmlElement)XmlNodeWrapper.AddChild(holder, "a", true);
             anchor.SetAttribute("name", string.Format("TorbeTra_{0}_{1}", prefix, counter));
          }
          return anchor;

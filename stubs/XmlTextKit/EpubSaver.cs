@@ -128,8 +128,14 @@ namespace TELTATRO.XmlTextKit {
             return;
          if (e.NamespaceURI.Length == 0) {
             var copy = doc.CreateElement(e.LocalName, Xhtml);
+            if (e.LocalName == "col" && parent.LocalName == "table") {
+               // Table columns go in a column group, and their widths in their style.
+               parent = parent.LastChild?.LocalName == "colgroup" ? parent.LastChild : parent.AppendChild(doc.CreateElement("colgroup", Xhtml));
+               if (e.HasAttribute("width"))
+                  copy.SetAttribute("style", "width: " + e.GetAttribute("width") + "; " + e.GetAttribute("style"));
+            }
             foreach (XmlAttribute a in e.Attributes) {
-               if (a.NamespaceURI.Length > 0 || a.Name.StartsWith("xmlns"))
+               if (a.NamespaceURI.Length > 0 || a.Name.StartsWith("xmlns") || a.Name == "cellspacing" || a.Name == "cellpadding" || (e.LocalName == "col" && (a.Name == "width" || a.Name == "style")))
                   continue;
                var value = a.Name == "href" || a.Name == "src" ? Link(a.Value, baseUrl, e.LocalName == "a") : a.Value;
                if (value == null)
