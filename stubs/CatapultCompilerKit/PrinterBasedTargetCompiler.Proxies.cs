@@ -90,9 +90,10 @@ namespace TELTATRO.CatapultCompilerKit {
          return p;
       }
 
-      // A link to url whose text is the page number of its target, which the cross-reference pass fills in.
-      static void PageLink(XmlNode parent, IUrl url, string className) {
-         var a = XmlNodeWrapper.AddChild(parent, "a");
+      // A link to url whose text is the page number of its target, which the cross-reference pass fills in, after a separator
+      // that goes with the link when a page range takes its place.
+      static void PageLink(XmlNode parent, IUrl url, string className, string separator = "") {
+         var a = XmlNodeWrapper.AddChild(parent, "a", false, separator);
          XmlNodeWrapper.SetAttribute(a, "href", url);
          var xref = XmlNodeWrapper.AddChild(a, "TorbeTra:xref");
          XmlNodeWrapper.SetAttribute(xref, "class", className);
@@ -110,11 +111,8 @@ namespace TELTATRO.CatapultCompilerKit {
             if (letter != heading)
                Paragraph(div.Node, "IndexHeading", heading = letter);
             var p = Paragraph(div.Node, "IndexEntry", entry.Key + " ");
-            for (int i = 0; i < entry.Value.Count; i++) {
-               if (i > 0)
-                  p.AppendChild(p.OwnerDocument.CreateTextNode(", "));
-               PageLink(p, entry.Value[i], "IndexPageNumber");
-            }
+            for (int i = 0; i < entry.Value.Count; i++)
+               PageLink(p, entry.Value[i], "IndexPageNumber", i > 0 ? ", " : "");
          }
          return ReplaceProxy(box, div.Node);
       }
