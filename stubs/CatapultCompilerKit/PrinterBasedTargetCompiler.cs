@@ -82,13 +82,17 @@ namespace TELTATRO.CatapultCompilerKit {
       protected bool HasIndexEntries { get; private set; }
       protected Collator _collator;
 
-      /// <summary>The finished output, after a successful compile.</summary>
+      /// <summary>The finished output, after a successful compile (the folder of the language outputs, for a multilingual build
+      /// that writes no combined output).</summary>
       public IUrl Output { get; private set; }
 
       public abstract string DefaultOutputExtension { get; }
 
+      /// <summary>Builds the target, once per language when it names several (its Languages setting).</summary>
       public override async Task<bool> CompileAsync() {
          try {
+            if (Target.Languages.Count > 1)
+               return await CompileMultilingualAsync();
             await CompileCoreAsync();
             return true;
          } catch (TargetCompilerException e) {
@@ -118,10 +122,34 @@ namespace TELTATRO.CatapultCompilerKit {
          return Task.FromResult(0);
       }
 
-      protected virtual Task<bool> CompileMultilingualAsync() => throw new NotImplementedException();
+      // In a language build of a multilingual build: its language, and its output folder, named after the language.
+      string mLanguage;
+      IUrl mLanguageFolder;
+
+      /// <summary>Builds the target once per language, each by a compiler of this type with its output in a folder named after the
+      /// language and its page numbers going on from the language before; then cleans the target's output folder.</summary>
+      protected virtual async Task<bool> CompileMultilingualAsync() {
+         GeneratedMultilingualTargets = new Dictionary<string, IUrl>();
+         int pageOffset = 0;
+         foreach (var language in Target.Languages) {
+            var child = (PrinterBasedTargetCompiler)Activator.CreateInstance(GetType(), Target);
+            child.MultilingualParentCompiler = this;
+            child.mLanguage = language;
+            child.mLanguageFolder = Target.OutputFolder.AddFolder(language);
+            child.MultilingualPageOffset = pageOffset;
+            child.Logged += Write;
+            LogLine("Building language {0}...", language);
+            await child.CompileCoreAsync();
+            GeneratedMultilingualTargets[language] = child.Output;
+            pageOffset += child.GlobalPageCount;
+         }
+         Output = OutputFinalFolder = Target.OutputFolder;
+         Cleanup();
+         return true;
+      }
 
       protected virtual void Init() {
-         OutputFinalFolder = Target.OutputFolder;
+         OutputFinalFolder = mLanguageFolder ?? Target.OutputFolder;
          OutputFolder = OutputFinalFolder;
          OutputContentFolder = OutputFolder;
          FileSystem.Shared.CreateDirectory(OutputFinalFolder);
@@ -164,7 +192,7 @@ namespace TELTATRO.CatapultCompilerKit {
          FileSystem.Shared.TryDeleteFolder(TempFolder);
       }
 
-      protected string GetComputedLanguage() => Target.LookupAttribute("Language") ?? Project.Language;
+      protected string GetComputedLanguage() => mLanguage ?? Target.LookupAttribute("Language") ?? Project.Language;
 
       /// <summary>No language skins ship, so every property takes its default.</summary>
       protected string GetLanguageSkinProperty(string language, string path, string defaultValue) => defaultValue;

@@ -31,6 +31,9 @@ namespace TELTATRO.CatapultProjectKit {
 
       /// <summary>Html, Pdf, Xps, Epub or PowerPoint.</summary>
       public string OutputTypeName => LookupAttribute("Type") ?? "Html";
+
+      /// <summary>The languages of a multilingual build, from the ';'-separated Languages setting.</summary>
+      public List<string> Languages => (LookupAttribute("Languages") ?? "").Split(';').Select(l => l.Trim()).Where(l => l.Length > 0).ToList();
       bool IsType(string type) => string.Equals(OutputTypeName, type, StringComparison.OrdinalIgnoreCase);
       public bool IsEpub => IsType("Epub");
       public bool IsDynamicEpub => IsEpub && Flag("DynamicContent");

@@ -100,6 +100,8 @@ namespace TELTATRO.CoreKit {
       }
 
       public void MoveFile(IUrl source, IUrl dest) {
+         if (source.Equals(dest))
+            return;
          CreateDirectory(dest.ToFolder());
          if (File.Exists(dest.ToFileSystemPath()))
             File.Delete(dest.ToFileSystemPath());

@@ -1,5 +1,6 @@
 // Stand-in for the host's PDF writer, through PdfPig: one A4 page per layout page, carrying the text of the blocks on
-// that page and its footnotes below; a page that holds a merged PDF page ("mergedPdf" element) is that page, copied.
+// that page and its footnotes below, and an outline of the headings; a page that holds a merged PDF page ("mergedPdf"
+// element) is that page, copied.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -12,6 +13,7 @@ using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
 using UglyToad.PdfPig.Core;
 using UglyToad.PdfPig.Fonts.Standard14Fonts;
+using UglyToad.PdfPig.Outline;
 using UglyToad.PdfPig.Outline.Destinations;
 using UglyToad.PdfPig.Writer;
 
@@ -62,8 +64,14 @@ namespace TELTATRO.XmlTextKit {
             mBuilder.DocumentInformation.Author = value;
       }
 
-      /// <summary>Adds the layout's pages, empty, so that later content can point at any of them.</summary>
+      // The document outline: each heading's text, level and page number.
+      readonly List<Tuple<string, int, int>> mHeadings = new List<Tuple<string, int, int>>();
+
+      /// <summary>Adds the layout's pages, empty, so that later content can point at any of them, and its headings to the outline.</summary>
       public void AddPages(BoxLayout layout) {
+         int first = mBuilder.Pages.Count;
+         foreach (var heading in layout.Boxes.Where(b => b.HeadingLevel > 0))
+            mHeadings.Add(Tuple.Create(heading.SourceElement.InnerText.Trim(), heading.HeadingLevel, first + heading.PageIndex + 1));
          var pages = new List<PdfPageBuilder>();
          for (int i = 0; i < layout.Pages.Count; i++) {
             var merged = layout.Boxes.FirstOrDefault(b => b.PageIndex == i && b.SourceElement.Name == "mergedPdf");
@@ -132,7 +140,21 @@ namespace TELTATRO.XmlTextKit {
             yield return safe;
       }
 
+      // The outline entries from index on, while they are deeper than level.
+      List<BookmarkNode> Outline(ref int index, int level) {
+         var nodes = new List<BookmarkNode>();
+         while (index < mHeadings.Count && mHeadings[index].Item2 > level) {
+            var heading = mHeadings[index++];
+            var children = Outline(ref index, heading.Item2);
+            nodes.Add(new DocumentBookmarkNode(heading.Item1, heading.Item2 - 1, new ExplicitDestination(heading.Item3, ExplicitDestinationType.FitPage, new ExplicitDestinationCoordinates(null)), children));
+         }
+         return nodes;
+      }
+
       public void EndPackage() {
+         int index = 0;
+         mBuilder.Bookmarks = new Bookmarks(Outline(ref index, 0));
+         mHeadings.Clear();
          FileSystem.Shared.CreateDirectory(Url.ToFolder());
          File.WriteAllBytes(Url.ToFileSystemPath(), mBuilder.Build());
          foreach (var doc in mMerged.Values)
