@@ -2,6 +2,7 @@
 // BlazeTargetCompiler overrides, the folders and state it keeps, and the helpers BlazeTargetCompiler calls.
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -455,6 +456,44 @@ namespace TELTATRO.CatapultCompilerKit {
       protected abstract XmlNode GenerateGlossary(IBox proxy);
       protected abstract int ProcessRelationshipsProxy(IBox proxy);
 
-      protected virtual Task<bool> ViewFinalTargetCoreAsync(IUrl url, string openWithCommand) => throw new NotImplementedException();
+      /// <summary>Runs the command on the file (the command line gets the file's path quoted after it); true when it succeeds.</summary>
+      protected virtual Task<bool> ViewFinalTargetCoreAsync(IUrl url, string openWithCommand) {
+         using (var process = Process.Start(new ProcessStartInfo("/bin/sh", "-c '" + (openWithCommand + " \"" + url.ToFileSystemPath() + "\"").Replace("'", "'\\''") + "'") { UseShellExecute = false })) {
+            process.WaitForExit();
+            return Task.FromResult(process.ExitCode == 0);
+         }
+      }
+
+      /// <summary>Previews one topic in the target's output type: writes a temporary file of it, which the result names (null when
+      /// the preview failed; its error is in the log).</summary>
+      public IUrl Preview(string topicPath) {
+         InPreviewMode = true;
+         try {
+            Init();
+            StartupChecks();
+            OriginalTopicUrl = new Url(System.IO.Path.GetFullPath(topicPath));
+            var topic = Project.TryLoadTopic(OriginalTopicUrl, false);
+            if (topic == null)
+               throw new TargetCompilerException(new LogEntry { ErrorID = 10001, Message = "Missing linked source file " + OriginalTopicUrl, File = OriginalTopicUrl.ToFileSystemPath() });
+            ProcessTopic(topic);
+            topic.MakeAbsoluteLinks();
+            return Output = GenerateFinalPreviewFile(topic);
+         } catch (TargetCompilerException e) {
+            LogError(e.Entry);
+            return null;
+         } finally {
+            Cleanup();
+         }
+      }
+
+      /// <summary>Opens the target's finished output, with the command given, else as the compiler opens it.</summary>
+      public Task<bool> ViewAsync(string openWithCommand = null) {
+         try {
+            Init();
+            return ViewFinalTargetCoreAsync(OutputFile, openWithCommand);
+         } finally {
+            FileSystem.Shared.TryDeleteFolder(TempFolder);
+         }
+      }
    }
 }

@@ -39,8 +39,9 @@ namespace TELTATRO.CoreKit {
    public class FileSystem {
       public static FileSystem Shared { get; } = new FileSystem();
 
-      /// <summary>The command that opens a file with the system's default program, {0} standing for the file ("TELTATRO_OPEN" overrides it).</summary>
-      public string OpenCommand { get; set; } = Environment.GetEnvironmentVariable("TELTATRO_OPEN") ?? "xdg-open \"{0}\"";
+      /// <summary>The command that opens a file with the system's default program, {0} standing for the file: the TELTATRO_OPEN
+      /// environment setting, else the stand-in opener in the application's Tools folder.</summary>
+      public string OpenCommand { get; set; } = Environment.GetEnvironmentVariable("TELTATRO_OPEN") ?? "sh \"" + Url.AppFolder + "Tools/open-file.sh\" \"{0}\"";
 
       public UrlList CollectFiles(IUrl folder, string pattern = null, FileTreeOperation op = default, HiddenAttributeOperation hidden = default) {
          var result = new UrlList();
@@ -126,13 +127,14 @@ namespace TELTATRO.CoreKit {
          }
       }
 
-      /// <summary>Hands the file to the system: the "default" verb runs OpenCommand on it.</summary>
+      /// <summary>Hands the file to the system: the "default" verb runs OpenCommand on it; true when that succeeds.</summary>
       public bool TrySendFile(string verb, IUrl file) {
          try {
             var command = string.Format(OpenCommand, file.ToFileSystemPath());
-            using (var p = Process.Start(new ProcessStartInfo("/bin/sh", "-c '" + command.Replace("'", "'\\''") + "'") { UseShellExecute = false }))
+            using (var p = Process.Start(new ProcessStartInfo("/bin/sh", "-c '" + command.Replace("'", "'\\''") + "'") { UseShellExecute = false })) {
                p.WaitForExit();
-            return true;
+               return p.ExitCode == 0;
+            }
          } catch (Exception) {
             return false;
          }
