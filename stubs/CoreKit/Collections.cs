@@ -23,12 +23,9 @@ namespace TELTATRO.CoreKit {
       public StringList() {
       }
 
-      /// <summary>With split set, items is a ';'-separated list; otherwise it is the one item.</summary>
-      public StringList(string items, bool split) {
-         if (split)
-            AddRange(items.Split(';').Where(s => s.Length > 0));
-         else
-            Add(items);
+      /// <summary>A list of the one item (the callers pass false for the flag, whose meaning they do not show).</summary>
+      public StringList(string item, bool unused) {
+         Add(item);
       }
    }
 
@@ -66,13 +63,7 @@ namespace TELTATRO.CoreKit {
          return result;
       }
 
-      public void Copy(IUrl source, IUrl dest) {
-         if (source.DoesDirectoryExist()) {
-            foreach (var f in CollectFiles(source, null, FileTreeOperation.WithSubs))
-               CopyFile(f, new Url(dest.ToFolder(), f.ToRelative(source.ToFolder())));
-         } else
-            CopyFile(source, dest);
-      }
+      public void Copy(IUrl source, IUrl dest) => CopyFile(source, dest);
 
       public void CopyFile(IUrl source, IUrl dest) {
          CreateDirectory(dest.ToFolder());

@@ -11,7 +11,7 @@ using TELTATRO.CoreKit;
 
 namespace TELTATRO.CssKit {
    public enum CssDisplayType {
-      None, Inline, Block, ListItem, Table, TableRow, TableCell, Index, ConceptTerm,
+      None, Inline, Block, ListItem, TableRow, TableCell, Index, ConceptTerm,
       MCDropDownHead, MCDropDownBody, MCExpandingHead, MCExpandingBody, MCPopupHead, MCPopupBody,
       TorbeTraButtonArea, TorbeTraButtonChecked, TorbeTraButtonFeedback, TorbeTraButtonReviewed
    }

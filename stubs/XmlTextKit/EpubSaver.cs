@@ -13,7 +13,7 @@ using TELTATRO.CoreKit;
 using TELTATRO.XmlKit;
 
 namespace TELTATRO.XmlTextKit {
-   class EpubSaver : IBoxLayoutSaver {
+   class EpubSaver : LayoutSaver {
       const string Xhtml = "http://www.w3.org/1999/xhtml", Ops = "http://www.idpf.org/2007/ops";
       static readonly Dictionary<string, string> smMediaTypes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) {
          { "css", "text/css" }, { "png", "image/png" }, { "jpg", "image/jpeg" }, { "jpeg", "image/jpeg" }, { "gif", "image/gif" },
@@ -27,30 +27,13 @@ namespace TELTATRO.XmlTextKit {
       readonly Dictionary<string, string> mProperties = new Dictionary<string, string>();
       readonly Dictionary<string, string> mResources = new Dictionary<string, string>();
 
-      public IUrl Url { get; private set; }
-      public XmlDocument TOCDocument { get; set; }
-      public bool RTL { get; set; }
-      public IUrl ProjectUrl { get; set; }
-      public object VariableSource { get; set; }
-      public string ProjectLanguage { get; set; }
-      public object DocumentMeta { get; set; }
+      protected override string Extension => "epub";
 
-      public void LoadTargetSettings(XmlNode settings) {
+      public override void LoadTargetSettings(XmlNode settings) {
          mTitle = XmlNodeWrapper.GetAttributeString(settings, "Title");
       }
 
-      public void Save(BoxLayout layout) => Save(layout, layout.BoxDocument.SourceUrl.ToExtension("epub"));
-
-      public void Save(BoxLayout layout, IUrl url) {
-         StartPackage(url);
-         try {
-            Add(layout);
-         } finally {
-            EndPackage();
-         }
-      }
-
-      public void StartPackage(IUrl url) {
+      public override void StartPackage(IUrl url) {
          Url = url;
          FileSystem.Shared.CreateDirectory(url.ToFolder());
          if (url.DoesFileExist())
@@ -59,12 +42,9 @@ namespace TELTATRO.XmlTextKit {
          mZip.Add("mimetype", "application/epub+zip");
       }
 
-      public void AddPages(BoxLayout layout) {
-      }
-
       static string ChapterName(IUrl url) => url.NameWithoutExtension + ".xhtml";
 
-      public void Add(BoxLayout layout) {
+      public override void Add(BoxLayout layout) {
          mRoot = mRoot ?? layout.BaseUrl;
          var source = layout.BoxDocument.XmlDocument;
          mTitle = mTitle ?? source.SelectSingleNode("//title")?.InnerText.Trim();
@@ -219,7 +199,7 @@ namespace TELTATRO.XmlTextKit {
 
       static string Escape(string s) => System.Security.SecurityElement.Escape(s ?? "");
 
-      public void EndPackage() {
+      public override void EndPackage() {
          try {
             Write("OEBPS/nav.xhtml", Nav());
             var lang = ProjectLanguage ?? "en";

@@ -18,7 +18,7 @@ using UglyToad.PdfPig.Outline.Destinations;
 using UglyToad.PdfPig.Writer;
 
 namespace TELTATRO.XmlTextKit {
-   class PdfSaver : IBoxLayoutPdfSaver {
+   class PdfSaver : LayoutSaver, IBoxLayoutPdfSaver {
       const double Margin = 50, LineHeight = 14, FontSize = 10;
       const int CharsPerLine = 95;
 
@@ -27,32 +27,11 @@ namespace TELTATRO.XmlTextKit {
       readonly Dictionary<BoxLayout, List<PdfPageBuilder>> mPages = new Dictionary<BoxLayout, List<PdfPageBuilder>>();
       readonly Dictionary<string, PdfDocument> mMerged = new Dictionary<string, PdfDocument>();
 
-      public IUrl Url { get; private set; }
-      public XmlDocument TOCDocument { get; set; }
-      public bool RTL { get; set; }
-      public IUrl ProjectUrl { get; set; }
-      public object VariableSource { get; set; }
-      public string ProjectLanguage { get; set; }
-      public object DocumentMeta { get; set; }
+      protected override string Extension => "pdf";
       public Dictionary<string, string> RenamedBookmarks { get; set; }
       public StringList NamedDestinations { get; set; }
 
-      public void LoadTargetSettings(XmlNode settings) {
-      }
-
-      public void Save(BoxLayout layout) => Save(layout, layout.BoxDocument.SourceUrl.ToExtension("pdf"));
-
-      public void Save(BoxLayout layout, IUrl url) {
-         StartPackage(url);
-         try {
-            AddPages(layout);
-            Add(layout);
-         } finally {
-            EndPackage();
-         }
-      }
-
-      public void StartPackage(IUrl url) {
+      public override void StartPackage(IUrl url) {
          Url = url;
          mBuilder = new PdfDocumentBuilder();
          mFont = mBuilder.AddStandard14Font(Standard14Font.Helvetica);
@@ -68,7 +47,7 @@ namespace TELTATRO.XmlTextKit {
       readonly List<Tuple<string, int, int>> mHeadings = new List<Tuple<string, int, int>>();
 
       /// <summary>Adds the layout's pages, empty, so that later content can point at any of them, and its headings to the outline.</summary>
-      public void AddPages(BoxLayout layout) {
+      public override void AddPages(BoxLayout layout) {
          int first = mBuilder.Pages.Count;
          foreach (var heading in layout.Boxes.Where(b => b.HeadingLevel > 0))
             mHeadings.Add(Tuple.Create(heading.SourceElement.InnerText.Trim(), heading.HeadingLevel, first + heading.PageIndex + 1));
@@ -93,7 +72,7 @@ namespace TELTATRO.XmlTextKit {
 
       /// <summary>Writes the text of each page's blocks onto its page, with a link over the first line of a block for each link in it:
       /// to the page of its bookmark for "#name", else to the file or address it names.</summary>
-      public void Add(BoxLayout layout) {
+      public override void Add(BoxLayout layout) {
          var pages = mPages[layout];
          for (int i = 0; i < pages.Count; i++) {
             if (layout.Boxes.Any(b => b.PageIndex == i && b.SourceElement.Name == "mergedPdf"))
@@ -151,7 +130,7 @@ namespace TELTATRO.XmlTextKit {
          return nodes;
       }
 
-      public void EndPackage() {
+      public override void EndPackage() {
          int index = 0;
          mBuilder.Bookmarks = new Bookmarks(Outline(ref index, 0));
          mHeadings.Clear();

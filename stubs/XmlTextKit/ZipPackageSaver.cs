@@ -9,37 +9,15 @@ using System.Xml;
 using TELTATRO.CoreKit;
 
 namespace TELTATRO.XmlTextKit {
-   public abstract class ZipPackageSaver : IBoxLayoutSaver {
+   public abstract class ZipPackageSaver : LayoutSaver {
       ZipArchive mZip;
       int mPageCount;
 
-      /// <summary>The package's file extension, and the folder of its page parts.</summary>
-      protected abstract string Extension { get; }
+      /// <summary>The folder of the package's page parts.</summary>
       protected abstract string PageFolder { get; }
 
-      public IUrl Url { get; private set; }
-      public XmlDocument TOCDocument { get; set; }
-      public bool RTL { get; set; }
-      public IUrl ProjectUrl { get; set; }
-      public object VariableSource { get; set; }
-      public string ProjectLanguage { get; set; }
-      public object DocumentMeta { get; set; }
 
-      public void LoadTargetSettings(XmlNode settings) {
-      }
-
-      public void Save(BoxLayout layout) => Save(layout, layout.BoxDocument.SourceUrl.ToExtension(Extension));
-
-      public void Save(BoxLayout layout, IUrl url) {
-         StartPackage(url);
-         try {
-            Add(layout);
-         } finally {
-            EndPackage();
-         }
-      }
-
-      public void StartPackage(IUrl url) {
+      public override void StartPackage(IUrl url) {
          Url = url;
          FileSystem.Shared.CreateDirectory(url.ToFolder());
          mZip = ZipFile.Open(url.ToFileSystemPath(), ZipArchiveMode.Create);
@@ -48,11 +26,7 @@ namespace TELTATRO.XmlTextKit {
             "<Default Extension=\"xhtml\" ContentType=\"application/xhtml+xml\"/></Types>");
       }
 
-      /// <summary>Pages are written with their content by Add.</summary>
-      public void AddPages(BoxLayout layout) {
-      }
-
-      public void Add(BoxLayout layout) {
+      public override void Add(BoxLayout layout) {
          for (int i = 0; i < layout.Pages.Count; i++) {
             var text = new StringBuilder();
             using (var writer = XmlWriter.Create(text, new XmlWriterSettings { OmitXmlDeclaration = true })) {
@@ -78,7 +52,7 @@ namespace TELTATRO.XmlTextKit {
             stream.Write(content);
       }
 
-      public void EndPackage() {
+      public override void EndPackage() {
          mZip.Dispose();
       }
    }
