@@ -22,11 +22,9 @@ namespace TELTATRO.XmlFormatKit {
 
    public class Formatter {
       readonly XmlDocument mDocument;
-      readonly CssComputedStylesheet mStylesheet;
 
       public Formatter(XmlDocument doc, CssComputedStylesheet stylesheet) {
          mDocument = doc;
-         mStylesheet = stylesheet;
       }
 
       internal ChapterCounterManager Counters { get; set; } = new ChapterCounterManager();

@@ -108,10 +108,7 @@ namespace TELTATRO.XmlTextKit {
    }
 
    public class BoxDocumentCompiler : IDisposable {
-      readonly CatapultProject mProject;
-
       public BoxDocumentCompiler(CatapultProject project) {
-         mProject = project;
       }
 
       public bool TableStylesToRTL { get; set; }
