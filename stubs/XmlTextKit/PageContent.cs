@@ -30,10 +30,11 @@ namespace TELTATRO.XmlTextKit {
       }
 
       // An element's own text starts with its autonumber, and with a mark when it is the correct answer of a question.
+      static string Lead(XmlElement element) => element.GetAttribute("autonum", XmlKit.XmlDocumentWrapper.TorbeTraURI) +
+         (element.GetAttribute("correctAnswer", XmlKit.XmlDocumentWrapper.TorbeTraURI) == "true" ? "(correct answer) " : "");
+
       static void AppendText(BoxLayout layout, XmlElement element, List<string> notes, StringBuilder text) {
-         text.Append(element.GetAttribute("autonum", XmlKit.XmlDocumentWrapper.TorbeTraURI));
-         if (element.GetAttribute("correctAnswer", XmlKit.XmlDocumentWrapper.TorbeTraURI) == "true")
-            text.Append("(correct answer) ");
+         text.Append(Lead(element));
          foreach (XmlNode child in element.ChildNodes) {
             if (child is XmlText || child is XmlWhitespace || child is XmlCDataSection)
                text.Append(child.Value);
@@ -59,7 +60,7 @@ namespace TELTATRO.XmlTextKit {
 
       /// <summary>The block's text and inline content as XHTML, keeping its links and anchors; notes as in OwnText.</summary>
       internal static void WriteInline(BoxLayout layout, XmlElement element, XmlWriter writer, List<string> notes) {
-         writer.WriteString(element.GetAttribute("autonum", XmlKit.XmlDocumentWrapper.TorbeTraURI));
+         writer.WriteString(Lead(element));
          foreach (XmlNode child in element.ChildNodes) {
             if (child is XmlText || child is XmlWhitespace || child is XmlCDataSection)
                writer.WriteString(child.Value);

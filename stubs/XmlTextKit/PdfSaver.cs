@@ -1,6 +1,6 @@
 // Stand-in for the host's PDF writer, through PdfPig: one A4 page per layout page, carrying the text of the blocks on
-// that page and its footnotes below, and an outline of the headings; a page that holds a merged PDF page ("mergedPdf"
-// element) is that page, copied.
+// that page and its footnotes below in Debian's DejaVu Sans (fonts-dejavu-core), and an outline of the headings; a page
+// that holds a merged PDF page ("mergedPdf" element) is that page, copied.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -12,7 +12,8 @@ using TELTATRO.CssKit;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
 using UglyToad.PdfPig.Core;
-using UglyToad.PdfPig.Fonts.Standard14Fonts;
+using UglyToad.PdfPig.Fonts.TrueType;
+using UglyToad.PdfPig.Fonts.TrueType.Parser;
 using UglyToad.PdfPig.Outline;
 using UglyToad.PdfPig.Outline.Destinations;
 using UglyToad.PdfPig.Writer;
@@ -21,9 +22,13 @@ namespace TELTATRO.XmlTextKit {
    class PdfSaver : LayoutSaver, IBoxLayoutPdfSaver {
       const double Margin = 50, LineHeight = 14, FontSize = 10;
       const int CharsPerLine = 95;
+      static readonly byte[] smFontFile = File.ReadAllBytes("/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf");
+      static readonly TrueTypeFont smFont = TrueTypeFontParser.Parse(new TrueTypeDataBytes(smFontFile));
 
       PdfDocumentBuilder mBuilder;
+      // PdfPig's simple fonts hold 255 characters each, so a text with more uses further copies of the font.
       PdfDocumentBuilder.AddedFont mFont;
+      readonly Dictionary<char, PdfDocumentBuilder.AddedFont> mFontOf = new Dictionary<char, PdfDocumentBuilder.AddedFont>();
       readonly Dictionary<BoxLayout, List<PdfPageBuilder>> mPages = new Dictionary<BoxLayout, List<PdfPageBuilder>>();
       readonly Dictionary<string, PdfDocument> mMerged = new Dictionary<string, PdfDocument>();
 
@@ -34,7 +39,7 @@ namespace TELTATRO.XmlTextKit {
       public override void StartPackage(IUrl url) {
          Url = url;
          mBuilder = new PdfDocumentBuilder();
-         mFont = mBuilder.AddStandard14Font(Standard14Font.Helvetica);
+         mFontOf.Clear();
          var meta = DocumentMeta as IDictionary<string, string>;
          string value;
          if (meta != null && meta.TryGetValue("Title", out value))
@@ -87,15 +92,35 @@ namespace TELTATRO.XmlTextKit {
                   foreach (var link in PageContent.Links(layout, (XmlElement)block.box.SourceElement))
                      AddLink(pages[i], layout, link, new PdfRectangle(Margin, y - lineHeight / 4, 595 - Margin, y + lineHeight * 3 / 4));
                foreach (var line in block.lines) {
-                  pages[i].AddText(line, FontSize * lineHeight / LineHeight, new PdfPoint(Margin, y), mFont);
+                  AddLine(pages[i], line, FontSize * lineHeight / LineHeight, y);
                   y -= lineHeight;
                }
             }
             foreach (var line in noteLines) {
-               pages[i].AddText(line, FontSize * lineHeight / LineHeight * 0.8, new PdfPoint(Margin, y), mFont);
+               AddLine(pages[i], line, FontSize * lineHeight / LineHeight * 0.8, y);
                y -= lineHeight;
             }
          }
+      }
+
+      // Writes the line in runs of the characters that share a font copy, each run going on where the one before it ends.
+      void AddLine(PdfPageBuilder page, string line, double size, double y) {
+         var point = new PdfPoint(Margin, y);
+         for (int start = 0, end; start < line.Length; start = end) {
+            var font = FontOf(line[start]);
+            for (end = start + 1; end < line.Length && FontOf(line[end]) == font; end++) { }
+            point = page.AddText(line.Substring(start, end - start), size, point, font).Last().EndBaseLine;
+         }
+      }
+
+      PdfDocumentBuilder.AddedFont FontOf(char c) {
+         PdfDocumentBuilder.AddedFont font;
+         if (!mFontOf.TryGetValue(c, out font)) {
+            if (mFontOf.Count % 255 == 0)
+               mFont = mBuilder.AddTrueTypeFont(smFontFile);
+            mFontOf[c] = font = mFont;
+         }
+         return font;
       }
 
       void AddLink(PdfPageBuilder page, BoxLayout layout, string href, PdfRectangle area) {
@@ -106,8 +131,10 @@ namespace TELTATRO.XmlTextKit {
             page.AddLink(new ExplicitDestination(target.PageIndex + 1, ExplicitDestinationType.FitPage, new ExplicitDestinationCoordinates(null)), area);
       }
 
+      // The text in lines, each character that the font cannot show written as '?'.
       static IEnumerable<string> Wrap(string text) {
-         var safe = new string(text.Select(c => c >= 32 && c < 256 ? c : '?').ToArray());
+         PdfRectangle glyph;
+         var safe = new string(text.Select(c => c >= 32 && smFont.TryGetBoundingBox(c, out glyph) ? c : '?').ToArray());
          while (safe.Length > CharsPerLine) {
             int cut = safe.LastIndexOf(' ', CharsPerLine);
             if (cut <= 0)

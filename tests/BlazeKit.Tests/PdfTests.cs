@@ -7,11 +7,14 @@ using Xunit;
 
 namespace BlazeKit.Tests {
    public class PdfTests {
+      // More letters than one of PdfPig's simple fonts holds.
+      static readonly string Many = string.Concat(Enumerable.Range(0x400, 290).Select(c => (char)c));
+
       static SampleProject Chapters() {
          var project = new SampleProject();
-         project.Topic("One.htm", "<h1>One</h1><p>First text.</p>");
+         project.Topic("One.htm", "<h1>One</h1><p>First text.</p><p>Curaçao, Göteborg or Cádiz.</p>");
          project.Topic("Two.htm", "<h1>Two</h1><p>Second text.</p>");
-         project.Topic("Three.htm", "<h1>Three</h1><p>Third text.</p>");
+         project.Topic("Three.htm", "<h1>Three</h1><p>Third text.</p><p>" + Many + "</p>");
          File.Copy(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "TwoPages.pdf"), Path.Combine(project.Folder, "Content", "Extra.pdf"));
          project.Toc("<TocEntry Link=\"/Content/One.htm\" BreakType=\"chapter\"/><TocEntry Link=\"/Content/Two.htm\"/>" +
             "<TocEntry Link=\"/Content/Three.htm\" BreakType=\"chapter\"/><TocEntry Title=\"Extra\" Link=\"/Content/Extra.pdf\"/>");
@@ -35,7 +38,9 @@ namespace BlazeKit.Tests {
             Assert.Contains("First text.", pages[0]);
             Assert.Contains("Second text.", pages[0]);
             Assert.True(pages[0].IndexOf("First text.") < pages[0].IndexOf("Second text."));
+            Assert.Contains("Curaçao, Göteborg or Cádiz.", pages[0]);
             Assert.Contains("Third text.", pages[1]);
+            Assert.Contains(Many, pages[1]);
             Assert.Contains("Appendix page one", pages[2]);
             Assert.Contains("Appendix page two", pages[3]);
          }
