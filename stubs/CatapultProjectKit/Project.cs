@@ -222,7 +222,7 @@ namespace TELTATRO.CatapultProjectKit {
 
       public static string GetDefinitionLink(XmlNode entry) => XmlNodeWrapper.GetAttributeString(entry.LookupChild("Definition"), "Link");
       public static string GetDefinitionInnerText(XmlNode entry) => entry.LookupChild("Definition")?.InnerText.Trim();
-      public static string GetSortAs(XmlNode entry) => XmlNodeWrapper.GetAttributeString(entry.SelectSingleNode("Terms/Term"), "SortAs") ?? entry.SelectSingleNode("Terms/Term")?.InnerText.Trim();
+      public static string GetSortAs(XmlNode entry) => XmlNodeWrapper.GetAttributeString(entry.SelectSingleNode("Terms/Term"), "SortAs");
    }
 
    public class CatapultMultimediaFile {

@@ -122,11 +122,11 @@ namespace TELTATRO.XmlTextKit {
             ProxyBoxes.Add(box);
          if (style.LookupString("mc-auto-number-format") != null)
             AutoNumberedBoxes.Add(box);
-         if (name == "a") {
+         // A cross-reference carries an href as a link does.
+         if (name == "a" || name == "TorbeTra:xref")
             HyperlinkMarkerBoxes.Add(box);
-            if (element.HasAttribute("name"))
-               NamedDestinationBoxes.Add(box);
-         }
+         if (name == "a" && element.HasAttribute("name"))
+            NamedDestinationBoxes.Add(box);
          if (name == "map" && element.HasAttribute("name") && !NameToMapDictionary.ContainsKey(element.GetAttribute("name"))) {
             NameToMapDictionary[element.GetAttribute("name")] = element;
             MapToNameDictionary[element] = element.GetAttribute("name");

@@ -35,7 +35,7 @@ namespace BlazeKit.Tests {
             Assert.Equal(new[] { "The goal text.", "3", "", "" }, xrefs);
             var two = Body(project, "Two.htm").Element("h1").Element("a").Attribute("name").Value;
             Assert.Equal("#" + two, (string)Body(project, "One.htm").Descendants("a").Single(a => a.Value == "Two").Attribute("href"));
-            Assert.Equal(new[] { 10031, 40035 }, compiler.Log.Where(e => e.Key == LogKind.Warning).Select(e => e.Value.ErrorID).OrderBy(i => i));
+            Assert.Equal(new[] { 10031, 40017, 40017, 40035 }, compiler.Log.Where(e => e.Key == LogKind.Warning).Select(e => e.Value.ErrorID).OrderBy(i => i));
          }
       }
 
@@ -53,8 +53,9 @@ namespace BlazeKit.Tests {
 
       [Fact]
       public void ARepeatedBookmarkIsRenamedAndLinksFollow() {
-         using (var project = Chapters("<h1>One</h1><p><a name=\"same\"></a>First.</p>", "<h1>Two</h1><p><a name=\"same\"></a>Second. <a href=\"#same\">here</a></p>",
-               "<h1>Three</h1><p><a href=\"Two.htm#same\">there</a></p>")) {
+         using (var project = Chapters("<h1>One</h1><p><a name=\"same\"></a>First.</p>",
+               "<h1>Two</h1><p><a name=\"same\"></a>Second. <a href=\"#same\">here</a> <TorbeTra:xref href=\"#same\" style=\"mc-format: {page}\"/></p>",
+               "<h1>Three</h1><p><a href=\"Two.htm#same\">there</a> <TorbeTra:xref href=\"Two.htm#same\" style=\"mc-format: {page}\"/></p>")) {
             project.Target("Book", "Type=\"Html\"");
             Assert.True(project.Compiler("Book").CompileAsync().Result);
 
@@ -63,6 +64,11 @@ namespace BlazeKit.Tests {
             Assert.StartsWith("same_..", renamed);
             Assert.Equal("#" + renamed, (string)Body(project, "Two.htm").Descendants("a").Single(a => a.Value == "here").Attribute("href"));
             Assert.Equal("#" + renamed, (string)Body(project, "Three.htm").Descendants("a").Single(a => a.Value == "there").Attribute("href"));
+            foreach (var chapter in new[] { "Two.htm", "Three.htm" }) {
+               var xref = Body(project, chapter).Descendants(TorbeTra + "xref").Single();
+               Assert.Equal("#" + renamed, (string)xref.Attribute("href"));
+               Assert.Equal("2", xref.Value);
+            }
          }
       }
 

@@ -69,13 +69,14 @@ namespace BlazeKit.Tests {
          using (var project = Book("<h1>Ref</h1><TorbeTra:glossaryProxy/>", "<GlossaryEntry><Terms><Term>Zeta</Term></Terms><Definition>Last.</Definition></GlossaryEntry>" +
                "<GlossaryEntry><Terms><Term SortAs=\"Alpha\">1st</Term></Terms><Definition>First.</Definition></GlossaryEntry>" +
                "<GlossaryEntry><Terms><Term>apex</Term></Terms><Definition>Top.</Definition></GlossaryEntry>" +
+               "<GlossaryEntry><Terms><Term>Wharf</Term><Term>Jetty</Term></Terms><Definition>Quay.</Definition></GlossaryEntry>" +
                "<GlossaryEntry><Terms><Term>Linked</Term></Terms><Definition Link=\"/Content/One.htm\">See one.</Definition></GlossaryEntry>")) {
             project.Target("Book", "Type=\"Html\"");
             var compiler = project.Compiler("Book");
             Assert.True(compiler.CompileAsync().Result);
 
             var glossary = Chapter(project, "Ref.htm").Descendants("div").Single(d => (string)d.Attribute("class") == "MCGlossaryProxy");
-            Assert.Equal(new[] { "A", "1stFirst.", "apexTop.", "Z", "ZetaLast." }, glossary.Elements("div").Select(d => d.Value));
+            Assert.Equal(new[] { "A", "1stFirst.", "apexTop.", "J", "JettyQuay.", "W", "WharfQuay.", "Z", "ZetaLast." }, glossary.Elements("div").Select(d => d.Value));
             Assert.Contains(compiler.Log, e => e.Key == LogKind.Warning && e.Value.ErrorID == 40011);
          }
       }
