@@ -1,7 +1,7 @@
 // Stand-in for the host's EPUB writer: a minimal EPUB 3 (System.IO.Compression) with the mimetype, the container,
 // the package document, a navigation document from the TOC, and the chapters as XHTML (each "name.htm" becomes
-// "name.xhtml") with the stylesheets and images they reference. TorbeTra markup is unwrapped, footnotes become notes,
-// anchors become ids, empty paragraphs go.
+// "name.xhtml") with the stylesheets and images they reference, inline styles' url()s included. TorbeTra markup is
+// unwrapped, cross-references with an href become links, footnotes become notes, anchors become ids, empty paragraphs go.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -117,7 +117,7 @@ namespace TELTATRO.XmlTextKit {
             foreach (XmlAttribute a in e.Attributes) {
                if (a.NamespaceURI.Length > 0 || a.Name.StartsWith("xmlns") || a.Name == "cellspacing" || a.Name == "cellpadding" || (e.LocalName == "col" && (a.Name == "width" || a.Name == "style")))
                   continue;
-               var value = a.Name == "href" || a.Name == "src" ? Link(a.Value, baseUrl, e.LocalName == "a") : a.Value;
+               var value = a.Name == "href" || a.Name == "src" ? Link(a.Value, baseUrl, e.LocalName == "a") : a.Name == "style" ? Style(a.Value, baseUrl) : a.Value;
                if (value == null)
                   continue;
                if (a.Name == "name" && e.LocalName == "a" || a.Name == "id") {
@@ -129,6 +129,13 @@ namespace TELTATRO.XmlTextKit {
                   copy.SetAttribute(a.Name, value);
             }
             target = parent.AppendChild(copy);
+         } else if (e.Name == "TorbeTra:xref" && e.SelectSingleNode("ancestor::a[@href]") == null) {
+            // A cross-reference with an href is a link to its target, unless it stands in a link already.
+            var href = Link(e.GetAttribute("href"), baseUrl, true);
+            if (!string.IsNullOrEmpty(href)) {
+               target = parent.AppendChild(doc.CreateElement("a", Xhtml));
+               ((XmlElement)target).SetAttribute("href", href);
+            }
          }
          foreach (XmlNode child in e.ChildNodes)
             Copy(child, target, baseUrl, ids, notes);
@@ -140,8 +147,9 @@ namespace TELTATRO.XmlTextKit {
          return id.Length == 0 || !char.IsLetter(id[0]) && id[0] != '_' ? "_" + id : id;
       }
 
-      // A link to a chapter names its .xhtml file; a file of a kind the e-book can hold is packed beside the chapters;
-      // a hyperlink to a local file that is no chapter, or a reference to a file the e-book can't hold, is dropped (null).
+      // A link to a chapter, whose topic lies beside the others while the book is written, names its .xhtml file; a file of
+      // a kind the e-book can hold is packed beside the chapters; a hyperlink to a local file that is no chapter, or a
+      // reference to a file the e-book can't hold, is dropped (null).
       string Link(string link, IUrl baseUrl, bool hyperlink = false) {
          var url = new CoreKit.Url(link);
          if (!url.IsLocalFile || CoreKit.Url.HasAppReferenceScheme(link))
@@ -150,13 +158,21 @@ namespace TELTATRO.XmlTextKit {
          if (url.PlainPath.Length == 0)
             return fragment;
          var file = new CoreKit.Url(baseUrl, url.ToNoBookmark());
-         if (file.HasExtensionIn("htm;html;xhtml"))
-            return ChapterName(file) + fragment;
          var path = file.ToRelative(mRoot).PlainPath;
+         if (file.HasExtensionIn("htm;html;xhtml"))
+            return !path.Contains("/") && new CoreKit.Url(mRoot, file.NameWithoutExtension + ".htm").DoesFileExist() ? ChapterName(file) + fragment : null;
          if (hyperlink || !file.DoesFileExist() || path.StartsWith("../") || !smMediaTypes.ContainsKey(file.Extension))
             return null;
          AddResource(file, path);
          return path + fragment;
+      }
+
+      // A style's url()s point at the files they name, packed as Link packs them.
+      string Style(string style, IUrl baseUrl) {
+         using (var links = CssKit.CssLinkManager.Create(style)) {
+            links.RenameLinks(link => Link(link, baseUrl) is string packed ? new CoreKit.Url(packed) : null);
+            return (string)links.TokenCollection;
+         }
       }
 
       void AddResource(IUrl file, string path) {

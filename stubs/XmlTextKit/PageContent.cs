@@ -46,13 +46,14 @@ namespace TELTATRO.XmlTextKit {
          }
       }
 
-      // The links of the element and its inline descendants.
+      // The links and cross-references of the element and its inline descendants; what a link holds links nowhere else.
       internal static IEnumerable<string> Links(BoxLayout layout, XmlElement element) {
          foreach (var child in element.ChildNodes.OfType<XmlElement>().Where(c => IsInline(layout, c))) {
-            if (child.Name == "a" && child.GetAttribute("href").Length > 1)
+            if ((child.Name == "a" || child.Name == "TorbeTra:xref") && child.GetAttribute("href").Length > 1)
                yield return child.GetAttribute("href");
-            foreach (var link in Links(layout, child))
-               yield return link;
+            else
+               foreach (var link in Links(layout, child))
+                  yield return link;
          }
       }
 

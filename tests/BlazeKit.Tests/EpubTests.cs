@@ -15,8 +15,12 @@ namespace BlazeKit.Tests {
       [Fact]
       public void CompilesChaptersIntoOneValidEpubAndCleansUp() {
          using (var project = new SampleProject()) {
-            project.Topic("One.htm", "<h1>One</h1><p>First text. <a href=\"Two.htm\">Next</a></p>");
-            project.Topic("Two.htm", "<h1>Two</h1><p>Second text.</p>");
+            project.Topic("One.htm", "<h1>One</h1><p>First text. <a href=\"Two.htm\">Next</a> <TorbeTra:xref href=\"Two.htm#blades\"/></p>" +
+               "<p style=\"background-image: url('Images/Hedge.png')\">Hedges.</p>");
+            project.Topic("Two.htm", "<h1>Two</h1><p>Second text.</p><p><a name=\"blades\"></a>Blades.</p>");
+            Directory.CreateDirectory(Path.Combine(project.Folder, "Content", "Images"));
+            using (var image = new System.Drawing.Bitmap(2, 2))
+               image.Save(Path.Combine(project.Folder, "Content", "Images", "Hedge.png"), System.Drawing.Imaging.ImageFormat.Png);
             project.Toc("<TocEntry Title=\"One\" Link=\"/Content/One.htm\" BreakType=\"chapter\"/><TocEntry Title=\"Two\" Link=\"/Content/Two.htm\" BreakType=\"chapter\"/>");
             project.Target("Book", "Type=\"Epub\" EnableEpubCheck=\"true\"");
             var compiler = project.Compiler("Book");
@@ -35,7 +39,11 @@ namespace BlazeKit.Tests {
             var two = XDocument.Parse(Entry(epub, "OEBPS/Two.xhtml"));
             var bookmark = (string)two.Descendants().First(e => e.Name.LocalName == "a").Attribute("id");
             Assert.StartsWith("TorbeTra_TOC1_", bookmark);
-            Assert.Contains("href=\"Two.xhtml#" + bookmark + "\"", Entry(epub, "OEBPS/One.xhtml"));
+            var one = Entry(epub, "OEBPS/One.xhtml");
+            Assert.Contains("href=\"Two.xhtml#" + bookmark + "\"", one);
+            Assert.Contains("<a href=\"Two.xhtml#blades\">Blades.</a>", one);
+            Assert.Contains("url('Images/Hedge.png')", one);
+            Assert.NotNull(Entry(epub, "OEBPS/Images/Hedge.png"));
             Assert.Contains("Second text.", Entry(epub, "OEBPS/Two.xhtml"));
          }
       }
