@@ -2,6 +2,7 @@ using System.Drawing;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Xml;
 using TELTATRO.CatapultCompilerKit;
 using Xunit;
@@ -26,11 +27,14 @@ namespace BlazeKit.Tests {
 
       [Fact]
       public void KeepsEffectsAsScriptMarkupMadeByTheHelpers() {
-         using (var project = Interactive("<p>Runs on <TorbeTra:glossaryTerm>Mono</TorbeTra:glossaryTerm>.<TorbeTra:footnote>Version 6.</TorbeTra:footnote></p>" +
+         using (var project = Interactive("<p>Runs on <TorbeTra:glossaryTerm>Mono</TorbeTra:glossaryTerm>.<TorbeTra:footnote>Keep them between 3 &amp; 5 <b>degrees</b></TorbeTra:footnote></p>" +
+               "<p><TorbeTra:expanding><TorbeTra:expandingHead>Why</TorbeTra:expandingHead><TorbeTra:expandingBody>Because</TorbeTra:expandingBody></TorbeTra:expanding></p>" +
+               "<TorbeTra:dropDown><TorbeTra:dropDownHead><TorbeTra:dropDownHotspot>Open</TorbeTra:dropDownHotspot></TorbeTra:dropDownHead><TorbeTra:dropDownBody><p>Body</p></TorbeTra:dropDownBody></TorbeTra:dropDown>" +
                "<TorbeTra:keywordLink class=\"List\" terms=\"setup\"/><TorbeTra:relatedTopics class=\"List\"><TorbeTra:relatedTopic src=\"Two.htm\"/></TorbeTra:relatedTopics>" +
                "<p><object src=\"https://www.youtube.com/embed/abc\" TorbeTra:Param_autoplay=\"1\" TorbeTra:Param_controls=\"Off\"></object></p><p><img class=\"Thumb\" src=\"Big.png\" alt=\"x\"/></p>")) {
             project.Write("Project/Glossaries/G.flglo", "<CatapultGlossary><GlossaryEntry><Terms><Term>Mono</Term></Terms><Definition>A runtime.</Definition></GlossaryEntry></CatapultGlossary>");
-            project.Write("Content/Styles.css", "TorbeTra|keywordLink.List, TorbeTra|relatedTopics.List { mc-help-control-display: list; } img.Thumb { mc-thumbnail: popup; mc-thumbnail-max-width: 8px; mc-thumbnail-max-height: 6px; } TorbeTra|popup { color: red; }");
+            project.Write("Content/Styles.css", "TorbeTra|keywordLink.List, TorbeTra|relatedTopics.List { mc-help-control-display: list; } img.Thumb { mc-thumbnail: popup; mc-thumbnail-max-width: 8px; mc-thumbnail-max-height: 6px; } TorbeTra|popup { color: red; } " +
+               "TorbeTra|expanding { font-style: italic; } TorbeTra|dropDown { border-left: 1px solid; } TorbeTra|dropDownHead { color: blue; }");
             using (var bitmap = new Bitmap(32, 24))
                bitmap.Save(Path.Combine(project.Folder, "Content", "Big.png"));
             var compiler = project.Compiler("Book");
@@ -45,13 +49,21 @@ namespace BlazeKit.Tests {
             ns.AddNamespace("h", "http://www.w3.org/1999/xhtml");
             Assert.Equal("A runtime.", one.SelectSingleNode("//h:span[contains(@class,'MCTextPopupBody')][1]", ns).InnerText);
             Assert.Equal("1", one.SelectSingleNode("(//h:a[@class='MCTextPopupHotSpot'])[2]", ns).InnerText);
+            var note = one.SelectSingleNode("(//h:a[@class='MCTextPopupHotSpot'])[2]/following-sibling::h:span", ns);
+            Assert.Equal("Keep them between 3 & 5 degrees", note.InnerText);
+            Assert.Equal("degrees", note.SelectSingleNode("h:b", ns).InnerText);
             Assert.Equal("Two.xhtml#kanchor", one.SelectSingleNode("//h:ul[contains(@class,'MCKeywordLinkControlList')]//h:a/@href", ns).Value.Substring(0, 17));
             Assert.StartsWith("Two.xhtml#TorbeTra_TOC", one.SelectSingleNode("//h:ul[contains(@class,'MCRelatedTopicsControlList')]//h:a/@href", ns).Value);
             Assert.Contains(compiler.Log, e => e.Value.ErrorID == CompilerException.ErrorID.RelatedTopicAnchorPromotion);
             Assert.Equal("https://www.youtube.com/embed/abc?autoplay=1&&controls=0", one.SelectSingleNode("//h:iframe/@src", ns).Value);
             Assert.True(copied);
             Assert.NotNull(Entry(project, "OEBPS/Resources/Scripts/TorbeTraGlobal.js"));
-            Assert.Contains(".MCTextPopup { color: red !important }", Entry(project, "OEBPS/Resources/Stylesheets/TorbeTraBlaze.css"));
+            var css = Entry(project, "OEBPS/Resources/Stylesheets/TorbeTraBlaze.css");
+            Assert.Contains(".MCTextPopup { color: red !important }", css);
+            var effectRules = Regex.Matches(css, @"^(\w+)\.(\w+) \{", RegexOptions.Multiline).Cast<Match>().ToList();
+            Assert.Equal(new[] { "span.expanding", "div.dropDown", "span.dropDownHead" }, effectRules.Select(r => r.Groups[1].Value + "." + r.Groups[2].Value));
+            foreach (var rule in effectRules)
+               Assert.NotNull(one.SelectSingleNode("//h:" + rule.Groups[1].Value + "[contains(concat(' ', @class, ' '), ' " + rule.Groups[2].Value + " ')]", ns));
             using (var zip = ZipFile.OpenRead(Path.Combine(project.Folder, "Output", "Book", "Book.epub")))
             using (var thumb = Image.FromStream(zip.GetEntry("OEBPS/Big_thumb_8_6.png").Open()))
                Assert.Equal(new Size(8, 6), thumb.Size);
@@ -70,7 +82,7 @@ namespace BlazeKit.Tests {
 
             var p = Entry(project, "OEBPS/One.xhtml");
             Assert.Contains("<a href=\"Two.xhtml\" class=\"MCTopicPopupHotSpot_ glossaryTerm glossaryTermHyperlink\">Link</a> ", p);
-            Assert.Contains("<span class=\"MCExpandingBody expandingBody\">Grown.</span>", p);
+            Assert.Contains("<span class=\"MCExpandingBody expandingBody \">Grown.</span>", p);
             Assert.Contains("<span class=\"MCTextPopup Popup\"><a class=\"MCTextPopupHotSpot\" href=\"javascript:void(0);\">Pop</a>", p);
             Assert.Contains("</span> None</p>", p);
          }

@@ -26,8 +26,46 @@
     </xsl:copy>
   </xsl:template>
 
+  <!-- ProcessFootnote takes the footnote's content as markup: its elements, and its text with &, < and " escaped. -->
   <xsl:template match="TorbeTra:footnote">
-    <xsl:copy-of select="c:ProcessFootnote(string(.))" />
+    <xsl:variable name="markup"><xsl:apply-templates select="node()" mode="markup" /></xsl:variable>
+    <xsl:copy-of select="c:ProcessFootnote(string($markup))" />
+  </xsl:template>
+
+  <xsl:template match="*" mode="markup">
+    <xsl:value-of select="concat('&lt;', name())" />
+    <xsl:for-each select="@*">
+      <xsl:value-of select="concat(' ', name(), '=&quot;')" />
+      <xsl:call-template name="escape"><xsl:with-param name="text" select="." /></xsl:call-template>
+      <xsl:text>"</xsl:text>
+    </xsl:for-each>
+    <xsl:text>&gt;</xsl:text>
+    <xsl:apply-templates select="node()" mode="markup" />
+    <xsl:value-of select="concat('&lt;/', name(), '&gt;')" />
+  </xsl:template>
+
+  <xsl:template match="text()" mode="markup">
+    <xsl:call-template name="escape"><xsl:with-param name="text" select="." /></xsl:call-template>
+  </xsl:template>
+
+  <xsl:template match="comment()|processing-instruction()" mode="markup" />
+
+  <xsl:template name="escape">
+    <xsl:param name="text" />
+    <!-- The first of &, < and " in the text. -->
+    <xsl:variable name="char" select="substring(translate($text, translate($text, '&amp;&lt;&quot;', ''), ''), 1, 1)" />
+    <xsl:choose>
+      <xsl:when test="$char = ''"><xsl:value-of select="$text" /></xsl:when>
+      <xsl:otherwise>
+        <xsl:value-of select="substring-before($text, $char)" />
+        <xsl:choose>
+          <xsl:when test="$char = '&amp;'">&amp;amp;</xsl:when>
+          <xsl:when test="$char = '&lt;'">&amp;lt;</xsl:when>
+          <xsl:otherwise>&amp;quot;</xsl:otherwise>
+        </xsl:choose>
+        <xsl:call-template name="escape"><xsl:with-param name="text" select="substring-after($text, $char)" /></xsl:call-template>
+      </xsl:otherwise>
+    </xsl:choose>
   </xsl:template>
 
   <xsl:template match="TorbeTra:glossaryTerm">

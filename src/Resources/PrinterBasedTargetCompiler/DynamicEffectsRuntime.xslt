@@ -15,24 +15,26 @@
     </span>
   </xsl:template>
 
+  <!-- Each part of an effect is the element that its exported style names: the tag, with the part's own name among its
+       classes beside the class it was given. -->
   <xsl:template match="TorbeTra:expanding">
-    <span class="MCExpanding {@class}">
-      <a class="MCExpandingHead expandingHead" href="javascript:void(0);"><xsl:apply-templates select="TorbeTra:expandingHead/node()" /></a>
-      <span class="MCExpandingBody expandingBody"><xsl:apply-templates select="TorbeTra:expandingBody/node()" /></span>
+    <span class="MCExpanding expanding {@class}">
+      <a class="MCExpandingHead expandingHead {TorbeTra:expandingHead/@class}" href="javascript:void(0);"><xsl:apply-templates select="TorbeTra:expandingHead/node()" /></a>
+      <span class="MCExpandingBody expandingBody {TorbeTra:expandingBody/@class}"><xsl:apply-templates select="TorbeTra:expandingBody/node()" /></span>
     </span>
   </xsl:template>
 
   <xsl:template match="TorbeTra:dropDown">
-    <div class="MCDropDown {@class}">
-      <div class="MCDropDownHead dropDownHead">
-        <a class="MCDropDownHotSpot" href="javascript:void(0);"><xsl:apply-templates select="TorbeTra:dropDownHead//TorbeTra:dropDownHotspot/node()" /></a>
-      </div>
-      <div class="MCDropDownBody dropDownBody"><xsl:apply-templates select="TorbeTra:dropDownBody/node()" /></div>
+    <div class="MCDropDown dropDown {@class}">
+      <span class="MCDropDownHead dropDownHead {TorbeTra:dropDownHead/@class}">
+        <a class="MCDropDownHotSpot dropDownHotspot {TorbeTra:dropDownHead//TorbeTra:dropDownHotspot/@class}" href="javascript:void(0);"><xsl:apply-templates select="TorbeTra:dropDownHead//TorbeTra:dropDownHotspot/node()" /></a>
+      </span>
+      <div class="MCDropDownBody dropDownBody {TorbeTra:dropDownBody/@class}"><xsl:apply-templates select="TorbeTra:dropDownBody/node()" /></div>
     </div>
   </xsl:template>
 
   <xsl:template match="TorbeTra:toggler">
-    <a class="MCToggler {@class}" href="javascript:void(0);" data-mc-targets="{@targets}"><xsl:apply-templates select="node()" /></a>
+    <a class="MCToggler toggler {@class}" href="javascript:void(0);" data-mc-targets="{@targets}"><xsl:apply-templates select="node()" /></a>
   </xsl:template>
 
   <xsl:template match="TorbeTra:keywordLink">
