@@ -48,8 +48,6 @@
     <xsl:call-template name="escape"><xsl:with-param name="text" select="." /></xsl:call-template>
   </xsl:template>
 
-  <xsl:template match="comment()|processing-instruction()" mode="markup" />
-
   <xsl:template name="escape">
     <xsl:param name="text" />
     <!-- The first of &, < and " in the text. -->
