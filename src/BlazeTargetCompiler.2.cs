@@ -97,8 +97,8 @@ namespace TELTATRO.CatapultCompilerBlazeKit
                     // any thing that is greater than or equal to the starting point, stop
                     if (((headingLevel <= miniTocHeadingLevel) && (miniTocHeadingLevel != 0)) || (proxy == "mini-toc"))
                         break;
-                    // only process the levels we asked for if not zero.
-                    if ((tocDepth <= 0) || (headingLevel <= tocDepth))
+                    // only process the levels we asked for, counted below the starting point, if not zero.
+                    if ((tocDepth <= 0) || (headingLevel - miniTocHeadingLevel <= tocDepth))
                         AddTocEntry(b, file, headingLevel - miniTocHeadingLevel, box.HeadingLevel);
                 }
             }

@@ -149,7 +149,7 @@ namespace TELTATRO.CatapultCompilerBlazeKit
                             Transform(layout.BoxDocument.XmlDocument, new Url("resources:PrinterBasedTargetCompiler/DynamicEffectsCleanup.xslt", UrlParseOptions.Default, UriKind.RelativeOrAbsolute), null); 
 							// A topic popup whose href names its own chapter file triggers only a
 							// warning, and the chapter is still added.
-							var selfTopicPopups = layout.BoxDocument.XmlDocument.SelectNodes(string.Format("//a[contains(@class,'MCTopicPopup') and contains(@href,'{0}')]", layout.BoxDocument.SourceUrl.Name));
+							var selfTopicPopups = layout.BoxDocument.XmlDocument.SelectNodes(string.Format("//a[contains(@class,'MCTopicPopup') and contains(@href,{0})]", XPathLiteral(layout.BoxDocument.SourceUrl.Name)));
 							if (selfTopicPopups != null && selfTopicPopups.Count > 0)
 							{
 								var log = new LogEntry
@@ -311,8 +311,8 @@ namespace TELTATRO.CatapultCompilerBlazeKit
 					pdfBuilder.DocumentMeta = meta;
 					pdfBuilder.VariableSource = this;
                     var outputLayoutUrl = OutputFinalFolder.AddFile(layout.BoxDocument.SourceUrl.NameWithoutExtension, "pdf");
-                    pdfBuilder.Save(layout, outputLayoutUrl);
 					pdfBuilder.ProjectUrl = Project.BaseUrl;
+                    pdfBuilder.Save(layout, outputLayoutUrl);
 					ExecContext.ThrowOnAborted();
 					
 					mFinalChapterFiles.Add(pdfBuilder.Url.ToUrl());
@@ -391,8 +391,8 @@ namespace TELTATRO.CatapultCompilerBlazeKit
 					powerpointBuilder.LoadTargetSettings(targetConfig);
 					powerpointBuilder.DocumentMeta = meta;
 					powerpointBuilder.VariableSource = this;
-					powerpointBuilder.Save(layout, OutputFinalFolder.AddFile(layout.BoxDocument.SourceUrl.NameWithoutExtension, FileExtensions.MsPowerPoint));
 					powerpointBuilder.ProjectUrl = Project.BaseUrl;
+					powerpointBuilder.Save(layout, OutputFinalFolder.AddFile(layout.BoxDocument.SourceUrl.NameWithoutExtension, FileExtensions.MsPowerPoint));
 					ExecContext.ThrowOnAborted();
 					
 					mFinalChapterFiles.Add(powerpointBuilder.Url.ToUrl());
@@ -482,7 +482,7 @@ namespace TELTATRO.CatapultCompilerBlazeKit
 			Url linkUrl = u.ToUrl();
 			linkUrl.PlainFragment = targetName;
 			Url bookmarkRefUrl = u.ToUrl();
-			bookmarkRefUrl.PlainFragment = targetName;
+			bookmarkRefUrl.PlainFragment = bookmarkName;
 			// A file entry without an output link is given one.
 			if (mFiles[linkUrl].OutputLink == null)
 				mFiles[linkUrl].OutputLink = mFiles[bookmarkRefUrl];

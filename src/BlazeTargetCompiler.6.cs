@@ -229,7 +229,7 @@ namespace TELTATRO.CatapultCompilerBlazeKit
 						
 						url = url.ToResolved(boxdoc.BaseUrl, boxdoc.SourceUrl);
 						
-						if(url != null && !url.DoesFileExist())
+						if(url == null || !url.DoesFileExist())
 						{
 							LogEntry entry = new LogEntry();
 							
@@ -515,7 +515,7 @@ namespace TELTATRO.CatapultCompilerBlazeKit
 				// A reset on chapter 0 starts nothing new, because chapstart is already 0.
 				if(pg_rst == "reset" || i == numTopics-1)
 				{
-					if(i > 0)
+					if(i > 0 || numTopics == 1)
 					{
 						// When the range is closed by a reset, it ends just before the resetting
 						// chapter, which then begins the next range.

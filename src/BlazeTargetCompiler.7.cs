@@ -114,9 +114,10 @@ namespace TELTATRO.CatapultCompilerBlazeKit
                                 var relativePath = xurl.ToRelativeFile(OutputFolder).ToString();
                                 // The "../" segments and everything up to and including "Content/"
                                 // are removed. For example, "../../Content/Images/a.png" becomes
-                                // "Images/a.png".
+                                // "Images/a.png". A path with no "Content/" keeps what is left.
                                 relativePath = relativePath.Replace("../", string.Empty);
-                                relativePath = relativePath.Substring(relativePath.IndexOf("Content/") + "Content/".Length);
+                                if (relativePath.Contains("Content/"))
+                                    relativePath = relativePath.Substring(relativePath.IndexOf("Content/") + "Content/".Length);
                                 hrefNode.SetAttribute("href", relativePath);
                             }
                             else

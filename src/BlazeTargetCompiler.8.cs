@@ -94,9 +94,9 @@ namespace TELTATRO.CatapultCompilerBlazeKit
                     mChapterUrlToFirstSourceUrlMap[chapterUrl] = tempUrl;
                     mCurrentChapter = new CatapultTopicFile(Project);
                     // The first topic's laid-out document becomes the chapter document itself.
-                    // Later topics are appended to its body as sections.
+                    // Later topics are appended to its body as sections, in a new body when it has none.
                     mCurrentChapter.Document			= layookt.BoxDocument.XmlDocument;
-                    mCurrentChapterBody					= layookt.BoxLayout.BodyBox.SourceElement;
+                    mCurrentChapterBody					= layookt.BoxLayout.BodyBox?.SourceElement ?? XmlNodeWrapper.AddChild(layookt.BoxDocument.XmlDocument.DocumentElement, "body");
                     mCurrentChapterSection				= mCurrentChapterBody;
                     mCurrentChapter.SourceUrl			= chapterUrl;
                     CacheOutputFile(mCurrentChapter);

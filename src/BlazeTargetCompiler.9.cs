@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Security;
 using System.Xml;
 using System.Xml.XPath;
 
@@ -259,7 +260,9 @@ namespace TELTATRO.CatapultCompilerBlazeKit
 						Message = LocalizedStrings.Get( 78, "Remote videos cannot be viewed in the EPUB format, and will be stripped from the output." ),
 						ErrorID = CompilerException.ErrorID.EPubFeatureUnsupported,
 						Subsystem = SharedStrings.Compiler,
-						File = mCurrentDynamicTopic.ToFileSystemPath()
+						File = mCurrentDynamicTopic != null
+							? mCurrentDynamicTopic.ToFileSystemPath()
+							: CurrentTopicSourceFile.SourceUrl.ToFileSystemPath()
 					} );
 					break;
 
@@ -451,6 +454,19 @@ namespace TELTATRO.CatapultCompilerBlazeKit
 		}
 
 		/// <summary>
+		/// The text as an XPath string literal: in apostrophes, or in quotes when it holds an
+		/// apostrophe, or pieced together with concat() when it holds both.
+		/// </summary>
+		private static String XPathLiteral( String text )
+		{
+			if( !text.Contains( "'" ) )
+				return "'" + text + "'";
+			if( !text.Contains( "\"" ) )
+				return "\"" + text + "\"";
+			return "concat('" + text.Replace( "'", "',\"'\",'" ) + "')";
+		}
+
+		/// <summary>
 		/// Resolve a concept link.  This is a little tricky because we store it a little differently in the file.
 		/// </summary>
 		/// <param name="terms"></param>
@@ -462,7 +478,7 @@ namespace TELTATRO.CatapultCompilerBlazeKit
 			{
 				// Select all the anchors in the document for concepts
 				foreach( var chapterFile in mChapters )
-					foreach( XmlNode node in ( ( CatapultFile )chapterFile ).Document.SelectNodes( String.Format( "//a[@data-aterm='{0}' and starts-with(@name,'aanchor')]", term ) ) )
+					foreach( XmlNode node in ( ( CatapultFile )chapterFile ).Document.SelectNodes( String.Format( "//a[@data-aterm={0} and starts-with(@name,'aanchor')]", XPathLiteral( term ) ) ) )
 					{
 						// Only the first ".htm" in the file name is rewritten, so "page.htm"
 						// becomes "page.xhtml". Because Replace is a plain substring match, a name
@@ -510,7 +526,7 @@ namespace TELTATRO.CatapultCompilerBlazeKit
 			{
 				// Select all the anchors in the document for concepts/keywords
 				foreach( var chapterFile in mChapters )
-					foreach( XmlNode node in ( ( CatapultFile )chapterFile ).Document.SelectNodes( String.Format( "//a[@data-kterm='{0}' and starts-with(@name,'kanchor')]", term ) ) )
+					foreach( XmlNode node in ( ( CatapultFile )chapterFile ).Document.SelectNodes( String.Format( "//a[@data-kterm={0} and starts-with(@name,'kanchor')]", XPathLiteral( term ) ) ) )
 					{
 						String url = ( ( CatapultFile )chapterFile ).SourceUrl.GetFileNameAndExtension();
 						// This reads the name attribute without a null check. The XPath filter on
@@ -713,33 +729,33 @@ namespace TELTATRO.CatapultCompilerBlazeKit
 						text = n;
 
 				if( node.Attributes[ "Link" ] != null && !String.IsNullOrEmpty( node.Attributes[ "Link" ].Value ) )
-					link = Project.SourceUrl.ToBaseUrl().AddFile( node.Attributes[ "Link" ].Value ).ToFileSystemPath();
+					link = SecurityElement.Escape( Project.SourceUrl.ToBaseUrl().AddFile( node.Attributes[ "Link" ].Value ).ToFileSystemPath() );
 
 				// Only the Hyperlink class ends up as a plain anchor, and only when a Link is set.
 				// The Expanding and default branches give link or text different priority, so keep
 				// the order of the assignments.
 				if( Class == "Hyperlink" && link != null )
-					balance = String.Format( "<a href=\"{1}\" class=\"MCTopicPopupHotSpot_ glossaryTerm glossaryTerm{2}\">{0}</a>", term, link, String.IsNullOrEmpty( clazz ) ? Class : clazz );
+					balance = String.Format( "<a href=\"{1}\" class=\"MCTopicPopupHotSpot_ glossaryTerm glossaryTerm{2}\">{0}</a>", SecurityElement.Escape( term ), link, String.IsNullOrEmpty( clazz ) ? Class : clazz );
 
 				else if( Class == "Expanding" )
 				{
 					if( text != null )
-						balance = String.Format( "<TorbeTra:expanding xmlns:TorbeTra=\"{0}\"  {3}><TorbeTra:expandingHead>{1}</TorbeTra:expandingHead><TorbeTra:expandingBody>{2}</TorbeTra:expandingBody></TorbeTra:expanding>", XmlDocumentWrapper.TorbeTraURI, term, text.Value, String.IsNullOrEmpty(clazz) ? string.Empty : string.Format("class=\"{0}\"",clazz) );
+						balance = String.Format( "<TorbeTra:expanding xmlns:TorbeTra=\"{0}\"  {3}><TorbeTra:expandingHead>{1}</TorbeTra:expandingHead><TorbeTra:expandingBody>{2}</TorbeTra:expandingBody></TorbeTra:expanding>", XmlDocumentWrapper.TorbeTraURI, SecurityElement.Escape( term ), SecurityElement.Escape( text.Value ), String.IsNullOrEmpty(clazz) ? string.Empty : string.Format("class=\"{0}\"",clazz) );
 
 					// In the Expanding class, a link overrides the expanding markup built from the
 					// text.
 					if( link != null )
-						balance = String.Format( "<a href=\"{1}\" target=\"_popup\" class=\"{2}\">{0}</a>", term, link, String.IsNullOrEmpty( clazz ) ? "Popup" : clazz );
+						balance = String.Format( "<a href=\"{1}\" target=\"_popup\" class=\"{2}\">{0}</a>", SecurityElement.Escape( term ), link, String.IsNullOrEmpty( clazz ) ? "Popup" : clazz );
 				}
 
 				else
 				{
 					if( link != null )
-						balance = String.Format( "<a href=\"{1}\" target=\"_popup\" class=\"Popup\">{0}</a>", term, link );
+						balance = String.Format( "<a href=\"{1}\" target=\"_popup\" class=\"Popup\">{0}</a>", SecurityElement.Escape( term ), link );
 					// In the default popup class, the text overrides the link anchor assigned just
 					// above.
 					if( text != null )
-						balance = String.Format( "<TorbeTra:popup  xmlns:TorbeTra=\"{0}\" class=\"{3}\"><TorbeTra:popupHead>{1}</TorbeTra:popupHead><TorbeTra:popupBody>{2}</TorbeTra:popupBody></TorbeTra:popup>", XmlDocumentWrapper.TorbeTraURI, term, text.Value, String.IsNullOrEmpty( clazz ) ? Class : clazz );
+						balance = String.Format( "<TorbeTra:popup  xmlns:TorbeTra=\"{0}\" class=\"{3}\"><TorbeTra:popupHead>{1}</TorbeTra:popupHead><TorbeTra:popupBody>{2}</TorbeTra:popupBody></TorbeTra:popup>", XmlDocumentWrapper.TorbeTraURI, SecurityElement.Escape( term ), SecurityElement.Escape( text.Value ), String.IsNullOrEmpty( clazz ) ? Class : clazz );
 				}
 			}
 

@@ -192,7 +192,8 @@ namespace TELTATRO.XmlTextKit {
       string Nav() {
          var nav = new StringBuilder("<html xmlns=\"" + Xhtml + "\" xmlns:epub=\"" + Ops + "\"><head><title>" + Escape(mTitle ?? "Contents") + "</title></head><body><nav epub:type=\"toc\" id=\"toc\"><ol>");
          var entries = TOCDocument?.DocumentElement?.SelectNodes("TocEntry").Cast<XmlElement>().ToList();
-         if (entries == null || entries.Count == 0)
+         // Before the first chapter (a build stopped early) no TOC link can be resolved.
+         if (entries == null || entries.Count == 0 || mRoot == null)
             nav.Append(string.Concat(mChapters.Select(c => "<li><a href=\"" + c + "\">" + Escape(Path.GetFileNameWithoutExtension(c)) + "</a></li>")));
          else
             NavEntries(entries, nav);

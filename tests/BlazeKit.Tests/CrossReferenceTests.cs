@@ -82,6 +82,13 @@ namespace BlazeKit.Tests {
             var counts = new[] { "One.htm", "Two.htm", "Three.htm" }.Select(c => Body(project, c).Parent).Select(h => h.Attribute(TorbeTra + "pageCount").Value + "/" + h.Attribute(TorbeTra + "bookPageCount").Value);
             Assert.Equal(new[] { "2/5", "3/5", "3/5" }, counts);
          }
+         using (var project = Chapters("<h1>One</h1><p style=\"page-break-after: always\">A</p><p>B</p>", "", "", "<TocEntry Link=\"/Content/One.htm\" BreakType=\"chapter\"/>")) {
+            project.Target("Book", "Type=\"Html\"");
+            Assert.True(project.Compiler("Book").CompileAsync().Result);
+
+            var root = XDocument.Load(Path.Combine(project.Folder, "Output", "Book", "Book.htm")).Root;
+            Assert.Equal("2/2", root.Attribute(TorbeTra + "pageCount").Value + "/" + root.Attribute(TorbeTra + "bookPageCount").Value);
+         }
       }
    }
 }

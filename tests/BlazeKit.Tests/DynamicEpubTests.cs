@@ -12,7 +12,7 @@ namespace BlazeKit.Tests {
       static SampleProject Interactive(string body) {
          var project = new SampleProject();
          project.Topic("One.htm", "<h1>One</h1>" + body, "<link rel=\"stylesheet\" href=\"Styles.css\"/>");
-         project.Topic("Two.htm", "<h1>Two</h1><p><TorbeTra:keyword term=\"setup\"/>Setup text.</p>", "<link rel=\"stylesheet\" href=\"Styles.css\"/>");
+         project.Topic("Two.htm", "<h1>Two</h1><p><TorbeTra:keyword term=\"it's set\"/>Setup text.</p>", "<link rel=\"stylesheet\" href=\"Styles.css\"/>");
          project.Toc("<TocEntry Link=\"/Content/One.htm\" BreakType=\"chapter\"/><TocEntry Link=\"/Content/Two.htm\" BreakType=\"chapter\"/>");
          project.Target("Book", "Type=\"Epub\" DynamicContent=\"true\"");
          return project;
@@ -30,13 +30,15 @@ namespace BlazeKit.Tests {
          using (var project = Interactive("<p>Runs on <TorbeTra:glossaryTerm>Mono</TorbeTra:glossaryTerm>.<TorbeTra:footnote>Keep them between 3 &amp; 5 <b>degrees</b></TorbeTra:footnote></p>" +
                "<p><TorbeTra:expanding><TorbeTra:expandingHead>Why</TorbeTra:expandingHead><TorbeTra:expandingBody>Because</TorbeTra:expandingBody></TorbeTra:expanding></p>" +
                "<TorbeTra:dropDown><TorbeTra:dropDownHead><TorbeTra:dropDownHotspot>Open</TorbeTra:dropDownHotspot></TorbeTra:dropDownHead><TorbeTra:dropDownBody><p>Body</p></TorbeTra:dropDownBody></TorbeTra:dropDown>" +
-               "<TorbeTra:keywordLink class=\"List\" terms=\"setup\"/><TorbeTra:relatedTopics class=\"List\"><TorbeTra:relatedTopic src=\"Two.htm\"/></TorbeTra:relatedTopics>" +
+               "<TorbeTra:keywordLink class=\"List\" terms=\"it's set\"/><TorbeTra:relatedTopics class=\"List\"><TorbeTra:relatedTopic src=\"Two.htm\"/></TorbeTra:relatedTopics>" +
                "<p><object src=\"https://www.youtube.com/embed/abc\" TorbeTra:Param_autoplay=\"1\" TorbeTra:Param_controls=\"Off\"></object></p><p><img class=\"Thumb\" src=\"Big.png\" alt=\"x\"/></p>")) {
             project.Write("Project/Glossaries/G.flglo", "<CatapultGlossary><GlossaryEntry><Terms><Term>Mono</Term></Terms><Definition>A runtime.</Definition></GlossaryEntry></CatapultGlossary>");
             project.Write("Content/Styles.css", "TorbeTra|keywordLink.List, TorbeTra|relatedTopics.List { mc-help-control-display: list; } img.Thumb { mc-thumbnail: popup; mc-thumbnail-max-width: 8px; mc-thumbnail-max-height: 6px; } TorbeTra|popup { color: red; } " +
                "TorbeTra|expanding { font-style: italic; } TorbeTra|dropDown { border-left: 1px solid; } TorbeTra|dropDownHead { color: blue; }");
             using (var bitmap = new Bitmap(32, 24))
                bitmap.Save(Path.Combine(project.Folder, "Content", "Big.png"));
+            project.Topic("It's.htm", "<h1>Three</h1><p>Third text.</p>", "<link rel=\"stylesheet\" href=\"Styles.css\"/>");
+            project.Toc("<TocEntry Link=\"/Content/One.htm\" BreakType=\"chapter\"/><TocEntry Link=\"/Content/Two.htm\" BreakType=\"chapter\"/><TocEntry Link=\"/Content/It's.htm\" BreakType=\"chapter\"/>");
             var compiler = project.Compiler("Book");
             var copied = false;
             compiler.Logged += (kind, entry) => copied |= File.Exists(Path.Combine(project.Folder, "Output", "Book", "Resources", "Scripts", "jquery.min.js"));
@@ -57,6 +59,7 @@ namespace BlazeKit.Tests {
             Assert.Contains(compiler.Log, e => e.Value.ErrorID == CompilerException.ErrorID.RelatedTopicAnchorPromotion);
             Assert.Equal("https://www.youtube.com/embed/abc?autoplay=1&&controls=0", one.SelectSingleNode("//h:iframe/@src", ns).Value);
             Assert.True(copied);
+            Assert.Contains("Third text.", Entry(project, "OEBPS/It's.xhtml"));
             Assert.NotNull(Entry(project, "OEBPS/Resources/Scripts/TorbeTraGlobal.js"));
             var css = Entry(project, "OEBPS/Resources/Stylesheets/TorbeTraBlaze.css");
             Assert.Contains(".MCTextPopup { color: red !important }", css);
@@ -72,11 +75,12 @@ namespace BlazeKit.Tests {
 
       [Fact]
       public void GlossaryTermsTakeTheShapeOfTheirClass() {
-         using (var project = Interactive("<p><TorbeTra:glossaryTerm>Link</TorbeTra:glossaryTerm> <TorbeTra:glossaryTerm>Grow</TorbeTra:glossaryTerm> <TorbeTra:glossaryTerm>Pop</TorbeTra:glossaryTerm> <TorbeTra:glossaryTerm>None</TorbeTra:glossaryTerm></p>")) {
+         using (var project = Interactive("<p><TorbeTra:glossaryTerm>Link</TorbeTra:glossaryTerm> <TorbeTra:glossaryTerm>Grow</TorbeTra:glossaryTerm> <TorbeTra:glossaryTerm>Pop</TorbeTra:glossaryTerm> <TorbeTra:glossaryTerm>None</TorbeTra:glossaryTerm> <TorbeTra:glossaryTerm>R&amp;D</TorbeTra:glossaryTerm></p>")) {
             project.Write("Project/Glossaries/G.flglo", "<CatapultGlossary>" +
                "<GlossaryEntry TermClass=\"Hyperlink\"><Terms><Term>Link</Term></Terms><Definition Link=\"/Content/Two.htm\">Linked.</Definition></GlossaryEntry>" +
                "<GlossaryEntry TermClass=\"Expanding\"><Terms><Term>Grow</Term></Terms><Definition>Grown.</Definition></GlossaryEntry>" +
-               "<GlossaryEntry TermClass=\"Popup\"><Terms><Term>Pop</Term></Terms><Definition>Popped.</Definition></GlossaryEntry></CatapultGlossary>");
+               "<GlossaryEntry TermClass=\"Popup\"><Terms><Term>Pop</Term></Terms><Definition>Popped.</Definition></GlossaryEntry>" +
+               "<GlossaryEntry TermClass=\"Popup\"><Terms><Term>R&amp;D</Term></Terms><Definition>Research &amp; development</Definition></GlossaryEntry></CatapultGlossary>");
 
             Assert.True(project.Compiler("Book").CompileAsync().Result);
 
@@ -84,7 +88,8 @@ namespace BlazeKit.Tests {
             Assert.Contains("<a href=\"Two.xhtml\" class=\"MCTopicPopupHotSpot_ glossaryTerm glossaryTermHyperlink\">Link</a> ", p);
             Assert.Contains("<span class=\"MCExpandingBody expandingBody \">Grown.</span>", p);
             Assert.Contains("<span class=\"MCTextPopup Popup\"><a class=\"MCTextPopupHotSpot\" href=\"javascript:void(0);\">Pop</a>", p);
-            Assert.Contains("</span> None</p>", p);
+            Assert.Contains("</span> None <span class=\"MCTextPopup Popup\"><a class=\"MCTextPopupHotSpot\" href=\"javascript:void(0);\">R&amp;D</a>", p);
+            Assert.Contains("Research &amp; development</span>", p);
          }
       }
 

@@ -15,7 +15,7 @@ namespace BlazeKit.Tests {
       [Fact]
       public void CompilesChaptersIntoOneValidEpubAndCleansUp() {
          using (var project = new SampleProject()) {
-            project.Topic("One.htm", "<h1>One</h1><p>First text. <a href=\"Two.htm\">Next</a> <TorbeTra:xref href=\"Two.htm#blades\"/></p>" +
+            project.Topic("One.htm", "<h1>One</h1><p>First text. <a href=\"Two.htm\">Next</a> <TorbeTra:xref href=\"Two.htm#blades\"/> <a href=\"/b.txt\">Elsewhere</a></p>" +
                "<p style=\"background-image: url('Images/Hedge.png')\">Hedges.</p>");
             project.Topic("Two.htm", "<h1>Two</h1><p>Second text.</p><p><a name=\"blades\"></a>Blades.</p>");
             Directory.CreateDirectory(Path.Combine(project.Folder, "Content", "Images"));
@@ -42,6 +42,7 @@ namespace BlazeKit.Tests {
             var one = Entry(epub, "OEBPS/One.xhtml");
             Assert.Contains("href=\"Two.xhtml#" + bookmark + "\"", one);
             Assert.Contains("<a href=\"Two.xhtml#blades\">Blades.</a>", one);
+            Assert.Contains("<a>Elsewhere</a>", one);
             Assert.Contains("url('Images/Hedge.png')", one);
             Assert.NotNull(Entry(epub, "OEBPS/Images/Hedge.png"));
             Assert.Contains("Second text.", Entry(epub, "OEBPS/Two.xhtml"));

@@ -48,6 +48,16 @@ namespace BlazeKit.Tests {
             Assert.Contains("Processing topic: Three.htm", lines);
             Assert.Contains(compiler.Log, e => e.Key == LogKind.Warning && e.Value.ErrorID == 10001);
          }
+         using (var project = new SampleProject()) {
+            project.Write("Content/Bare.htm", "<?xml version=\"1.0\" encoding=\"utf-8\"?><html><head><title>Bare</title></head></html>");
+            project.Topic("Next.htm", "<h1>Next</h1><p>Next text.</p>");
+            project.Toc("<TocEntry Link=\"/Content/Bare.htm\" BreakType=\"chapter\"/><TocEntry Link=\"/Content/Next.htm\"/>");
+            project.Target("Book", "Type=\"Html\"");
+
+            Assert.True(project.Compiler("Book").CompileAsync().Result);
+
+            Assert.Equal("Next text.", XDocument.Load(Path.Combine(project.Folder, "Output", "Book", "Book.htm")).Root.Element("body").Descendants("p").Single().Value);
+         }
       }
 
       [Fact]

@@ -55,7 +55,7 @@ namespace BlazeKit.Tests {
 
       [Fact]
       public void MiniTocStopsAtTheNextHeadingOfItsLevelAndKeepsToItsDepth() {
-         using (var project = Book("<h1>Ref</h1><h2>Part</h2><TorbeTra:miniTocProxy style=\"mc-toc-depth: 3\"/><h3>Inner</h3><h4>Too deep</h4><h3>Second</h3><h2>Next part</h2><h3>Not listed</h3>")) {
+         using (var project = Book("<h1>Ref</h1><h2>Part</h2><TorbeTra:miniTocProxy style=\"mc-toc-depth: 1\"/><h3>Inner</h3><h4>Too deep</h4><h3>Second</h3><h2>Next part</h2><h3>Not listed</h3>")) {
             project.Target("Book", "Type=\"Html\"");
             Assert.True(project.Compiler("Book").CompileAsync().Result);
 
