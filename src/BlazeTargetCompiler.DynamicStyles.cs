@@ -36,23 +36,19 @@ namespace TELTATRO.CatapultCompilerBlazeKit
 					}
 					if (box.SourceNode.Name.EndsWith("glossaryTerm"))
 					{
-						string termText = ((ITextApiBox)box).SourceElement.InnerText;
-						string glossDatabase = XmlNodeWrapper.GetAttributeString(((ITextApiBox)box).SourceElement, "glossTerm", null, true, null, true);
+						string termText = box.SourceElement.InnerText;
+						string glossDatabase = XmlNodeWrapper.GetAttributeString(box.SourceElement, "glossTerm", null, true, null, true);
 						// A missing glossTerm attribute only logs a warning. Lookup still runs
 						// with a null database, and the term may then resolve to no entry.
 						if (glossDatabase == null)
 						{
 							CoreKit.LogEntry entry = new CoreKit.LogEntry();
 							entry.ErrorID = 10132;
-							entry.Message = string.Format(LocalizedStrings.Get(98, "Glossary link in \"{0}\" for term \"{1}\" was created using an older version of Flare. Click \"Update Glossary Reference Markup\" in Glossary Editor to update."), new object[]
-							{
-							this.CurrentSourceFile.Name,
-							termText
-							});
+							entry.Message = string.Format(LocalizedStrings.Get(98, "Glossary link in \"{0}\" for term \"{1}\" was created using an older version of Flare. Click \"Update Glossary Reference Markup\" in Glossary Editor to update."), this.CurrentSourceFile.Name, termText);
 							entry.Subsystem = "Glossary";
 							this.LogWarning(entry);
 						}
-						string glossTermClass = XmlNodeWrapper.GetAttributeString(((ITextApiBox)box).SourceElement, "class", null, true, null, true);
+						string glossTermClass = XmlNodeWrapper.GetAttributeString(box.SourceElement, "class", null, true, null, true);
 						XmlNode termDescendant = this.LookupGlossaryEntry(termText, glossDatabase);
 						// An explicit class on the term takes precedence. Otherwise the class
 						// comes from the glossary entry's TermClass, which stays null when no
@@ -157,14 +153,14 @@ namespace TELTATRO.CatapultCompilerBlazeKit
 					}
 
 					// Glossary terms also get topic-popup images, whatever their display mode.
-					if (((ITextApiBox)box).SourceElement.Name == "TorbeTra:glossaryTerm")
+					if (box.SourceElement.Name == "TorbeTra:glossaryTerm")
 					{
 						
 						this.GenerateUserStyledBackgroundImage(box, this.TorbeTraStylesheet, "MCTopicPopup", "Open", "mc-open-image");
 						this.GenerateUserStyledBackgroundImage(box, this.TorbeTraStylesheet, "MCTopicPopup", "Closed", "mc-closed-image");
 					}
 
-					if (((ITextApiBox)box).SourceElement.Name.StartsWith("TorbeTra:popup") || ((ITextApiBox)box).SourceElement.Name == "TorbeTra:footnote")
+					if (box.SourceElement.Name.StartsWith("TorbeTra:popup") || box.SourceElement.Name == "TorbeTra:footnote")
 					{
 						// Clears the medium before the popup and footnote exports so their styles
 						// are read without a medium. The matching restore below uses the same
@@ -173,13 +169,13 @@ namespace TELTATRO.CatapultCompilerBlazeKit
 						box.Layout.Stylesheet.Medium = null;
 					}
 
-					if (((ITextApiBox)box).SourceElement.Name == "TorbeTra:popup" || ((ITextApiBox)box).SourceElement.Name == "TorbeTra:footnote")
+					if (box.SourceElement.Name == "TorbeTra:popup" || box.SourceElement.Name == "TorbeTra:footnote")
 					{
 						
 						this.ExportUserStyle(box.Layout.Stylesheet, "TorbeTra|popup", ".MCTextPopup", true);
 					}
 
-					if (((ITextApiBox)box).SourceElement.Name == "TorbeTra:popupHead" || ((ITextApiBox)box).SourceElement.Name == "TorbeTra:footnote")
+					if (box.SourceElement.Name == "TorbeTra:popupHead" || box.SourceElement.Name == "TorbeTra:footnote")
 					{
 						
 						this.ExportUserStyle(box.Layout.Stylesheet, "TorbeTra|popupHead", ".popupHead", true);
@@ -187,7 +183,7 @@ namespace TELTATRO.CatapultCompilerBlazeKit
 						this.ExportUserStyleSourceOnly(box, "a");
 					}
 
-					if (((ITextApiBox)box).SourceElement.Name == "TorbeTra:popupBody" || ((ITextApiBox)box).SourceElement.Name == "TorbeTra:footnote")
+					if (box.SourceElement.Name == "TorbeTra:popupBody" || box.SourceElement.Name == "TorbeTra:footnote")
 					{
 						
 						this.ExportUserStyle(box.Layout.Stylesheet, "TorbeTra|popupBody", ".popupBody", true);
@@ -217,14 +213,14 @@ namespace TELTATRO.CatapultCompilerBlazeKit
 						}
 					}
 
-					if (((ITextApiBox)box).SourceElement.Name.StartsWith("TorbeTra:popup") || ((ITextApiBox)box).SourceElement.Name == "TorbeTra:footnote")
+					if (box.SourceElement.Name.StartsWith("TorbeTra:popup") || box.SourceElement.Name == "TorbeTra:footnote")
 					{
 						// Restores the medium saved at the top of the loop. The condition must
 						// stay identical to the one that cleared it.
 						box.Layout.Stylesheet.Medium = medium;
 					}
 
-					if (((ITextApiBox)box).SourceElement.Name == "TorbeTra:toggler")
+					if (box.SourceElement.Name == "TorbeTra:toggler")
 					{
 						this.ExportUserStyleSourceOnly(box, "a");
 						
@@ -232,7 +228,7 @@ namespace TELTATRO.CatapultCompilerBlazeKit
 						this.GenerateUserStyledBackgroundImage(box, this.TorbeTraStylesheet, "MCToggler", "Closed", "mc-closed-image");
 					}
 
-					if (((ITextApiBox)box).SourceElement.Name == "TorbeTra:expanding")
+					if (box.SourceElement.Name == "TorbeTra:expanding")
 					{
 						this.ExportUserStyleSourceOnly(box, "span");
 						
@@ -250,24 +246,24 @@ namespace TELTATRO.CatapultCompilerBlazeKit
 						}
 					}
 
-					if (((ITextApiBox)box).SourceElement.Name == "TorbeTra:expandingBody")
+					if (box.SourceElement.Name == "TorbeTra:expandingBody")
 					{
 						this.ExportUserStyle(box.Layout.Stylesheet, "TorbeTra|expandingBody", ".expandingBody", false);
 						this.ExportUserStyleSourceOnly(box, "span");
 					}
 
-					if (((ITextApiBox)box).SourceElement.Name == "TorbeTra:expandingHead")
+					if (box.SourceElement.Name == "TorbeTra:expandingHead")
 					{
 						this.ExportUserStyleSourceOnly(box, "a");
 					}
 
-					if (((ITextApiBox)box).SourceElement.Name == "TorbeTra:dropDown")
+					if (box.SourceElement.Name == "TorbeTra:dropDown")
 					{
 						this.ExportUserStyleSourceOnly(box, "div");
 						
 						this.GenerateUserStyledBackgroundImage(box, this.TorbeTraStylesheet, "MCDropDown", "Open", "mc-open-image");
 						this.GenerateUserStyledBackgroundImage(box, this.TorbeTraStylesheet, "MCDropDown", "Closed", "mc-closed-image");
-						((ITextApiBox)box).SourceElement.SelectNodes("TorbeTra:dropDownHead", new XmlNodeWrapper(((ITextApiBox)box).SourceElement).NamespaceManager);
+						box.SourceElement.SelectNodes("TorbeTra:dropDownHead", new XmlNodeWrapper(box.SourceElement).NamespaceManager);
 						// A drop-down likewise needs both a body and a head child, checked body
 						// first.
 						if (this.FindChildBox(box, CssDisplayType.MCDropDownBody) == null)
@@ -280,17 +276,17 @@ namespace TELTATRO.CatapultCompilerBlazeKit
 						}
 					}
 
-					if (((ITextApiBox)box).SourceElement.Name == "TorbeTra:dropDownHead")
+					if (box.SourceElement.Name == "TorbeTra:dropDownHead")
 					{
 						this.ExportUserStyleSourceOnly(box, "span");
 					}
 
-					if (((ITextApiBox)box).SourceElement.Name == "TorbeTra:dropDownHotspot")
+					if (box.SourceElement.Name == "TorbeTra:dropDownHotspot")
 					{
 						this.ExportUserStyleSourceOnly(box, "a");
 					}
 
-					if (((ITextApiBox)box).SourceElement.Name == "TorbeTra:dropDownBody")
+					if (box.SourceElement.Name == "TorbeTra:dropDownBody")
 					{
 						this.ExportUserStyleSourceOnly(box, "div");
 					}
@@ -312,7 +308,7 @@ namespace TELTATRO.CatapultCompilerBlazeKit
 						this.ExportUserStyleSourceOnly(box, "a");
 					}
 
-					if (((ITextApiBox)box).SourceElement.Name == "TorbeTra:keywordLink")
+					if (box.SourceElement.Name == "TorbeTra:keywordLink")
 					{
 						this.ExportUserStyle(layout.Stylesheet, "TorbeTra|keywordLinkControlList", ".MCKeywordLinkControlList", false);
 						this.ExportUserStyle(layout.Stylesheet, "TorbeTra|keywordLinkControlListItem", ".MCKeywordLinkControlListItem", false);
@@ -324,7 +320,7 @@ namespace TELTATRO.CatapultCompilerBlazeKit
 						this.GenerateUserStyledBackgroundImage(box, this.TorbeTraStylesheet, "MCHelpControl-Index", string.Empty, "mc-image");
 					}
 
-					if (((ITextApiBox)box).SourceElement.Name == "TorbeTra:conceptLink")
+					if (box.SourceElement.Name == "TorbeTra:conceptLink")
 					{
 						this.ExportUserStyle(layout.Stylesheet, "TorbeTra|conceptLinkControlList", ".MCConceptLinkControlList", false);
 						this.ExportUserStyle(layout.Stylesheet, "TorbeTra|conceptLinkControlListItem", ".MCConceptLinkControlListItem", false);
@@ -336,7 +332,7 @@ namespace TELTATRO.CatapultCompilerBlazeKit
 						this.GenerateUserStyledBackgroundImage(box, this.TorbeTraStylesheet, "MCHelpControl-Concept", string.Empty, "mc-image");
 					}
 
-					if (((ITextApiBox)box).SourceElement.Name == "TorbeTra:relatedTopics")
+					if (box.SourceElement.Name == "TorbeTra:relatedTopics")
 					{
 						this.ExportUserStyle(layout.Stylesheet, "TorbeTra|relatedTopicsControlList", ".MCRelatedTopicsControlList", false);
 						this.ExportUserStyle(layout.Stylesheet, "TorbeTra|relatedTopicsControlListItem", ".MCRelatedTopicsControlListItem", false);
@@ -348,7 +344,7 @@ namespace TELTATRO.CatapultCompilerBlazeKit
 						this.GenerateUserStyledBackgroundImage(box, this.TorbeTraStylesheet, "MCHelpControl-Related", string.Empty, "mc-image");
 					}
 
-					if (((ITextApiBox)box).SourceElement.Name == "img")
+					if (box.SourceElement.Name == "img")
 					{
 
 						var origUrl = new Url(XmlNodeWrapper.GetAttributeString(box.SourceNode, "src", null, true, null, true), UrlParseOptions.None, UriKind.RelativeOrAbsolute);
@@ -380,7 +376,7 @@ namespace TELTATRO.CatapultCompilerBlazeKit
 
 							var newurl = new Url(srcResolvedUrl.ToFolder(), thumbnailName);
 
-							var source = (IUrl)origUrl;
+							IUrl source = origUrl;
 
 							// Prefers the already copied output image and falls back to the
 							// source-relative URL. When neither file exists, no image is written,
@@ -493,26 +489,24 @@ namespace TELTATRO.CatapultCompilerBlazeKit
 
 			// Looks the position rule up in the runtime stylesheet but adds it to dest when it is
 			// missing. The two are the same sheet at every call shown here.
-			var positionRtl = (CssRulesetItem)this.TorbeTraStylesheet.FindRule(selector, false);
+			var positionRule = this.TorbeTraStylesheet.FindRule(selector, false);
 
-			if (positionRtl == null)
+			if (positionRule == null)
 			{
-				dest.Add(positionRtl = new CssRulesetItem(selector));
+				dest.Add(positionRule = new CssRulesetItem(selector));
 			}
 
-			positionRtl.Set("background-position", position, null);
+			positionRule.Set("background-position", position, null);
 
-			var style2 = (CssRulesetItem)null;
-			
-			style2 = new CssRulesetItem(null, string.IsNullOrEmpty(state) ? prefix : string.Format("{0}_{1}", prefix, state));
+			var stateRule = new CssRulesetItem(null, string.IsNullOrEmpty(state) ? prefix : string.Format("{0}_{1}", prefix, state));
 			// For these three prefixes the hotspot classes are added to the state selector itself.
 			// For the others they become a separate simple selector in the same selector list.
 			if(new[]{"MCToggler", "MCTextPopup", "MCTopicPopup"}.Contains(prefix))
 			{
-				style2.PrimarySelector.PrimarySelector.AddClass(selectorString);
+				stateRule.PrimarySelector.PrimarySelector.AddClass(selectorString);
 				if (!string.IsNullOrEmpty(styleName))
 				{
-					style2.PrimarySelector.PrimarySelector.AddClass(selectorStringWithStyle);
+					stateRule.PrimarySelector.PrimarySelector.AddClass(selectorStringWithStyle);
 				}
 			}
 			else
@@ -522,30 +516,30 @@ namespace TELTATRO.CatapultCompilerBlazeKit
 				{
 					simpleSel.AddClass(selectorStringWithStyle);
 				}
-				style2.PrimarySelector.Selectors.Add(simpleSel);
+				stateRule.PrimarySelector.Selectors.Add(simpleSel);
 			}
 			// The state rule is added only once, but later Set calls still go to this new
 			// instance, even when an equal rule already exists in dest.
-			if (dest.FindRule(style2) == null)
+			if (dest.FindRule(stateRule) == null)
 			{
-				dest.Add(style2);
+				dest.Add(stateRule);
 			} 
 
 			var url = style.LookupUrl(definition);
 			if (url != null && url.DoesFileExist())
 			{
 				var destUrl = this.OutputFinalFolder.AddFolder("Resources/Stylesheets/Images").AddFile(url.Name);
-				style2.Set("background-image", string.Format("Images/{0}", url.Name), null);
+				stateRule.Set("background-image", string.Format("Images/{0}", url.Name), null);
 				
 				var sizeImage = ImageHelper.GetPixelSize(url);
-				var unixSpacing = (int)new Value(spacing).GetPixelValue();
+				var pixelSpacing = (int)new Value(spacing).GetPixelValue();
 				// Popups subtract no transparent margin. Other effects assume 16px. For example,
 				// with spacing 4 and a 12px image outside preview: 12 + 4 - 16 = 0px; a 20px image
 				// gives just 4px.
-				var paddingPosition = this.CalculatePadding(true, unixSpacing, prefix == "MCTextPopup" || prefix == "MCTopicPopup" ? 0 : 16, sizeImage.Width);
-				style2.Set("padding-" + position, paddingPosition.ToString() + "px", null);
-				style2.Set("padding-" + opposite, "0px", null);
-				style2.Set("background-repeat", "no-repeat", null);
+				var paddingPosition = this.CalculatePadding(true, pixelSpacing, prefix == "MCTextPopup" || prefix == "MCTopicPopup" ? 0 : 16, sizeImage.Width);
+				stateRule.Set("padding-" + position, paddingPosition.ToString() + "px", null);
+				stateRule.Set("padding-" + opposite, "0px", null);
+				stateRule.Set("background-repeat", "no-repeat", null);
 				// Copies the image only once, so a later image with the same file name, for
 				// example from another folder, keeps the first copy.
 				if (!destUrl.DoesFileExist())
@@ -557,7 +551,7 @@ namespace TELTATRO.CatapultCompilerBlazeKit
 			{
 				// With no image file only the left padding is reset, even when the position is
 				// right.
-				style2.Set("padding-left", "0px", null);
+				stateRule.Set("padding-left", "0px", null);
 			}
 		}
 

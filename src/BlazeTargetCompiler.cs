@@ -189,9 +189,9 @@ namespace TELTATRO.CatapultCompilerBlazeKit {
       protected override void Init() {
          base.Init();
 
-         var usp = XmlNodeWrapper.LookupChild(Target.XmlRoot, "PrintedOutput");
-         mMultiDocument = XmlNodeWrapper.GetAttributeBool(usp, "MultiDocOutput", false);
-         mCollapseMargins = XmlNodeWrapper.GetAttributeBool(usp, "CollapseMargins", false);
+         var printedOutput = XmlNodeWrapper.LookupChild(Target.XmlRoot, "PrintedOutput");
+         mMultiDocument = XmlNodeWrapper.GetAttributeBool(printedOutput, "MultiDocOutput", false);
+         mCollapseMargins = XmlNodeWrapper.GetAttributeBool(printedOutput, "CollapseMargins", false);
          // PDF and PowerPoint are first produced in a fresh temporary folder named after the
          // target. Every other output type writes directly into the normal output folder.
          if (Target.IsPdf || Target.IsMsPowerPoint) {
@@ -203,7 +203,7 @@ namespace TELTATRO.CatapultCompilerBlazeKit {
          this.OutputContentFolder = outputContent;
          OutputSkinSupportFolder = OutputContentFolder.AddFolder("SkinSupport");
          FileSystem.Shared.CreateDirectory(OutputContentFolder);
-         var fname = (string)Target.OutputFile;
+         var fname = Target.OutputFile;
          // An empty OutputFile falls back to the target name, and then to "Book". Variable text is
          // expanded only in a user-supplied name.
          if (string.IsNullOrEmpty(fname)) {
@@ -431,7 +431,7 @@ namespace TELTATRO.CatapultCompilerBlazeKit {
             }
             // A proxy excluded from output has its source element removed outright.
             if (!IncludeProxyInOutput(proxy)) {
-               ((ITextApiBox)proxy).SourceElement.ParentNode.RemoveChild(((ITextApiBox)proxy).SourceElement);
+               proxy.SourceElement.ParentNode.RemoveChild(proxy.SourceElement);
             } else {
                var type = proxy.GetStyle().LookupString("mc-proxy");
                if (type == "toc") {
@@ -551,12 +551,12 @@ namespace TELTATRO.CatapultCompilerBlazeKit {
             toc = mGeneratedTocDocument;
          }
 
-         var node2 = GenerateTocHtml(box, toc);
+         var tocHtml = GenerateTocHtml(box, toc);
          box.InvalidateLayout();
-         TrackProxyInsert(box, node2);
+         TrackProxyInsert(box, tocHtml);
          // The proxy's source element is replaced with a clone of the generated TOC markup, taken
          // from its OuterXml.
-         XmlNodeWrapper.ReplaceChildWithClone(((ITextApiBox)box).SourceElement, node2.OuterXml);
+         XmlNodeWrapper.ReplaceChildWithClone(box.SourceElement, tocHtml.OuterXml);
          return 1;
       }
 
@@ -568,7 +568,7 @@ namespace TELTATRO.CatapultCompilerBlazeKit {
          AddOutputCssRule(box, node);
          box.InvalidateLayout();
          TrackProxyInsert(box, node);
-         XmlNodeWrapper.ReplaceWith(((ITextApiBox)box).SourceElement, node.OuterXml);
+         XmlNodeWrapper.ReplaceWith(box.SourceElement, node.OuterXml);
          return 1;
       }
    }
