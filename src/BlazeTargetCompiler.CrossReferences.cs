@@ -79,7 +79,7 @@ namespace TELTATRO.CatapultCompilerBlazeKit
 			// replaced by an empty p element.
 			if(!Target.IsDynamicEpub && Target.IsEpub)
 			{
-				bool is_remote = false;
+				bool is_unsupported = false;
 
 				// This records the first topic seen, but only if no topic has been set yet.
 				if(mCurrentDynamicTopic == null)
@@ -88,25 +88,25 @@ namespace TELTATRO.CatapultCompilerBlazeKit
 				}
 				if(IsVideoOfType(box.SourceElement.CreateNavigator().Select("."), "quicktime"))
 				{
-					is_remote = true;
+					is_unsupported = true;
 					EmitWarning("classloading,quicktime");
 				}
 				if(IsVideoOfType(box.SourceElement.CreateNavigator().Select("."), "windowsmedia"))
 				{
-					is_remote = true;
+					is_unsupported = true;
 					EmitWarning("classloading,windowsmedia");
 				}
 				if(IsVideoOfType(box.SourceElement.CreateNavigator().Select("."), "flash"))
 				{
-					is_remote = true;
+					is_unsupported = true;
 					EmitWarning("classloading,flash");
 				}
 				if(IsVideoOfType(box.SourceElement.CreateNavigator().Select("."), "youtube"))
 				{
-					is_remote = true;
+					is_unsupported = true;
 					EmitWarning("remotevideo");
 				}
-				if(is_remote)
+				if(is_unsupported)
 				{
 					var par = XmlDocumentWrapper.CreateElement(box.RealSourceNode.OwnerDocument, "p");
 					XmlNodeWrapper.ReplaceChildWithClone(box.SourceNode, par.OuterXml);
@@ -531,9 +531,7 @@ namespace TELTATRO.CatapultCompilerBlazeKit
 						
 						for(int n=chapstart;n <= chapend;n++)
 						{
-							BoxLayout boxlayout1 = mChapterLayouts[n];
-							
-							pagesInRange += boxlayout1.Pages.Count;
+							pagesInRange += mChapterLayouts[n].Pages.Count;
 						}
 						for(int n=chapstart;n <= chapend;n++)
 						{

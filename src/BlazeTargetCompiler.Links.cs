@@ -315,11 +315,11 @@ namespace TELTATRO.CatapultCompilerBlazeKit
                 if (format == "{page}" && page >= 0)
                 {
                     IBox xrefMatch = xrefBox;
-                    IBox bestXref = null;
+                    IBox lastMatch = null;
                     int destPage = page;
-                    int fanDest = 0;
+                    int lastPage = 0;
 
-                    CustomXmlNodeList xreftNodes = new CustomXmlNodeList();
+                    CustomXmlNodeList passedNodes = new CustomXmlNodeList();
                     while (true)
                     {
                         xrefMatch = xrefMatch.NextVisibleSameColumnBox;
@@ -336,33 +336,32 @@ namespace TELTATRO.CatapultCompilerBlazeKit
                             if (newPage != (destPage + 1) && newPage != (destPage))
                                 break;
                             destPage = newPage;
-                            bestXref = xrefMatch;
-                            fanDest = newPage;
+                            lastMatch = xrefMatch;
+                            lastPage = newPage;
                         }
                         // Every box passed while scanning is collected, including boxes that are
                         // not page numbers.
-                        xreftNodes.Add(xrefMatch.SourceElement);
+                        passedNodes.Add(xrefMatch.SourceElement);
                     }
 
-                    if (bestXref != null)
+                    if (lastMatch != null)
                     {
                         // When every following entry repeated the same page, no range is written.
                         // The duplicate entries are still removed.
-                        if (page != fanDest)
+                        if (page != lastPage)
                         {
-                            string sep2 = sep;
-                            string pageFormat = string.Format("{0}{1}{2}", page, sep2, fanDest);
+                            string pageFormat = string.Format("{0}{1}{2}", page, sep, lastPage);
                             updateCount++;
                             xrefBox.SourceElement.InnerText = pageFormat;
                         }
 
                         // Collected nodes are removed up to and including the last matched page
                         // box. Nodes collected after it stay in place.
-                        foreach (XmlNode candidateToRemove in xreftNodes)
+                        foreach (XmlNode candidateToRemove in passedNodes)
                         {
                             candidateToRemove.ParentNode.RemoveChild(candidateToRemove);
                             updateCount++;
-                            if (candidateToRemove == bestXref.SourceElement)
+                            if (candidateToRemove == lastMatch.SourceElement)
                                 break;
                         }
                     }

@@ -174,10 +174,9 @@ namespace TELTATRO.CatapultCompilerBlazeKit
         /// </summary>
         protected void GenerateFullToc(XmlNode entry)
         {
-            int i = 0;
             // Children are visited from last to first because the recursion may remove a child.
             // Going backwards keeps the remaining indexes valid.
-            i = entry.ChildNodes.Count - 1;
+            int i = entry.ChildNodes.Count - 1;
             while (i >= 0)
             {
                 var c = entry.ChildNodes[i];
@@ -292,7 +291,7 @@ namespace TELTATRO.CatapultCompilerBlazeKit
                         // breaks on both sides.
                         for (int i = 1; i <= r.NumberOfPages; i++)
                         {
-                            XmlNode node2 = topicDoc.CreateNode(XmlNodeType.Element, "mergedPdf", topicDoc.NamespaceURI);
+                            XmlNode pageNode = topicDoc.CreateNode(XmlNodeType.Element, "mergedPdf", topicDoc.NamespaceURI);
                             string style = null;
                             // Only the first page carries the heading level and the title text, so
                             // the merged PDF makes a single TOC entry. When heading levels are not
@@ -304,13 +303,13 @@ namespace TELTATRO.CatapultCompilerBlazeKit
                                     depth = 1;
                                 }
                                 style = string.Format("mc-heading-level:{0};", depth);
-                                node2.InnerText = title;
+                                pageNode.InnerText = title;
                             }
-                            XmlNodeWrapper.SetAttribute(node2, "href", srcPath.ToString());
-                            XmlNodeWrapper.SetAttribute(node2, "style", string.Format("{0}display:block;page-break-before:always;page-break-after:always", style));
-                            XmlNodeWrapper.SetAttribute(node2, "Title", title);
-                            XmlNodeWrapper.SetTorbeTraAttribute(node2, "page", i);
-                            XmlNodeWrapper.AppendChild(bodyNode, node2);
+                            XmlNodeWrapper.SetAttribute(pageNode, "href", srcPath.ToString());
+                            XmlNodeWrapper.SetAttribute(pageNode, "style", string.Format("{0}display:block;page-break-before:always;page-break-after:always", style));
+                            XmlNodeWrapper.SetAttribute(pageNode, "Title", title);
+                            XmlNodeWrapper.SetTorbeTraAttribute(pageNode, "page", i);
+                            XmlNodeWrapper.AppendChild(bodyNode, pageNode);
                         }
                         ((IDisposable)r).Dispose();
                         topic = new CatapultTopicFile(Project);
@@ -348,7 +347,7 @@ namespace TELTATRO.CatapultCompilerBlazeKit
                     }
                     
                     bool copyTopic = true;
-                    bool isGenTOC = false;
+                    bool isDuplicate = false;
                     // Duplicates are detected by path without the fragment. A repeat with no
                     // fragment is still exported again with a warning. A repeat with a fragment
                     // only marks the node as excluded and copies nothing.
@@ -363,7 +362,7 @@ namespace TELTATRO.CatapultCompilerBlazeKit
                         else
                             copyTopic = false;
                         XmlNodeWrapper.SetAttribute(node, "Excluded", true);
-                        isGenTOC = true;
+                        isDuplicate = true;
                     }
                     
                     if (copyTopic)
@@ -389,7 +388,7 @@ namespace TELTATRO.CatapultCompilerBlazeKit
                         // so negative hashes give no minus sign. A duplicate also gets a running
                         // anchor number so that it does not overwrite the first copy.
                         string destFile = srcPath.GetFileName() + ((uint)srcPath.GetHashCode()).ToString();
-                        if (isGenTOC)
+                        if (isDuplicate)
                             destFile += NextAnchor++.ToString();
                         string destExt = srcPath.Extension;
                         if (isPdf)
@@ -788,8 +787,8 @@ namespace TELTATRO.CatapultCompilerBlazeKit
                     {
                         if ((box.ParentBox != null) && IncludeProxyInOutput(box))
                         {
-                            string paragrpahType = box.GetStyle().LookupString("mc-proxy");
-                            if (paragrpahType == "faq")
+                            string proxyType = box.GetStyle().LookupString("mc-proxy");
+                            if (proxyType == "faq")
                             {
                                 forceNewStylesheet = true;
                                 break;
