@@ -587,38 +587,37 @@ namespace TELTATRO.CatapultCompilerBlazeKit
             {
                 ThrowOnAborted();
 
-                // The names are swapped here: the variable called href holds the "src" attribute
-                // and srcAttributeName holds "href". Both attributes get the same handling.
-                string hrefAttributeName = "src";
-                string hrefValue = link.GetAttributeString(hrefAttributeName, null, true);
-                if (hrefValue != null)
+                // The src and href attributes get the same handling.
+                string srcAttributeName = "src";
+                string srcValue = link.GetAttributeString(srcAttributeName, null, true);
+                if (srcValue != null)
                 {
                    // Links marked for preservation earlier, such as PDF resource links, are kept
                    // exactly as written.
                    if (!link.GetTorbeTraAttributeBool("preserveLink", false))
                    {
-                      string newLink = ResolveTopicLink(hrefValue, new Url(hrefValue), file.SourceUrl, sourceFolder, tempName, outFolder, null);
+                      string newLink = ResolveTopicLink(srcValue, new Url(srcValue), file.SourceUrl, sourceFolder, tempName, outFolder, null);
                       // A rewritten link is stored as an absolute URL built on the temp topic's
                       // folder, not as the relative value returned.
-                      if (newLink != null && hrefValue != newLink)
+                      if (newLink != null && srcValue != newLink)
                       {
                          Url url = new Url(tempName.ToFolder(), newLink);
-                         link.SetAttribute(hrefAttributeName, url.ToString());
+                         link.SetAttribute(srcAttributeName, url.ToString());
                       }
                    }
                 }
 
-                string srcAttributeName = "href";
-                string srcValue = link.GetAttributeString(srcAttributeName, null, true);
-                if (srcValue != null)
+                string hrefAttributeName = "href";
+                string hrefValue = link.GetAttributeString(hrefAttributeName, null, true);
+                if (hrefValue != null)
                 {
                     if (!link.GetTorbeTraAttributeBool("preserveLink", false))
                     {
-                        string newLink = ResolveTopicLink(srcValue, new Url(srcValue), file.SourceUrl, sourceFolder, tempName, outFolder, null);
-                        if (newLink != null && srcValue != newLink)
+                        string newLink = ResolveTopicLink(hrefValue, new Url(hrefValue), file.SourceUrl, sourceFolder, tempName, outFolder, null);
+                        if (newLink != null && hrefValue != newLink)
                         {
                             Url url = new Url(tempName.ToFolder(), newLink);
-                            link.SetAttribute(srcAttributeName, url.ToString());
+                            link.SetAttribute(hrefAttributeName, url.ToString());
                         }
                     }
                 }
@@ -708,13 +707,13 @@ namespace TELTATRO.CatapultCompilerBlazeKit
             Url sourceDesktopRoot = sourceRoot.AddFolder("Desktop").ToUrl();   // Relative, but Uri created in ctor
             Url sourceDesktopStylesheetsDir = sourceDesktopRoot.AddFolder(@"Skins/Default/Stylesheets").ToUrl();
             Url sourceDesktopStylesheetsImagesDir = sourceDesktopStylesheetsDir.AddFolder("Images").ToUrl();
-            Url sourceDesktopScriptsDir = sourceRoot.AddFolder("Scripts").ToUrl();
-            Url sourceDesktopActualScriptsDir = sourceDesktopRoot.AddFolder("Scripts").ToUrl();
+            Url sourceScriptsDir = sourceRoot.AddFolder("Scripts").ToUrl();
+            Url sourceDesktopScriptsDir = sourceDesktopRoot.AddFolder("Scripts").ToUrl();
 
             // Get the output relative paths
             Url outRoot = this.OutputFinalFolder.ToUrl();
             Url outResourcesStylesheetsDir = outRoot.AddFolder("Resources/Stylesheets").ToUrl();
-            Url outResourcesDir = outRoot.AddFolder(@"Resources/Images").ToUrl();
+            Url outResourcesImagesDir = outRoot.AddFolder(@"Resources/Images").ToUrl();
             Url outResourcesScriptsDir = outRoot.AddFolder(@"Resources/Scripts").ToUrl();
             Url outStyleSheetsImagesDir = outRoot.AddFolder(@"Resources/Stylesheets/Images").ToUrl();
             Url outDesktopStylesheetsImagesDir = outRoot.AddFolder(@"Resources/Stylesheets/Skins/Default/Stylesheets/Images").ToUrl();
@@ -760,12 +759,12 @@ namespace TELTATRO.CatapultCompilerBlazeKit
 
             const string helpSystemJs = "TorbeTraHelpSystem.js";
             const string topicJs = "TorbeTraTopic.js";
-            const string pieHtcHtc = "PIE-no-motw.htc";
+            const string pieHtc = "PIE-no-motw.htc";
 
             // Several images appear twice because the matching target list sends one copy to
             // Resources/Stylesheets/Images and another to the Skins/Default/Stylesheets/Images
             // folder under it.
-            UrlList sourceDesktopStylesheetsImagesDirFiles = new UrlList(new IUrl[] {
+            UrlList sourceFiles = new UrlList(new IUrl[] {
                 sourceDesktopStylesheetsImagesDir.AddFile(transparentGif),
                 sourceDesktopStylesheetsImagesDir.AddFile(sliderGif),
                 sourceDesktopStylesheetsImagesDir.AddFile(sliderControlsPng),
@@ -799,33 +798,33 @@ namespace TELTATRO.CatapultCompilerBlazeKit
                 sourceDesktopStylesheetsDir.AddFile(textEffectsCss),
                 sourceDesktopStylesheetsDir.AddFile(slideshowCss),
 
-                sourceDesktopScriptsDir.AddFile(jqueryMinJs),
-                sourceDesktopScriptsDir.AddFile(foundationMinJs),
-                sourceDesktopScriptsDir.AddFile(pluginsMinJs),
+                sourceScriptsDir.AddFile(jqueryMinJs),
+                sourceScriptsDir.AddFile(foundationMinJs),
+                sourceScriptsDir.AddFile(pluginsMinJs),
                 // Require.JS is required for the export functionality as used with CKEditor
-                sourceDesktopScriptsDir.AddFile(requireMinJs),
-                sourceDesktopScriptsDir.AddFile(requireConfigJs),
+                sourceScriptsDir.AddFile(requireMinJs),
+                sourceScriptsDir.AddFile(requireConfigJs),
 
-                sourceDesktopScriptsDir.AddFile(globalJs),
-                sourceDesktopScriptsDir.AddFile(domJs),
-                sourceDesktopScriptsDir.AddFile(utilitiesJs),
-                sourceDesktopScriptsDir.AddFile(xhrJs),
-                sourceDesktopScriptsDir.AddFile(textEffectsJs),
-                sourceDesktopScriptsDir.AddFile(slideshowJs),
-                sourceDesktopScriptsDir.AddFile(feedbackJs),
+                sourceScriptsDir.AddFile(globalJs),
+                sourceScriptsDir.AddFile(domJs),
+                sourceScriptsDir.AddFile(utilitiesJs),
+                sourceScriptsDir.AddFile(xhrJs),
+                sourceScriptsDir.AddFile(textEffectsJs),
+                sourceScriptsDir.AddFile(slideshowJs),
+                sourceScriptsDir.AddFile(feedbackJs),
 
-                sourceDesktopActualScriptsDir.AddFile(helpSystemJs),
-                sourceDesktopActualScriptsDir.AddFile(topicJs),
+                sourceDesktopScriptsDir.AddFile(helpSystemJs),
+                sourceDesktopScriptsDir.AddFile(topicJs),
 
                 // some required files in there
-                sourceDesktopScriptsDir.AddFile(pieHtcHtc), 
+                sourceScriptsDir.AddFile(pieHtc), 
             });
 
             // Each entry pairs by index with the same position in the source list, so both lists
             // must keep identical length and order; an entry shifted in one list would copy a file
             // to the wrong name or folder.
             UrlList targetFiles = new UrlList(new IUrl[] {
-                outResourcesDir.AddFile(transparentGif),
+                outResourcesImagesDir.AddFile(transparentGif),
                 outStyleSheetsImagesDir.AddFile(sliderGif),
                 outStyleSheetsImagesDir.AddFile(sliderControlsPng),
                 outStyleSheetsImagesDir.AddFile(sliderThumbnailPng),
@@ -877,13 +876,13 @@ namespace TELTATRO.CatapultCompilerBlazeKit
                 outResourcesScriptsDir.AddFile(topicJs),
 
                 // some required files in there
-                outResourcesScriptsDir.AddFile(pieHtcHtc)
+                outResourcesScriptsDir.AddFile(pieHtc)
             });
 
             // Existing targets are left untouched, so a support file already in the output from an
             // earlier topic is copied only once per output folder, and a stale copy is never
             // refreshed here.
-            for (int index = 0; index < sourceDesktopStylesheetsImagesDirFiles.Count; ++index)
+            for (int index = 0; index < sourceFiles.Count; ++index)
             {
                 // I don't need to force this down over an existing file, since 
                 // when they've been compiled, they're only not going to have been
@@ -892,7 +891,7 @@ namespace TELTATRO.CatapultCompilerBlazeKit
                 {
                     // We've chosen not to update the file in process, but just 
                     // copy it.
-                    FileSystem.Shared.Copy(sourceDesktopStylesheetsImagesDirFiles[index], targetFiles[index]);
+                    FileSystem.Shared.Copy(sourceFiles[index], targetFiles[index]);
                 }
             }
         }
