@@ -239,18 +239,18 @@ namespace TELTATRO.CatapultCompilerBlazeKit
 		}
 
 		/// <summary>
-		/// Perform the warning.  Note the pnem is an ugly collection of values.  the first 
+		/// Perform the warning.  Note the warning is an ugly collection of values.  the first 
 		/// is the problem encoded as (so it can be replaced).  It is just easier to handle them
 		/// all here.
 		/// </summary>
-		/// <param name="pnem"></param>
+		/// <param name="warning"></param>
 		/// <returns></returns>
-		public string EmitWarning( string pnem )
+		public string EmitWarning( string warning )
 		{
 			// The first field is the warning kind, and the format name follows it. For example,
 			// "classloading,flash" names Shockwave Flash, and any format other than flash or
 			// quicktime is reported as Windows Media.
-			string[] args = pnem.Split( new string[] { "," }, StringSplitOptions.RemoveEmptyEntries );
+			string[] args = warning.Split( new string[] { "," }, StringSplitOptions.RemoveEmptyEntries );
 
 			switch( args[ 0 ] )
 			{
@@ -340,7 +340,7 @@ namespace TELTATRO.CatapultCompilerBlazeKit
 			XmlReader xr = XmlReader.Create( new StringReader( who.ToString() ) );
 			XmlNamespaceManager xnm = new XmlNamespaceManager( xr.NameTable );
 
-			return ( ( XNode )who ).CreateNavigator( xr.NameTable ).Select( sel, xnm );
+			return who.CreateNavigator( xr.NameTable ).Select( sel, xnm );
 		}
 
 		/// <summary>
@@ -472,23 +472,21 @@ namespace TELTATRO.CatapultCompilerBlazeKit
 		/// <param name="terms"></param>
 		public String ProcessConceptTerm( String terms )
 		{
-			String r0 = String.Empty;
+			String result = String.Empty;
 
 			foreach( String term in terms.Split( new char[] { ';' } ) )
 			{
 				// Select all the anchors in the document for concepts
 				foreach( var chapterFile in mChapters )
-					foreach( XmlNode node in ( ( CatapultFile )chapterFile ).Document.SelectNodes( String.Format( "//a[@data-aterm={0} and starts-with(@name,'aanchor')]", XPathLiteral( term ) ) ) )
+					foreach( XmlNode node in chapterFile.Document.SelectNodes( String.Format( "//a[@data-aterm={0} and starts-with(@name,'aanchor')]", XPathLiteral( term ) ) ) )
 					{
 						// Only the first ".htm" in the file name is rewritten, so "page.htm"
 						// becomes "page.xhtml". Because Replace is a plain substring match, a name
 						// such as "a.html" becomes "a.xhtml".
-						String rurl = ( ( CatapultFile )chapterFile ).SourceUrl.GetFileNameAndExtension().Replace( ".htm", ".xhtml" );
+						String rurl = chapterFile.SourceUrl.GetFileNameAndExtension().Replace( ".htm", ".xhtml" );
 						String rtitle = GetTopicTitle( chapterFile );
 						String dtitle = node.Attributes[ "data-title" ] != null ? node.Attributes[ "data-title" ].Value : String.Empty;
-						String hlink = null;
-
-						hlink = node.Attributes[ "name" ] != null ? node.Attributes[ "name" ].Value : String.Empty;
+						String hlink = node.Attributes[ "name" ] != null ? node.Attributes[ "name" ].Value : String.Empty;
 						// The "#" is added only when the anchor name is non-empty, so the href
 						// never ends in a bare "#".
 						hlink = String.IsNullOrEmpty( hlink ) ? hlink : string.Format( "#{0}", hlink );
@@ -500,14 +498,14 @@ namespace TELTATRO.CatapultCompilerBlazeKit
 						// hits give "A|a.xhtml#aanchor1||B|b.xhtml#aanchor2". SimpleList splits on
 						// this same format, so a title or href that contains "|" would break the
 						// list.
-						r0 = String.IsNullOrEmpty( r0 ) ? string.Format( "{0}|{1}{2}", rtitle, rurl, hlink ) : string.Format( "{0}||{1}|{2}{3}", r0, rtitle, rurl, hlink );
+						result = String.IsNullOrEmpty( result ) ? string.Format( "{0}|{1}{2}", rtitle, rurl, hlink ) : string.Format( "{0}||{1}|{2}{3}", result, rtitle, rurl, hlink );
 						// Every matching anchor is also recorded in the concepts file under its
 						// term, in addition to being returned in the link string.
-						ConceptsFile.AquireEntry( term ).AddLink( rtitle, ( (CatapultFile )chapterFile ).SourceUrl, null, null );
+						ConceptsFile.AquireEntry( term ).AddLink( rtitle, chapterFile.SourceUrl, null, null );
 					}
 			}
 
-			return r0;
+			return result;
 		}
 
 		/// <summary>
@@ -518,17 +516,15 @@ namespace TELTATRO.CatapultCompilerBlazeKit
 		/// <param name="terms"></param>
 		public String ProcessKeywordTerm( String terms )
 		{
-			String[] t0 = terms.Split( new char[] { ';' } );
+			String result = String.Empty;
 
-			String r0 = String.Empty;
-
-			foreach( String term in t0 )
+			foreach( String term in terms.Split( new char[] { ';' } ) )
 			{
 				// Select all the anchors in the document for concepts/keywords
 				foreach( var chapterFile in mChapters )
-					foreach( XmlNode node in ( ( CatapultFile )chapterFile ).Document.SelectNodes( String.Format( "//a[@data-kterm={0} and starts-with(@name,'kanchor')]", XPathLiteral( term ) ) ) )
+					foreach( XmlNode node in chapterFile.Document.SelectNodes( String.Format( "//a[@data-kterm={0} and starts-with(@name,'kanchor')]", XPathLiteral( term ) ) ) )
 					{
-						String url = ( ( CatapultFile )chapterFile ).SourceUrl.GetFileNameAndExtension();
+						String url = chapterFile.SourceUrl.GetFileNameAndExtension();
 						// This reads the name attribute without a null check. The XPath filter on
 						// @name guarantees the attribute is present for every selected node.
 						String name = node.Attributes[ "name" ].Value;
@@ -543,11 +539,11 @@ namespace TELTATRO.CatapultCompilerBlazeKit
 						// This uses the same "title|href||title|href" format as concept links.
 						// Each term adds one entry for every matching anchor in every chapter, so
 						// a term used in several places appears several times.
-						r0 = String.IsNullOrEmpty( r0 ) ? string.Format( "{0}|{1}", rtitle, rurl ) : string.Format( "{0}||{1}|{2}", r0, rtitle, rurl );
+						result = String.IsNullOrEmpty( result ) ? string.Format( "{0}|{1}", rtitle, rurl ) : string.Format( "{0}||{1}|{2}", result, rtitle, rurl );
 					}
 			}
 
-			return r0;
+			return result;
 		}
 
 		public XPathNodeIterator ProcessRelatedTopicsAsList( String terms )
@@ -608,7 +604,7 @@ namespace TELTATRO.CatapultCompilerBlazeKit
 		/// <returns></returns>
 		public String ProcessRelatedTopics( XPathNodeIterator selection )
 		{
-			string r0 = String.Empty;
+			string result = String.Empty;
 
 			while( selection.MoveNext() )
 			{
@@ -616,10 +612,10 @@ namespace TELTATRO.CatapultCompilerBlazeKit
 				String relref = href.Replace( ".htm", ".xhtml" );
 				String title = GetTopicTitle( this.CurrentSourceFile.SourceUrl.ToBaseUrl().AddFile( href ) );
 
-				r0 = String.IsNullOrEmpty( r0 ) ? string.Format( "{0}|{1}", title, relref ) : string.Format( "{0}||{1}|{2}", r0, title, relref );
+				result = String.IsNullOrEmpty( result ) ? string.Format( "{0}|{1}", title, relref ) : string.Format( "{0}||{1}|{2}", result, title, relref );
 			}
 
-			return r0;
+			return result;
 		}
 
 		/// <summary>
@@ -678,9 +674,7 @@ namespace TELTATRO.CatapultCompilerBlazeKit
 
 							result = String.IsNullOrEmpty( result ) ? string.Format( "{0}|{1}#{2}", title, relref, anchor ) : string.Format( "{0}||{1}|{2}#{3}", result, title, relref, anchor );
 
-							LogEntry log;
-
-							LogWarning( log = new LogEntry()
+							LogWarning( new LogEntry()
 							{
 								Target = Target.Name,
 								ErrorID = CompilerException.ErrorID.RelatedTopicAnchorPromotion,
@@ -715,10 +709,10 @@ namespace TELTATRO.CatapultCompilerBlazeKit
 			// result is never null.
 			XmlNode e = MergedGlossaryFile.Term2EntryMap.ContainsKey( term ) ? MergedGlossaryFile.Term2EntryMap[ term ] : null;
 			XmlNode node = e != null ? e.SelectNodes( "Definition" ) != null ? e.SelectNodes( "Definition" )[ 0 ] : null : null;
-			string balance = term;
+			string markup = term;
 			string select = ".";
 			string link = null;
-			string Class = e != null ? e.Attributes[ "TermClass" ] != null ? e.Attributes[ "TermClass" ].Value : String.Empty : String.Empty;
+			string termClass = e != null ? e.Attributes[ "TermClass" ] != null ? e.Attributes[ "TermClass" ].Value : String.Empty : String.Empty;
 
 			if( node != null )
 			{
@@ -734,38 +728,38 @@ namespace TELTATRO.CatapultCompilerBlazeKit
 				// Only the Hyperlink class ends up as a plain anchor, and only when a Link is set.
 				// The Expanding and default branches give link or text different priority, so keep
 				// the order of the assignments.
-				if( Class == "Hyperlink" && link != null )
-					balance = String.Format( "<a href=\"{1}\" class=\"MCTopicPopupHotSpot_ glossaryTerm glossaryTerm{2}\">{0}</a>", SecurityElement.Escape( term ), link, String.IsNullOrEmpty( clazz ) ? Class : clazz );
+				if( termClass == "Hyperlink" && link != null )
+					markup = String.Format( "<a href=\"{1}\" class=\"MCTopicPopupHotSpot_ glossaryTerm glossaryTerm{2}\">{0}</a>", SecurityElement.Escape( term ), link, String.IsNullOrEmpty( clazz ) ? termClass : clazz );
 
-				else if( Class == "Expanding" )
+				else if( termClass == "Expanding" )
 				{
 					if( text != null )
-						balance = String.Format( "<TorbeTra:expanding xmlns:TorbeTra=\"{0}\"  {3}><TorbeTra:expandingHead>{1}</TorbeTra:expandingHead><TorbeTra:expandingBody>{2}</TorbeTra:expandingBody></TorbeTra:expanding>", XmlDocumentWrapper.TorbeTraURI, SecurityElement.Escape( term ), SecurityElement.Escape( text.Value ), String.IsNullOrEmpty(clazz) ? string.Empty : string.Format("class=\"{0}\"",clazz) );
+						markup = String.Format( "<TorbeTra:expanding xmlns:TorbeTra=\"{0}\"  {3}><TorbeTra:expandingHead>{1}</TorbeTra:expandingHead><TorbeTra:expandingBody>{2}</TorbeTra:expandingBody></TorbeTra:expanding>", XmlDocumentWrapper.TorbeTraURI, SecurityElement.Escape( term ), SecurityElement.Escape( text.Value ), String.IsNullOrEmpty(clazz) ? string.Empty : string.Format("class=\"{0}\"",clazz) );
 
 					// In the Expanding class, a link overrides the expanding markup built from the
 					// text.
 					if( link != null )
-						balance = String.Format( "<a href=\"{1}\" target=\"_popup\" class=\"{2}\">{0}</a>", SecurityElement.Escape( term ), link, String.IsNullOrEmpty( clazz ) ? "Popup" : clazz );
+						markup = String.Format( "<a href=\"{1}\" target=\"_popup\" class=\"{2}\">{0}</a>", SecurityElement.Escape( term ), link, String.IsNullOrEmpty( clazz ) ? "Popup" : clazz );
 				}
 
 				else
 				{
 					if( link != null )
-						balance = String.Format( "<a href=\"{1}\" target=\"_popup\" class=\"Popup\">{0}</a>", SecurityElement.Escape( term ), link );
+						markup = String.Format( "<a href=\"{1}\" target=\"_popup\" class=\"Popup\">{0}</a>", SecurityElement.Escape( term ), link );
 					// In the default popup class, the text overrides the link anchor assigned just
 					// above.
 					if( text != null )
-						balance = String.Format( "<TorbeTra:popup  xmlns:TorbeTra=\"{0}\" class=\"{3}\"><TorbeTra:popupHead>{1}</TorbeTra:popupHead><TorbeTra:popupBody>{2}</TorbeTra:popupBody></TorbeTra:popup>", XmlDocumentWrapper.TorbeTraURI, SecurityElement.Escape( term ), SecurityElement.Escape( text.Value ), String.IsNullOrEmpty( clazz ) ? Class : clazz );
+						markup = String.Format( "<TorbeTra:popup  xmlns:TorbeTra=\"{0}\" class=\"{3}\"><TorbeTra:popupHead>{1}</TorbeTra:popupHead><TorbeTra:popupBody>{2}</TorbeTra:popupBody></TorbeTra:popup>", XmlDocumentWrapper.TorbeTraURI, SecurityElement.Escape( term ), SecurityElement.Escape( text.Value ), String.IsNullOrEmpty( clazz ) ? termClass : clazz );
 				}
 			}
 
             // Add the TorbeTra Namespace first
-			XmlReader xr = XmlReader.Create( new StringReader( balance ) );
+			XmlReader xr = XmlReader.Create( new StringReader( markup ) );
 			XmlNamespaceManager xnm = new XmlNamespaceManager( xr.NameTable );
             xnm.AddNamespace("TorbeTra", XmlDocumentWrapper.TorbeTraURI);
 
             // Use XText if there's no markup
-            XNode xnode = balance != term ? XElement.Parse( balance ) : new XText( balance );
+            XNode xnode = markup != term ? XElement.Parse( markup ) : new XText( markup );
 
             return xnode.CreateNavigator( xr.NameTable ).Select(select ,xnm );
 		}

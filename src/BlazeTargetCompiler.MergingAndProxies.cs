@@ -21,8 +21,8 @@ namespace TELTATRO.CatapultCompilerBlazeKit
         protected void MergeSourceFile(IUrl url)
         {
             IUrl		tempUrl	= mTempTopicToSourceUrlMap[url];
-            FilePath	s		= mFiles[tempUrl];
-            XmlNode		tocNode = UrlToTocNodeMap[s]?.FirstOrDefault();
+            FilePath	filePath	= mFiles[tempUrl];
+            XmlNode		tocNode = UrlToTocNodeMap[filePath]?.FirstOrDefault();
             // A TOC node attached to the URL's Tag takes precedence over the node looked up from
             // the file map.
             if (url.Tag is XmlNode)
@@ -38,26 +38,26 @@ namespace TELTATRO.CatapultCompilerBlazeKit
                 CloseChapter();
             XmlDocument inputDocument = new XmlDocument();
             XmlDocumentWrapper.Load(inputDocument, url);
-            using (BoxDocumentCompiler layookt = new BoxDocumentCompiler(Project))
+            using (BoxDocumentCompiler comp = new BoxDocumentCompiler(Project))
             {
-                layookt.TableStylesToRTL	= mTableStylesToRTL;
-                layookt.ResourcesManager	= ResourcesManager;
-                layookt.LayoutSettings.DoQuickCompilerLayout = true;
-                layookt.LayoutSettings.Medium			= Medium;
-                layookt.LayoutSettings.ShowMarkers		= false;
-                layookt.LayoutSettings.SkipImageLayout	= true;
-                layookt.DocumentFormatter				= DocumentFormatter;
+                comp.TableStylesToRTL	= mTableStylesToRTL;
+                comp.ResourcesManager	= ResourcesManager;
+                comp.LayoutSettings.DoQuickCompilerLayout = true;
+                comp.LayoutSettings.Medium			= Medium;
+                comp.LayoutSettings.ShowMarkers		= false;
+                comp.LayoutSettings.SkipImageLayout	= true;
+                comp.DocumentFormatter				= DocumentFormatter;
 
-                layookt.StylesheetOverride  = Project.GetMasterStylesheetUrl(Target);
-                layookt.DefaultLanguage	    = GetComputedLanguage();
-                layookt.LanguageSkinProvider = Project;
-                layookt.ConditionTagProvider = Project;
+                comp.StylesheetOverride  = Project.GetMasterStylesheetUrl(Target);
+                comp.DefaultLanguage	    = GetComputedLanguage();
+                comp.LanguageSkinProvider = Project;
+                comp.ConditionTagProvider = Project;
                 StylesheetsCache.ExecContext = ExecContext;
-                layookt.StylesheetsCache	= StylesheetsCache;
-                layookt.SnippetCache		= SnippetCache;
-                layookt.LayoutSettings.ShowChanges = (Target.PreserveTrackedChanges == PreserveTrackedChangesType.If);
-                layookt.Layout(inputDocument, url);
-                foreach (IBox b in layookt.BoxLayout.AutoNumberedBoxes)
+                comp.StylesheetsCache	= StylesheetsCache;
+                comp.SnippetCache		= SnippetCache;
+                comp.LayoutSettings.ShowChanges = (Target.PreserveTrackedChanges == PreserveTrackedChangesType.If);
+                comp.Layout(inputDocument, url);
+                foreach (IBox b in comp.BoxLayout.AutoNumberedBoxes)
                 {
                     // Autonumber values from this layout pass are copied to a preset attribute so
                     // the final chapter layout reuses them. Boxes with no value or an empty value
@@ -70,8 +70,8 @@ namespace TELTATRO.CatapultCompilerBlazeKit
                 // Duplicate bookmark names and image map IDs are resolved before this topic's body
                 // is merged. Once several topics share one chapter document, their names and IDs
                 // must not collide.
-                ResolveDuplicateBookmarkNames(layookt.BoxLayout, url);
-                ResolveDuplicateImageMapIDs(layookt.BoxLayout, tempUrl);
+                ResolveDuplicateBookmarkNames(comp.BoxLayout, url);
+                ResolveDuplicateImageMapIDs(comp.BoxLayout, tempUrl);
                 if (mCurrentChapter == null)
                 {
                     // Let's create a new chapter
@@ -95,8 +95,8 @@ namespace TELTATRO.CatapultCompilerBlazeKit
                     mCurrentChapter = new CatapultTopicFile(Project);
                     // The first topic's laid-out document becomes the chapter document itself.
                     // Later topics are appended to its body as sections, in a new body when it has none.
-                    mCurrentChapter.Document			= layookt.BoxDocument.XmlDocument;
-                    mCurrentChapterBody					= layookt.BoxLayout.BodyBox?.SourceElement ?? XmlNodeWrapper.AddChild(layookt.BoxDocument.XmlDocument.DocumentElement, "body");
+                    mCurrentChapter.Document			= comp.BoxDocument.XmlDocument;
+                    mCurrentChapterBody					= comp.BoxLayout.BodyBox?.SourceElement ?? XmlNodeWrapper.AddChild(comp.BoxDocument.XmlDocument.DocumentElement, "body");
                     mCurrentChapterSection				= mCurrentChapterBody;
                     mCurrentChapter.SourceUrl			= chapterUrl;
                     CacheOutputFile(mCurrentChapter);
@@ -105,14 +105,14 @@ namespace TELTATRO.CatapultCompilerBlazeKit
                     // sections be created relative to it.
                     mSectionMap[url] = mCurrentChapterSection;
                     AddTorbeTraCssRuntimeToSourceFile(mCurrentChapter);
-                    XmlNodeWrapper.SetAttribute(layookt.BoxDocument.XmlDocument.DocumentElement, "TorbeTra:medium", Medium);
+                    XmlNodeWrapper.SetAttribute(comp.BoxDocument.XmlDocument.DocumentElement, "TorbeTra:medium", Medium);
                     SetupPageNumberStyles(mCurrentChapter.XmlRoot, tempUrl, tocNode);
-                    CssRulesetItem.SetStyleProperty(mCurrentChapter.XmlRoot, "mc-chapter-number", layookt.DocumentFormatter.Formatter.ChapNum);
-                    CssRulesetItem.SetStyleProperty(mCurrentChapter.XmlRoot, "mc-chapter-number-text", layookt.DocumentFormatter.Formatter.ChapNumText);
-                    CssRulesetItem.SetStyleProperty(mCurrentChapter.XmlRoot, "mc-chapter-number-format", layookt.DocumentFormatter.Formatter.ChapNumFormat);
-                    CssRulesetItem.SetStyleProperty(mCurrentChapter.XmlRoot, "mc-volume-number", layookt.DocumentFormatter.Formatter.VolNum);
-                    CssRulesetItem.SetStyleProperty(mCurrentChapter.XmlRoot, "mc-volume-number-text", layookt.DocumentFormatter.Formatter.VolNumText);
-                    CssRulesetItem.SetStyleProperty(mCurrentChapter.XmlRoot, "mc-volume-number-format", layookt.DocumentFormatter.Formatter.VolNumFormat);
+                    CssRulesetItem.SetStyleProperty(mCurrentChapter.XmlRoot, "mc-chapter-number", comp.DocumentFormatter.Formatter.ChapNum);
+                    CssRulesetItem.SetStyleProperty(mCurrentChapter.XmlRoot, "mc-chapter-number-text", comp.DocumentFormatter.Formatter.ChapNumText);
+                    CssRulesetItem.SetStyleProperty(mCurrentChapter.XmlRoot, "mc-chapter-number-format", comp.DocumentFormatter.Formatter.ChapNumFormat);
+                    CssRulesetItem.SetStyleProperty(mCurrentChapter.XmlRoot, "mc-volume-number", comp.DocumentFormatter.Formatter.VolNum);
+                    CssRulesetItem.SetStyleProperty(mCurrentChapter.XmlRoot, "mc-volume-number-text", comp.DocumentFormatter.Formatter.VolNumText);
+                    CssRulesetItem.SetStyleProperty(mCurrentChapter.XmlRoot, "mc-volume-number-format", comp.DocumentFormatter.Formatter.VolNumFormat);
                 }
                 else
                 {
@@ -121,14 +121,14 @@ namespace TELTATRO.CatapultCompilerBlazeKit
                     if (Target.IsPdf)
                     {
                         ChangeTracker changeTracker = new ChangeTracker(mCurrentChapter.Document);
-                        ChangeTracker newChanges	= new ChangeTracker(layookt.BoxDocument.XmlDocument);
+                        ChangeTracker newChanges	= new ChangeTracker(comp.BoxDocument.XmlDocument);
                         changeTracker.Merge(newChanges, null);
                     }
 
                     XmlNode body = null;
-                    if (layookt.BoxLayout.BodyBox != null)
+                    if (comp.BoxLayout.BodyBox != null)
                     {
-                        body = layookt.BoxLayout.BodyBox.SourceElement;
+                        body = comp.BoxLayout.BodyBox.SourceElement;
                         // Each later topic becomes a new section after the previous one.
                         // mCurrentChapterSection is advanced so the next topic follows it.
                         mCurrentChapterSection = CreateSection(mCurrentChapterBody, mCurrentChapterSection, body, tempUrl);
@@ -146,7 +146,7 @@ namespace TELTATRO.CatapultCompilerBlazeKit
                                 if (link.Link != null)
                                     knownstylesheeturls.AddUnique(link.Link.ToUrl());
                             }
-                            foreach (CssStylesheetLink link in new CssStylesheetLinkList(layookt.BoxLayout.BaseUrl, layookt.BoxLayout.BoxDocument.XmlDocument, StylesheetType.StyleSheet))
+                            foreach (CssStylesheetLink link in new CssStylesheetLinkList(comp.BoxLayout.BaseUrl, comp.BoxLayout.BoxDocument.XmlDocument, StylesheetType.StyleSheet))
                             {
                                 if (link.Link == null || knownstylesheeturls.Contains(link.Link) || link.XmlNode == null)
                                     continue;
@@ -182,7 +182,7 @@ namespace TELTATRO.CatapultCompilerBlazeKit
                     {
                         // For PDF output, the nodes named in MapToNameDictionary are inserted
                         // before the chapter body.
-                        foreach (XmlNode o in layookt.BoxLayout.MapToNameDictionary.Keys)
+                        foreach (XmlNode o in comp.BoxLayout.MapToNameDictionary.Keys)
                             XmlNodeWrapper.InsertBefore(mCurrentChapterBody, o.OuterXml);
                     }
                 }
@@ -191,7 +191,7 @@ namespace TELTATRO.CatapultCompilerBlazeKit
                 mSourceUrlToChapterMap[tempUrl] = mCurrentChapter;
                 // A chapter is listed only once, however many of its topics contain
                 // cross-reference markers.
-                if (layookt.BoxLayout.CrossReferenceMarkerBoxes.Count > 0 && !mChaptersWithCrossReferences.Contains(mCurrentChapter))
+                if (comp.BoxLayout.CrossReferenceMarkerBoxes.Count > 0 && !mChaptersWithCrossReferences.Contains(mCurrentChapter))
                     mChaptersWithCrossReferences.Add(mCurrentChapter);
             }
         }
@@ -438,8 +438,8 @@ namespace TELTATRO.CatapultCompilerBlazeKit
                 // build and was processed. The loop stops at the first such link.
                 foreach (Url url in pair.Value)
                 {
-                    IUrl urltopate;
-                    if (IncludeInBuild(url) && mProcessedTopics.TryGetValue(url, out urltopate))
+                    IUrl tempTopicUrl;
+                    if (IncludeInBuild(url) && mProcessedTopics.TryGetValue(url, out tempTopicUrl))
                     {
                         usedreferences++;
                         break;
@@ -545,11 +545,11 @@ namespace TELTATRO.CatapultCompilerBlazeKit
                     // Content: paratext
                     int content = 1;
                     Url urlwithfragment = url.ToUrl();
-                    IUrl urltopate;
+                    IUrl tempTopicUrl;
                     string bookmark;
                     // The cross-reference targets the first bookmark of the processed topic when
                     // one is recorded. Otherwise it uses the URL's own fragment.
-                    if (mProcessedTopics.TryGetValue(url, out urltopate) && mTempTopicToFirstBookmark.TryGetValue(urltopate, out bookmark))
+                    if (mProcessedTopics.TryGetValue(url, out tempTopicUrl) && mTempTopicToFirstBookmark.TryGetValue(tempTopicUrl, out bookmark))
                         urlwithfragment.Fragment = bookmark;
 
                     // content is always 1 here, so the xref branch is the one taken.
