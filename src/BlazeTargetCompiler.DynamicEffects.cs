@@ -349,7 +349,7 @@ namespace TELTATRO.CatapultCompilerBlazeKit
 		/// <returns></returns>
 		public bool IsImageThumbnail( string style, string clazz )
 		{
-			bool isList = false;
+			bool isThumbnail = false;
 			CssRulesetItem ruleset = null;
 			List<CssRulesetItem> rulesets = new List<CssRulesetItem>();
 
@@ -382,12 +382,12 @@ namespace TELTATRO.CatapultCompilerBlazeKit
 
 				if( props.Count() > 0 )
 				{
-					isList = true;
+					isThumbnail = true;
 					mLastThumbnailType = props.First().Value;
 				}
 			}
 
-			return isList;
+			return isThumbnail;
 		}
 
 		/// <summary>
